@@ -1,0 +1,36 @@
+using System;
+using System.Collections.Generic;
+
+namespace Type
+{
+    /// <summary>
+    /// Turns variable types into display text.
+    /// </summary>
+    public static class TypeEnumProcessing
+    {
+        /// <summary>
+        /// Получение текста ключа перечисления TypeEnum
+        /// </summary>
+        /// <param name="type">Ключ перечисления TypeEnum</param>
+        /// <returns>Текст ключа переменной</returns>
+        public static string toString(TypeEnum type)
+        {
+            // Rebuilt on every call, so the text follows the language selected at that moment.
+            // Every TypeEnum member is listed, so the lookup cannot miss.
+            Dictionary<TypeEnum, string> pairs = new Dictionary<TypeEnum, string>
+            {
+                { TypeEnum.TypeBool, LanguageClass.Language.CurrentLanguage.ToString(LanguageClass.TextEnum.Bool) },
+                { TypeEnum.TypeByte, LanguageClass.Language.CurrentLanguage.ToString(LanguageClass.TextEnum.Byte) },
+                { TypeEnum.TypeShort, LanguageClass.Language.CurrentLanguage.ToString(LanguageClass.TextEnum.Short) },
+                { TypeEnum.TypeInt, LanguageClass.Language.CurrentLanguage.ToString(LanguageClass.TextEnum.Int) },
+                { TypeEnum.TypeLong, LanguageClass.Language.CurrentLanguage.ToString(LanguageClass.TextEnum.Long) },
+                { TypeEnum.TypeFloat, LanguageClass.Language.CurrentLanguage.ToString(LanguageClass.TextEnum.Float) },
+                { TypeEnum.TypeDouble, LanguageClass.Language.CurrentLanguage.ToString(LanguageClass.TextEnum.Double) },
+                { TypeEnum.TypeDecimal, LanguageClass.Language.CurrentLanguage.ToString(LanguageClass.TextEnum.Decimal) },
+                { TypeEnum.TypeTime, LanguageClass.Language.CurrentLanguage.ToString(LanguageClass.TextEnum.Time) },
+                { TypeEnum.TypeNull, LanguageClass.Language.CurrentLanguage.ToString(LanguageClass.TextEnum.Null) }
+            };
+            return pairs[type];
+        }
+    }
+}
