@@ -26,86 +26,86 @@ namespace SFCtoST
 
         protected override KeyValuePair<OperatorEnum, Object> Parse(string expression)
         {
-            // Unmatched text falls back to OperatorEnum.Variable, so any token that is not an
+            // Unmatched text falls back to OperatorEnum.variable, so any token that is not an
             // operator, framing, function or literal is treated as a variable name.
-            Parser1<OperatorEnum> Message = new Parser1<OperatorEnum>(OperatorEnum.Variable);
+            Parser1<OperatorEnum> Message = new Parser1<OperatorEnum>(OperatorEnum.variable);
 
             // Word operators carry surrounding spaces so they only match as separate words, never
             // inside a name such as "band".
-            Message.AddSeparator(OperatorEnum.ExclusiveNoOr, " xnor ");
-            Message.AddSeparator(OperatorEnum.ExclusiveNoOr, " Xnor ");
-            Message.AddSeparator(OperatorEnum.ExclusiveNoOr, " XNOR ");
-            Message.AddSeparator(OperatorEnum.ExclusiveOr, " xor ");
-            Message.AddSeparator(OperatorEnum.ExclusiveOr, " Xor ");
-            Message.AddSeparator(OperatorEnum.ExclusiveOr, " XOR ");
-            Message.AddSeparator(OperatorEnum.NoAnd, " nand ");
-            Message.AddSeparator(OperatorEnum.NoAnd, " Nand ");
-            Message.AddSeparator(OperatorEnum.NoAnd, " NAND ");
+            Message.AddSeparator(OperatorEnum.xnor, " xnor ");
+            Message.AddSeparator(OperatorEnum.xnor, " Xnor ");
+            Message.AddSeparator(OperatorEnum.xnor, " XNOR ");
+            Message.AddSeparator(OperatorEnum.xor, " xor ");
+            Message.AddSeparator(OperatorEnum.xor, " Xor ");
+            Message.AddSeparator(OperatorEnum.xor, " XOR ");
+            Message.AddSeparator(OperatorEnum.nand, " nand ");
+            Message.AddSeparator(OperatorEnum.nand, " Nand ");
+            Message.AddSeparator(OperatorEnum.nand, " NAND ");
             // A dot is read as AND, so "a.b" renders as "a AND b".
-            Message.AddSeparator(OperatorEnum.And, ".");
-            Message.AddSeparator(OperatorEnum.And, "&&");
-            Message.AddSeparator(OperatorEnum.And, " and ");
-            Message.AddSeparator(OperatorEnum.And, " And ");
-            Message.AddSeparator(OperatorEnum.And, " AND ");
+            Message.AddSeparator(OperatorEnum.and, ".");
+            Message.AddSeparator(OperatorEnum.and, "&&");
+            Message.AddSeparator(OperatorEnum.and, " and ");
+            Message.AddSeparator(OperatorEnum.and, " And ");
+            Message.AddSeparator(OperatorEnum.and, " AND ");
             // The French keywords "et", "ou" and "non" are accepted alongside the English ones.
-            Message.AddSeparator(OperatorEnum.And, " et ");
-            Message.AddSeparator(OperatorEnum.And, " Et ");
-            Message.AddSeparator(OperatorEnum.And, " ET ");
-            Message.AddSeparator(OperatorEnum.Mul, "*");
-            Message.AddSeparator(OperatorEnum.Div, "/");
-            Message.AddSeparator(OperatorEnum.NoOr, " nor ");
-            Message.AddSeparator(OperatorEnum.NoOr, " Nor ");
-            Message.AddSeparator(OperatorEnum.NoOr, " NOR ");
-            Message.AddSeparator(OperatorEnum.Or, "||");
-            Message.AddSeparator(OperatorEnum.Or, " or ");
-            Message.AddSeparator(OperatorEnum.Or, " Or ");
-            Message.AddSeparator(OperatorEnum.Or, " OR ");
-            Message.AddSeparator(OperatorEnum.Or, " ou ");
-            Message.AddSeparator(OperatorEnum.Or, " Ou ");
-            Message.AddSeparator(OperatorEnum.Or, " OU ");
-            Message.AddSeparator(OperatorEnum.Add, "+");
-            Message.AddSeparator(OperatorEnum.Sous, "-");
-            Message.AddSeparator(OperatorEnum.Less, "<");
-            Message.AddSeparator(OperatorEnum.Greater, ">");
-            Message.AddSeparator(OperatorEnum.Different, "!=");
-            Message.AddSeparator(OperatorEnum.Different, "<>");
-            Message.AddSeparator(OperatorEnum.Equal, "==");
-            Message.AddSeparator(OperatorEnum.Equal, "=");
-            Message.AddSeparator(OperatorEnum.Affect, ":=");
-            Message.AddSeparator(OperatorEnum.Inf, "<=");
-            Message.AddSeparator(OperatorEnum.Sup, ">=");
+            Message.AddSeparator(OperatorEnum.and, " et ");
+            Message.AddSeparator(OperatorEnum.and, " Et ");
+            Message.AddSeparator(OperatorEnum.and, " ET ");
+            Message.AddSeparator(OperatorEnum.mul, "*");
+            Message.AddSeparator(OperatorEnum.div, "/");
+            Message.AddSeparator(OperatorEnum.nor, " nor ");
+            Message.AddSeparator(OperatorEnum.nor, " Nor ");
+            Message.AddSeparator(OperatorEnum.nor, " NOR ");
+            Message.AddSeparator(OperatorEnum.or, "||");
+            Message.AddSeparator(OperatorEnum.or, " or ");
+            Message.AddSeparator(OperatorEnum.or, " Or ");
+            Message.AddSeparator(OperatorEnum.or, " OR ");
+            Message.AddSeparator(OperatorEnum.or, " ou ");
+            Message.AddSeparator(OperatorEnum.or, " Ou ");
+            Message.AddSeparator(OperatorEnum.or, " OU ");
+            Message.AddSeparator(OperatorEnum.plus, "+");
+            Message.AddSeparator(OperatorEnum.minus, "-");
+            Message.AddSeparator(OperatorEnum.lessThan, "<");
+            Message.AddSeparator(OperatorEnum.greaterThan, ">");
+            Message.AddSeparator(OperatorEnum.different, "!=");
+            Message.AddSeparator(OperatorEnum.different, "<>");
+            Message.AddSeparator(OperatorEnum.equal, "==");
+            Message.AddSeparator(OperatorEnum.equal, "=");
+            Message.AddSeparator(OperatorEnum.assignment, ":=");
+            Message.AddSeparator(OperatorEnum.lessThanOrEqual, "<=");
+            Message.AddSeparator(OperatorEnum.greaterThanOrEqual, ">=");
 
-            Message.AddFraming(OperatorEnum.Parenthesis, "(", ")");
-            Message.AddFraming(OperatorEnum.Crochet, "[", "]");
-            Message.AddFraming(OperatorEnum.Cplt, "<cpl>", "</cpl>");
+            Message.AddFraming(OperatorEnum.parenthesis, "(", ")");
+            Message.AddFraming(OperatorEnum.brackets, "[", "]");
+            Message.AddFraming(OperatorEnum.not, "<cpl>", "</cpl>");
 
             // Rising and falling edges arrive as the tags "<re />" and "<fe />" and are rendered
             // as RE and FE.
-            Message.AddFunction(OperatorEnum.Re, "<re />");
-            Message.AddFunction(OperatorEnum.Fe, "<fe />");
+            Message.AddFunction(OperatorEnum.re, "<re />");
+            Message.AddFunction(OperatorEnum.fe, "<fe />");
 
-            Message.AddFunction(OperatorEnum.Cplt, "not ");
-            Message.AddFunction(OperatorEnum.Cplt, "Not ");
-            Message.AddFunction(OperatorEnum.Cplt, "NOT ");
-            Message.AddFunction(OperatorEnum.Cplt, "non ");
-            Message.AddFunction(OperatorEnum.Cplt, "Non ");
-            Message.AddFunction(OperatorEnum.Cplt, "NON ");
+            Message.AddFunction(OperatorEnum.not, "not ");
+            Message.AddFunction(OperatorEnum.not, "Not ");
+            Message.AddFunction(OperatorEnum.not, "NOT ");
+            Message.AddFunction(OperatorEnum.not, "non ");
+            Message.AddFunction(OperatorEnum.not, "Non ");
+            Message.AddFunction(OperatorEnum.not, "NON ");
             Message.AddBlank(" ");
 
-            Message.AddVariable(OperatorEnum.Boolean, "TRUE");
-            Message.AddVariable(OperatorEnum.Boolean, "FALSE");
-            Message.AddVariable(OperatorEnum.Boolean, "True");
-            Message.AddVariable(OperatorEnum.Boolean, "False");
-            Message.AddVariable(OperatorEnum.Boolean, "true");
-            Message.AddVariable(OperatorEnum.Boolean, "false");
-            Message.AddVariable(OperatorEnum.Boolean, "[0&1]");
-            Message.AddVariable(OperatorEnum.Real, "+[0-9]");
-            Message.AddVariable(OperatorEnum.Hours, "+[0-9]&,&+[0-9]");
+            Message.AddVariable(OperatorEnum.booleanNumber, "TRUE");
+            Message.AddVariable(OperatorEnum.booleanNumber, "FALSE");
+            Message.AddVariable(OperatorEnum.booleanNumber, "True");
+            Message.AddVariable(OperatorEnum.booleanNumber, "False");
+            Message.AddVariable(OperatorEnum.booleanNumber, "true");
+            Message.AddVariable(OperatorEnum.booleanNumber, "false");
+            Message.AddVariable(OperatorEnum.booleanNumber, "[0&1]");
+            Message.AddVariable(OperatorEnum.intNumber, "+[0-9]");
+            Message.AddVariable(OperatorEnum.time, "+[0-9]&,&+[0-9]");
             // A timer is a name, a slash and an X followed by a name, with an optional third
             // slash-separated part; spaces around the slashes are allowed and are removed before
             // the timer is looked up.
-            Message.AddVariable(OperatorEnum.Timer, "+[a-z&A-Z&0-9]&? &/&? &X&+[a-z&A-Z&0-9]");
-            Message.AddVariable(OperatorEnum.Timer, "+[a-z&A-Z&0-9]&? &/&? &X&+[a-z&A-Z&0-9]&? &/&? &+[a-z&A-Z&0-9]");
+            Message.AddVariable(OperatorEnum.timer, "+[a-z&A-Z&0-9]&? &/&? &X&+[a-z&A-Z&0-9]");
+            Message.AddVariable(OperatorEnum.timer, "+[a-z&A-Z&0-9]&? &/&? &X&+[a-z&A-Z&0-9]&? &/&? &+[a-z&A-Z&0-9]");
 
             return Message.Parse(expression);
         }
@@ -114,7 +114,7 @@ namespace SFCtoST
         {
             // The whole equation starts in a Boolean context; an assignment then replaces the type
             // with the type of its right-hand side.
-            return EquationToString(_equationExp, TypeEnum.Boolean, oVariables);
+            return EquationToString(_equationExp, TypeEnum.TypeBool, oVariables);
         }
 
         /// <summary>
@@ -125,7 +125,7 @@ namespace SFCtoST
         {
             switch (equation.Key)
             {
-                case OperatorEnum.Affect:
+                case OperatorEnum.assignment:
                     // An assignment and each comparison must have exactly two operands, otherwise
                     // a format error is raised.
                     if (((List<KeyValuePair<OperatorEnum, Object>>)equation.Value).Count != 2) { throw new SFCFormatException(_expression); }
@@ -136,64 +136,64 @@ namespace SFCtoST
                     type = GetOutputType(Result);
                     return EquationToString(Affect, type, oVariables) + " := " + EquationToString(Result, type, oVariables);
 
-                case OperatorEnum.Equal:
+                case OperatorEnum.equal:
                     if (((List<KeyValuePair<OperatorEnum, Object>>)equation.Value).Count != 2) { throw new SFCFormatException(_expression); }
                     KeyValuePair<OperatorEnum, Object> Equal1 = ((List<KeyValuePair<OperatorEnum, Object>>)equation.Value)[0];
                     KeyValuePair<OperatorEnum, Object> Equal2 = ((List<KeyValuePair<OperatorEnum, Object>>)equation.Value)[1];
                     return EquationToString(Equal1, type, oVariables) + " = " + EquationToString(Equal2, type, oVariables);
 
-                case OperatorEnum.Different:
+                case OperatorEnum.different:
                     if (((List<KeyValuePair<OperatorEnum, Object>>)equation.Value).Count != 2) { throw new SFCFormatException(_expression); }
                     KeyValuePair<OperatorEnum, Object> Different1 = ((List<KeyValuePair<OperatorEnum, Object>>)equation.Value)[0];
                     KeyValuePair<OperatorEnum, Object> Different2 = ((List<KeyValuePair<OperatorEnum, Object>>)equation.Value)[1];
                     return EquationToString(Different1, type, oVariables) + " <> " + EquationToString(Different2, type, oVariables);
 
-                case OperatorEnum.Less:
+                case OperatorEnum.lessThan:
                     if (((List<KeyValuePair<OperatorEnum, Object>>)equation.Value).Count != 2) { throw new SFCFormatException(_expression); }
                     KeyValuePair<OperatorEnum, Object> Less1 = ((List<KeyValuePair<OperatorEnum, Object>>)equation.Value)[0];
                     KeyValuePair<OperatorEnum, Object> Less2 = ((List<KeyValuePair<OperatorEnum, Object>>)equation.Value)[1];
                     return EquationToString(Less1, type, oVariables) + " < " + EquationToString(Less2, type, oVariables);
 
-                case OperatorEnum.Greater:
+                case OperatorEnum.greaterThan:
                     if (((List<KeyValuePair<OperatorEnum, Object>>)equation.Value).Count != 2) { throw new SFCFormatException(_expression); }
                     KeyValuePair<OperatorEnum, Object> Greater1 = ((List<KeyValuePair<OperatorEnum, Object>>)equation.Value)[0];
                     KeyValuePair<OperatorEnum, Object> Greater2 = ((List<KeyValuePair<OperatorEnum, Object>>)equation.Value)[1];
                     return EquationToString(Greater1, type, oVariables) + " > " + EquationToString(Greater2, type, oVariables);
 
-                case OperatorEnum.Inf:
+                case OperatorEnum.lessThanOrEqual:
                     if (((List<KeyValuePair<OperatorEnum, Object>>)equation.Value).Count != 2) { throw new SFCFormatException(_expression); }
                     KeyValuePair<OperatorEnum, Object> Inf1 = ((List<KeyValuePair<OperatorEnum, Object>>)equation.Value)[0];
                     KeyValuePair<OperatorEnum, Object> Inf2 = ((List<KeyValuePair<OperatorEnum, Object>>)equation.Value)[1];
                     return EquationToString(Inf1, type, oVariables) + " <= " + EquationToString(Inf2, type, oVariables);
 
-                case OperatorEnum.Sup:
+                case OperatorEnum.greaterThanOrEqual:
                     if (((List<KeyValuePair<OperatorEnum, Object>>)equation.Value).Count != 2) { throw new SFCFormatException(_expression); }
                     KeyValuePair<OperatorEnum, Object> Sup1 = ((List<KeyValuePair<OperatorEnum, Object>>)equation.Value)[0];
                     KeyValuePair<OperatorEnum, Object> Sup2 = ((List<KeyValuePair<OperatorEnum, Object>>)equation.Value)[1];
                     return EquationToString(Sup1, type, oVariables) + " >= " + EquationToString(Sup2, type, oVariables);
 
-                case OperatorEnum.Add:
+                case OperatorEnum.plus:
                     // In a Boolean context "+" means OR, so "a + b" renders as "a OR b"; otherwise
                     // it stays an arithmetic addition.
-                    if (type == TypeEnum.Boolean) { return OperatorToString(" OR ", (List<KeyValuePair<OperatorEnum, Object>>)equation.Value, type, oVariables); }
+                    if (type == TypeEnum.TypeBool) { return OperatorToString(" OR ", (List<KeyValuePair<OperatorEnum, Object>>)equation.Value, type, oVariables); }
                     else { return OperatorToString(" + ", (List<KeyValuePair<OperatorEnum, Object>>)equation.Value, type, oVariables); }
 
-                case OperatorEnum.Sous:
-                    if (type == TypeEnum.Boolean) { throw new SFCTypeOperatorException(_expression, TextEnum.BooleanLower, TextEnum.Subtract); }
+                case OperatorEnum.minus:
+                    if (type == TypeEnum.TypeBool) { throw new SFCTypeOperatorException(_expression, TextEnum.TypeBool, TextEnum.OperMinus); }
                     return OperatorToString(" - ", (List<KeyValuePair<OperatorEnum, Object>>)equation.Value, type, oVariables);
 
-                case OperatorEnum.Or:
-                    if (type != TypeEnum.Boolean) { throw new SFCTypeOperatorException(_expression, TextEnum.Integer, TextEnum.Or); }
+                case OperatorEnum.or:
+                    if (type != TypeEnum.TypeBool) { throw new SFCTypeOperatorException(_expression, TextEnum.TypeInt, TextEnum.OperOr); }
                     return OperatorToString(" OR ", (List<KeyValuePair<OperatorEnum, Object>>)equation.Value, type, oVariables);
 
-                case OperatorEnum.NoOr:
-                    if (type != TypeEnum.Boolean) { throw new SFCTypeOperatorException(_expression, TextEnum.Integer, TextEnum.NoOr); }
+                case OperatorEnum.nor:
+                    if (type != TypeEnum.TypeBool) { throw new SFCTypeOperatorException(_expression, TextEnum.TypeInt, TextEnum.OperNor); }
                     // NOR is written with NOT on each following operand, so "a nor b" renders as
                     // "a OR NOT b".
                     return OperatorToString(" OR NOT ", (List<KeyValuePair<OperatorEnum, Object>>)equation.Value, type, oVariables);
 
-                case OperatorEnum.Mul:
-                    if (type == TypeEnum.Boolean) { throw new SFCTypeOperatorException(_expression, TextEnum.BooleanLower, TextEnum.Multiply); }
+                case OperatorEnum.mul:
+                    if (type == TypeEnum.TypeBool) { throw new SFCTypeOperatorException(_expression, TextEnum.TypeBool, TextEnum.OperMultiply); }
                     if (((List<KeyValuePair<OperatorEnum, Object>>)equation.Value).Count < 2) { throw new SFCFormatException(_expression); }
                     List<KeyValuePair<OperatorEnum, Object>> outMul = new List<KeyValuePair<OperatorEnum, Object>>((List<KeyValuePair<OperatorEnum, Object>>)equation.Value);
                     string Mul = "";
@@ -206,8 +206,8 @@ namespace SFCtoST
                     }
                     return "MUL(" + Mul.Substring(0, Mul.Length - 2) + ")";
 
-                case OperatorEnum.Div:
-                    if (type == TypeEnum.Boolean) { throw new SFCTypeOperatorException(_expression, TextEnum.BooleanLower, TextEnum.Divide); }
+                case OperatorEnum.div:
+                    if (type == TypeEnum.TypeBool) { throw new SFCTypeOperatorException(_expression, TextEnum.TypeBool, TextEnum.OperDivide); }
                     if (((List<KeyValuePair<OperatorEnum, Object>>)equation.Value).Count < 2) { throw new SFCFormatException(_expression); }
                     List<KeyValuePair<OperatorEnum, Object>> outDiv = new List<KeyValuePair<OperatorEnum, Object>>((List<KeyValuePair<OperatorEnum, Object>>)equation.Value);
                     string Div = EquationToString(outDiv.ElementAt(0), type, oVariables);
@@ -222,61 +222,61 @@ namespace SFCtoST
                     return Div;
 
 
-                case OperatorEnum.And:
-                    if (type != TypeEnum.Boolean) { throw new SFCTypeOperatorException(_expression, TextEnum.Integer, TextEnum.And); }
+                case OperatorEnum.and:
+                    if (type != TypeEnum.TypeBool) { throw new SFCTypeOperatorException(_expression, TextEnum.TypeInt, TextEnum.OperAnd); }
                     return OperatorToString(" AND ", (List<KeyValuePair<OperatorEnum, Object>>)equation.Value, type, oVariables);
 
-                case OperatorEnum.NoAnd:
-                    if (type != TypeEnum.Boolean) { throw new SFCTypeOperatorException(_expression, TextEnum.Integer, TextEnum.NoAnd); }
+                case OperatorEnum.nand:
+                    if (type != TypeEnum.TypeBool) { throw new SFCTypeOperatorException(_expression, TextEnum.TypeInt, TextEnum.OperNand); }
                     return OperatorToString(" AND NOT ", (List<KeyValuePair<OperatorEnum, Object>>)equation.Value, type, oVariables);
 
-                case OperatorEnum.ExclusiveOr:
-                    if (type != TypeEnum.Boolean) { throw new SFCTypeOperatorException(_expression, TextEnum.Integer, TextEnum.ExclusiveOr); }
+                case OperatorEnum.xor:
+                    if (type != TypeEnum.TypeBool) { throw new SFCTypeOperatorException(_expression, TextEnum.TypeInt, TextEnum.OperXor); }
                     return OperatorToString(" XOR ", (List<KeyValuePair<OperatorEnum, Object>>)equation.Value, type, oVariables);
 
-                case OperatorEnum.ExclusiveNoOr:
-                    if (type != TypeEnum.Boolean) { throw new SFCTypeOperatorException(_expression, TextEnum.Integer, TextEnum.ExclusiveNoOr); }
+                case OperatorEnum.xnor:
+                    if (type != TypeEnum.TypeBool) { throw new SFCTypeOperatorException(_expression, TextEnum.TypeInt, TextEnum.OperXnor); }
                     return OperatorToString(" XNOR ", (List<KeyValuePair<OperatorEnum, Object>>)equation.Value, type, oVariables);
 
-                case OperatorEnum.Parenthesis:
+                case OperatorEnum.parenthesis:
                     string[] Parenthesis = { "(", ")" };
                     return OperatorToString(Parenthesis, (KeyValuePair<OperatorEnum, Object>)equation.Value, type, oVariables);
 
-                case OperatorEnum.Crochet:
+                case OperatorEnum.brackets:
                     // Square brackets are only accepted in a Boolean context. They hold a numeric
                     // comparison, so their content is rendered as Real and written with round
                     // parentheses.
-                    if (type != TypeEnum.Boolean) { throw new SFCGenException(TextEnum.Equation, _expression, Language.CurrentLanguage.ToString(TextEnum.CrochetError)); }
+                    if (type != TypeEnum.TypeBool) { throw new SFCGenException(TextEnum.Equation, _expression, Language.CurrentLanguage.ToString(TextEnum.GenSFCErrBracket)); }
                     string[] Crochet = { "(", ")" };
-                    return OperatorToString(Crochet, (KeyValuePair<OperatorEnum, Object>)equation.Value, TypeEnum.Real, oVariables);
+                    return OperatorToString(Crochet, (KeyValuePair<OperatorEnum, Object>)equation.Value, TypeEnum.TypeDouble, oVariables);
 
-                case OperatorEnum.Cplt:
-                    if (type != TypeEnum.Boolean) { throw new SFCTypeOperatorException(_expression, TextEnum.Integer, TextEnum.NotOperat); }
+                case OperatorEnum.not:
+                    if (type != TypeEnum.TypeBool) { throw new SFCTypeOperatorException(_expression, TextEnum.TypeInt, TextEnum.OperNot); }
                     // NOT, RE and FE always put their operand in parentheses; the overload below
                     // avoids doubling them when the operand is already parenthesised.
-                    return OperatorToString("NOT ", OperatorEnum.Parenthesis, (KeyValuePair<OperatorEnum, Object>)equation.Value, type, oVariables);
+                    return OperatorToString("NOT ", OperatorEnum.parenthesis, (KeyValuePair<OperatorEnum, Object>)equation.Value, type, oVariables);
 
-                case OperatorEnum.Re:
-                    if (type != TypeEnum.Boolean) { throw new SFCTypeOperatorException(_expression, TextEnum.Integer, TextEnum.Functions); }
-                    return OperatorToString("RE", OperatorEnum.Parenthesis, (KeyValuePair<OperatorEnum, Object>)equation.Value, type, oVariables);
+                case OperatorEnum.re:
+                    if (type != TypeEnum.TypeBool) { throw new SFCTypeOperatorException(_expression, TextEnum.TypeInt, TextEnum.OperRe); }
+                    return OperatorToString("RE", OperatorEnum.parenthesis, (KeyValuePair<OperatorEnum, Object>)equation.Value, type, oVariables);
 
-                case OperatorEnum.Fe:
-                    if (type != TypeEnum.Boolean) { throw new SFCTypeOperatorException(_expression, TextEnum.Integer, TextEnum.FallingEdge); }
-                    return OperatorToString("FE", OperatorEnum.Parenthesis, (KeyValuePair<OperatorEnum, Object>)equation.Value, type, oVariables);
+                case OperatorEnum.fe:
+                    if (type != TypeEnum.TypeBool) { throw new SFCTypeOperatorException(_expression, TextEnum.TypeInt, TextEnum.OperFe); }
+                    return OperatorToString("FE", OperatorEnum.parenthesis, (KeyValuePair<OperatorEnum, Object>)equation.Value, type, oVariables);
 
-                case OperatorEnum.Timer:
+                case OperatorEnum.timer:
                     // Outside a Boolean context the timer text is parsed again by a parser with no
                     // separators, so the whole text comes back as a single Variable node.
-                    if (type != TypeEnum.Boolean)
+                    if (type != TypeEnum.TypeBool)
                     {
-                        Parser1<OperatorEnum> Temporisations = new Parser1<OperatorEnum>(OperatorEnum.Variable);
+                        Parser1<OperatorEnum> Temporisations = new Parser1<OperatorEnum>(OperatorEnum.variable);
 
                         equation = Temporisations.Parse((string)equation.Value);
                         return EquationToString(equation, type, oVariables);
                     }
-                    else { return Language.CurrentLanguage.ToString(TextEnum.TmrTab) + "_" + oVariables.dctTimers[((string)equation.Value).Replace(" ", "")].Numero.ToString(); }
+                    else { return Language.CurrentLanguage.ToString(TextEnum.Timer) + "_" + oVariables.dctTimers[((string)equation.Value).Replace(" ", "")].Numero.ToString(); }
 
-                case OperatorEnum.Variable:
+                case OperatorEnum.variable:
                     // Names are looked up first in booleans, then inputs, then outputs; the first
                     // match wins, and an unknown name throws.
                     if (oVariables.dctBooleans.ContainsKey((string)equation.Value)) return oVariables.dctBooleans[(string)equation.Value].AlternativeName;
@@ -284,13 +284,13 @@ namespace SFCtoST
                     else if (oVariables.dctOutputs.ContainsKey((string)equation.Value)) return oVariables.dctOutputs[(string)equation.Value].AlternativeName;
                     else throw new Exception();
 
-                case OperatorEnum.Boolean: // [0-1]
+                case OperatorEnum.booleanNumber: // [0-1]
                     return (string)equation.Value;
 
-                case OperatorEnum.Real: // [0-9]
+                case OperatorEnum.intNumber: // [0-9]
                     return (string)equation.Value;
 
-                case OperatorEnum.Hours: // [0-9]+,[0-9]+
+                case OperatorEnum.time: // [0-9]+,[0-9]+
                     return (string)equation.Value;
 
                 default: throw new Exception();
@@ -342,7 +342,7 @@ namespace SFCtoST
         internal Dictionary<string, IOVariables> GetInputs()
         {
             // définit la partie droite de l'affectation si elle existe sinon, toute l'équation.
-            HashSet<Object> outEqAffect = ParserClass.Parser1<OperatorEnum>.GetCategory<OperatorEnum>(OperatorEnum.Affect, EquationExp);
+            HashSet<Object> outEqAffect = ParserClass.Parser1<OperatorEnum>.GetCategory<OperatorEnum>(OperatorEnum.assignment, EquationExp);
             // When there is an assignment, only its right-hand side is searched for inputs;
             // otherwise the whole equation is searched.
             KeyValuePair<OperatorEnum, Object> expAffect;
@@ -356,17 +356,17 @@ namespace SFCtoST
             // Variables inside square brackets are added first and typed Integer. Because later
             // additions skip existing keys, a name that also appears outside the brackets stays
             // Integer.
-            HashSet<Object> outEqParent = ParserClass.Parser1<OperatorEnum>.GetCategory<OperatorEnum>(OperatorEnum.Crochet, expAffect);
+            HashSet<Object> outEqParent = ParserClass.Parser1<OperatorEnum>.GetCategory<OperatorEnum>(OperatorEnum.brackets, expAffect);
             foreach (Object expParent in outEqParent)
             {
-                outDummy = ParserClass.Parser1<string>.GetCategory<OperatorEnum>(OperatorEnum.Variable, new KeyValuePair<OperatorEnum, Object>(OperatorEnum.Crochet, expParent));
-                foreach (string variable in outDummy) { if (!inputs.ContainsKey(variable)) { inputs.Add(variable, new IOVariables(variable, TypeEnum.Integer, IOEnum.Input)); } }
+                outDummy = ParserClass.Parser1<string>.GetCategory<OperatorEnum>(OperatorEnum.variable, new KeyValuePair<OperatorEnum, Object>(OperatorEnum.brackets, expParent));
+                foreach (string variable in outDummy) { if (!inputs.ContainsKey(variable)) { inputs.Add(variable, new IOVariables(variable, TypeEnum.TypeInt, IOEnum.Input)); } }
             }
 
             // récupère les variables sur le premier niveau de parsage -> ie <> entre parenthèse
-            outDummy = ParserClass.Parser1<OperatorEnum>.GetCategory<OperatorEnum>(OperatorEnum.Variable, expAffect);
+            outDummy = ParserClass.Parser1<OperatorEnum>.GetCategory<OperatorEnum>(OperatorEnum.variable, expAffect);
             // Names not already found inside brackets are typed Boolean.
-            foreach (string variable in outDummy) { if (!inputs.ContainsKey(variable)) { inputs.Add(variable, new IOVariables(variable, TypeEnum.Boolean, IOEnum.Input)); } }
+            foreach (string variable in outDummy) { if (!inputs.ContainsKey(variable)) { inputs.Add(variable, new IOVariables(variable, TypeEnum.TypeBool, IOEnum.Input)); } }
 
             return inputs;
         }
@@ -377,15 +377,15 @@ namespace SFCtoST
         /// <returns>Lun IOVariable</returns>
         internal IOVariables GetOutput()
         {
-            HashSet<Object> outEqAffect = ParserClass.Parser1<OperatorEnum>.GetCategory<OperatorEnum>(OperatorEnum.Affect, EquationExp);
+            HashSet<Object> outEqAffect = ParserClass.Parser1<OperatorEnum>.GetCategory<OperatorEnum>(OperatorEnum.assignment, EquationExp);
             // Without an assignment, the equation must name exactly one variable, which then
             // serves as the output; zero or several names raise a format error.
             if (outEqAffect.Count == 0)
             {
                 Dictionary<string, IOVariables> colectionIOVariable = GetInputs();
 
-                if (colectionIOVariable.Count == 0) { throw new SFCFormatException("[" + Language.CurrentLanguage.ToString(TextEnum.Equation) + " : " + _expression + "] " + Language.CurrentLanguage.ToString(TextEnum.NoVariableFound)); }
-                else if (colectionIOVariable.Count > 1) { throw new SFCFormatException("[" + Language.CurrentLanguage.ToString(TextEnum.Equation) + " : " + _expression + "] " + Language.CurrentLanguage.ToString(TextEnum.SeveralVariableFound)); }
+                if (colectionIOVariable.Count == 0) { throw new SFCFormatException("[" + Language.CurrentLanguage.ToString(TextEnum.Equation) + " : " + _expression + "] " + Language.CurrentLanguage.ToString(TextEnum.GenSFCErrNoOutput)); }
+                else if (colectionIOVariable.Count > 1) { throw new SFCFormatException("[" + Language.CurrentLanguage.ToString(TextEnum.Equation) + " : " + _expression + "] " + Language.CurrentLanguage.ToString(TextEnum.GenSFCErrMultipleOutput)); }
                 else { return colectionIOVariable.First().Value; }
             }
             else
@@ -407,7 +407,7 @@ namespace SFCtoST
         {
             Dictionary<string, PTimer> temporisations = new Dictionary<string, PTimer>();
 
-            HashSet<Object> outTimers = ParserClass.Parser1<OperatorEnum>.GetCategory<OperatorEnum>(OperatorEnum.Timer, EquationExp);
+            HashSet<Object> outTimers = ParserClass.Parser1<OperatorEnum>.GetCategory<OperatorEnum>(OperatorEnum.timer, EquationExp);
 
             foreach (string tempo in outTimers)
             {
@@ -434,12 +434,12 @@ namespace SFCtoST
         /// </summary>
         private TypeEnum GetOutputType(KeyValuePair<OperatorEnum, Object> equation)
         {
-            if (ParserClass.Parser1<OperatorEnum>.GetCategory<OperatorEnum>(OperatorEnum.Crochet, equation).Count > 0) { return TypeEnum.Boolean; }
-            else if (ParserClass.Parser1<OperatorEnum>.GetCategory<OperatorEnum>(OperatorEnum.Hours, equation).Count > 0) { return TypeEnum.Time; }
-            else if (ParserClass.Parser1<OperatorEnum>.GetCategory<OperatorEnum>(OperatorEnum.Real, equation).Count > 0) { return TypeEnum.Integer; }
-            else if (ParserClass.Parser1<OperatorEnum>.GetCategory<OperatorEnum>(OperatorEnum.Sous, equation).Count > 0) { return TypeEnum.Integer; }
-            else if (ParserClass.Parser1<OperatorEnum>.GetCategory<OperatorEnum>(OperatorEnum.Add, equation).Count > 0 && ParserClass.Parser1<OperatorEnum>.GetCategory<OperatorEnum>(OperatorEnum.Boolean, equation).Count > 0) { return TypeEnum.Integer; }
-            else { return TypeEnum.Boolean; }
+            if (ParserClass.Parser1<OperatorEnum>.GetCategory<OperatorEnum>(OperatorEnum.brackets, equation).Count > 0) { return TypeEnum.TypeBool; }
+            else if (ParserClass.Parser1<OperatorEnum>.GetCategory<OperatorEnum>(OperatorEnum.time, equation).Count > 0) { return TypeEnum.TypeTime; }
+            else if (ParserClass.Parser1<OperatorEnum>.GetCategory<OperatorEnum>(OperatorEnum.intNumber, equation).Count > 0) { return TypeEnum.TypeInt; }
+            else if (ParserClass.Parser1<OperatorEnum>.GetCategory<OperatorEnum>(OperatorEnum.minus, equation).Count > 0) { return TypeEnum.TypeInt; }
+            else if (ParserClass.Parser1<OperatorEnum>.GetCategory<OperatorEnum>(OperatorEnum.plus, equation).Count > 0 && ParserClass.Parser1<OperatorEnum>.GetCategory<OperatorEnum>(OperatorEnum.booleanNumber, equation).Count > 0) { return TypeEnum.TypeInt; }
+            else { return TypeEnum.TypeBool; }
         }
 
         /// <summary>
@@ -457,13 +457,13 @@ namespace SFCtoST
     public class SFCFormatException : SFCGenException
     {
         public SFCFormatException(string equation)
-            : base(TextEnum.Equation, equation, Language.CurrentLanguage.ToString(TextEnum.FormatError)) { }
+            : base(TextEnum.Equation, equation, Language.CurrentLanguage.ToString(TextEnum.GenSFCErrFormat)) { }
     }
 
     public class SFCTypeOperatorException : SFCGenException
     {
         public SFCTypeOperatorException(string equation, TextEnum type, TextEnum oper)
-            : base(TextEnum.Equation, equation, Language.CurrentLanguage.ToString(TextEnum.TypeOperatError, new List<string>() { Language.CurrentLanguage.ToString(type), Language.CurrentLanguage.ToString(oper) })) { }
+            : base(TextEnum.Equation, equation, Language.CurrentLanguage.ToString(TextEnum.GenSFCErrTypeOperator_Type_Operator, new List<string>() { Language.CurrentLanguage.ToString(type), Language.CurrentLanguage.ToString(oper) })) { }
 
     }
 }

@@ -42,7 +42,7 @@ namespace SFCtoST
             {
                 // Only booleans flagged intern are listed as initialisations. The "init" flag
                 // added at the end of Get is one of them, since it carries no other role.
-                if (variable.IO == Type.IOEnum.intern)
+                if (variable.IO == Type.IOEnum.Initial)
                     initialisations.Add(variable.Name);
             }
 
@@ -53,7 +53,7 @@ namespace SFCtoST
                 // Transitions are also stored in dctBooleans, so checking against internes keeps
                 // them out of sorties. Steps are in dctBooleans as well and are added again just
                 // below, and the HashSet drops the duplicate.
-                if (variable.IO != Type.IOEnum.intern
+                if (variable.IO != Type.IOEnum.Initial
                     && !internes.Contains(variable.Name))
                     sorties.Add(variable.Name);
             }

@@ -35,7 +35,7 @@ namespace SFCtoST
                 }
                 else
                 {
-                    throw new ErrorStepSameNameException("[" + Language.CurrentLanguage.ToString(TextEnum.Step) + " : " + variable.Value.Name + "] " + Language.CurrentLanguage.ToString(TextEnum.StepNameSame));
+                    throw new ErrorStepSameNameException("[" + Language.CurrentLanguage.ToString(TextEnum.Step) + " : " + variable.Value.Name + "] " + Language.CurrentLanguage.ToString(TextEnum.GenSFCErrStepSameName));
                 }
             }
 
@@ -166,19 +166,19 @@ namespace SFCtoST
 
                 // Generated names depend on the current language, for example Timer_0. Add throws
                 // if the name already exists, so calling Get a second time fails here or earlier.
-                oVariables.dctBooleans.Add(Language.CurrentLanguage.ToString(TextEnum.Timer) + "_" + oTimer.Value.Numero.ToString(), new IntVariables<bool>(Language.CurrentLanguage.ToString(TextEnum.Timer) + "_" + oTimer.Value.Numero.ToString(), TypeEnum.Boolean));
+                oVariables.dctBooleans.Add(Language.CurrentLanguage.ToString(TextEnum.Timer) + "_" + oTimer.Value.Numero.ToString(), new IntVariables<bool>(Language.CurrentLanguage.ToString(TextEnum.Timer) + "_" + oTimer.Value.Numero.ToString(), TypeEnum.TypeBool));
                 // A timer whose upper bound is "inf" gets only its main boolean. A bounded timer
                 // gets three, for example Timer_0, Timer_0_1 and Timer_0_2.
                 if (oTimer.Value.T2.Key != "inf")
                 {
-                    oVariables.dctBooleans.Add(Language.CurrentLanguage.ToString(TextEnum.Timer) + "_" + oTimer.Value.Numero.ToString() + "_1", new IntVariables<bool>(Language.CurrentLanguage.ToString(TextEnum.Timer) + "_" + oTimer.Value.Numero.ToString() + "_1", TypeEnum.Boolean));
-                    oVariables.dctBooleans.Add(Language.CurrentLanguage.ToString(TextEnum.Timer) + "_" + oTimer.Value.Numero.ToString() + "_2", new IntVariables<bool>(Language.CurrentLanguage.ToString(TextEnum.Timer) + "_" + oTimer.Value.Numero.ToString() + "_2", TypeEnum.Boolean));
+                    oVariables.dctBooleans.Add(Language.CurrentLanguage.ToString(TextEnum.Timer) + "_" + oTimer.Value.Numero.ToString() + "_1", new IntVariables<bool>(Language.CurrentLanguage.ToString(TextEnum.Timer) + "_" + oTimer.Value.Numero.ToString() + "_1", TypeEnum.TypeBool));
+                    oVariables.dctBooleans.Add(Language.CurrentLanguage.ToString(TextEnum.Timer) + "_" + oTimer.Value.Numero.ToString() + "_2", new IntVariables<bool>(Language.CurrentLanguage.ToString(TextEnum.Timer) + "_" + oTimer.Value.Numero.ToString() + "_2", TypeEnum.TypeBool));
                 }
             }
 
             // The "init" boolean is marked as the initialisation flag, which is why it is exported
             // under initialisations.
-            oVariables.dctBooleans.Add("init", new IntVariables<bool>("init", TypeEnum.Boolean));
+            oVariables.dctBooleans.Add("init", new IntVariables<bool>("init", TypeEnum.TypeBool));
             oVariables.dctBooleans["init"].SetInit();
         }
         public Dictionary<string, PTimer> GetTimers()
@@ -327,24 +327,24 @@ namespace SFCtoST
         private KeyValuePair<TypeEnum, IOEnum> PriorityType(KeyValuePair<TypeEnum, IOEnum> type1, KeyValuePair<TypeEnum, IOEnum> type2)
         {
             IOEnum Type;
-            if (type1.Value == IOEnum.both)
-                Type = IOEnum.both;
-            else if (type2.Value == IOEnum.both)
-                Type = IOEnum.both;
+            if (type1.Value == IOEnum.Output)
+                Type = IOEnum.Output;
+            else if (type2.Value == IOEnum.Output)
+                Type = IOEnum.Output;
             else
-                Type = IOEnum.input;
+                Type = IOEnum.Input;
 
 
             List<TypeEnum> list = new List<TypeEnum>() { type1.Key, type2.Key };
             TypeEnum varType;
-            if(list.Contains(TypeEnum.Double))
-                varType = TypeEnum.Double;
-            else if(list.Contains(TypeEnum.Integer))
-                varType = TypeEnum.Integer;
-            else if (list.Contains(TypeEnum.Word))
-                varType = TypeEnum.Word;
+            if(list.Contains(TypeEnum.TypeDouble))
+                varType = TypeEnum.TypeDouble;
+            else if(list.Contains(TypeEnum.TypeInt))
+                varType = TypeEnum.TypeInt;
+            else if (list.Contains(TypeEnum.TypeShort))
+                varType = TypeEnum.TypeShort;
             else
-                varType = TypeEnum.Boolean;
+                varType = TypeEnum.TypeBool;
 
 
             return new KeyValuePair<TypeEnum, IOEnum>(varType, Type);

@@ -198,7 +198,7 @@ namespace SFCtoST
     
     public class SFCUnknownStepOwnerException : SFCGenException
     {
-        public SFCUnknownStepOwnerException(string grafcet) : base(TextEnum.directiveStart, grafcet, Language.CurrentLanguage.ToString(TextEnum.MET_1_graf_not_found, grafcet))
+        public SFCUnknownStepOwnerException(string grafcet) : base(TextEnum.Grafcet, grafcet, Language.CurrentLanguage.ToString(TextEnum.GenSFCErrUnknownReference_GrafcetName, grafcet))
         {
         }
     }

@@ -1,10 +1,11 @@
+using Type;
 using LanguageClass;
 
 namespace SFCtoST
 {
     class IntVariables<T> : Type.Variable
     {
-        internal IntVariables(string nom, Type.TypeEnum type) : base(nom, type, Type.IOEnum.NONE)
+        internal IntVariables(string nom, Type.TypeEnum type) : base(nom, type, IOEnum.Memory)
         {
         }
 
@@ -13,9 +14,9 @@ namespace SFCtoST
         /// </summary>
         internal void SetInit()
         {
-            if (_Type == Type.TypeEnum.BOOL)
+            if (_Type == TypeEnum.TypeBool)
             {
-                _IO = Type.IOEnum._INIT;
+                _IO = IOEnum.Initial;
             }
         }
     }

@@ -89,22 +89,22 @@ namespace SFCtoST
             else
                 output += "t#" + T1.Key.Replace(" ", "");
             if (T2.Key == "inf")
-                output += ", Q => " + Language.CurrentLanguage.ToString(TextEnum.AP) + "_" + Numero.ToString() + ");\r\n";
+                output += ", Q => " + Language.CurrentLanguage.ToString(TextEnum.Timer) + "_" + Numero.ToString() + ");\r\n";
             else
             {
-                output += ", Q => " + Language.CurrentLanguage.ToString(TextEnum.AP) + "_" + Numero.ToString() + "_1);\r\n";
+                output += ", Q => " + Language.CurrentLanguage.ToString(TextEnum.Timer) + "_" + Numero.ToString() + "_1);\r\n";
                 output += "TON_" + Numero.ToString() + "_2 (IN := " + EqActivation.ToSt(oVariables) + ", PT := ";
                 if (T2.Value < 0)
                     output += T2.Key;
                 else
                     output += "t#" + T2.Key.Replace(" ", "");
-                output += ", Q => " + Language.CurrentLanguage.ToString(TextEnum.AP) + "_" + Numero.ToString() + "_2);\r\n";
-                output += Language.CurrentLanguage.ToString(TextEnum.AP) + "_" + Numero.ToString() + " := ";
+                output += ", Q => " + Language.CurrentLanguage.ToString(TextEnum.Timer) + "_" + Numero.ToString() + "_2);\r\n";
+                output += Language.CurrentLanguage.ToString(TextEnum.Timer) + "_" + Numero.ToString() + " := ";
                 // Builds AP_n := AP_n_1 AND NOT AP_n_2, which is true from the first delay until
                 // the second. For example, 2s and 5s give a pulse from 2000 ms to 5000 ms after
                 // activation.
-                output += Language.CurrentLanguage.ToString(TextEnum.AP) + "_" + Numero.ToString() + "_1 AND NOT ";
-                output += Language.CurrentLanguage.ToString(TextEnum.AP) + "_" + Numero.ToString() + "_2;\r\n";
+                output += Language.CurrentLanguage.ToString(TextEnum.Timer) + "_" + Numero.ToString() + "_1 AND NOT ";
+                output += Language.CurrentLanguage.ToString(TextEnum.Timer) + "_" + Numero.ToString() + "_2;\r\n";
             }
 
             return output;
@@ -114,11 +114,11 @@ namespace SFCtoST
         {
             Dictionary<string, IntVariables<uint>> result = new Dictionary<string, IntVariables<uint>>();
             if (T1.Value < 0)
-                result.Add(T1.Key, new IntVariables<uint>(T1.Key, TypeEnum.Time));
+                result.Add(T1.Key, new IntVariables<uint>(T1.Key, TypeEnum.TypeTime));
             // The check on "inf" keeps the end-delay placeholder from being declared as a
             // variable. Result.Add throws if both delays name the same variable.
             if (T2.Key != "inf" && T2.Value < 0)
-                result.Add(T2.Key, new IntVariables<uint>(T2.Key, TypeEnum.Time));
+                result.Add(T2.Key, new IntVariables<uint>(T2.Key, TypeEnum.TypeTime));
 
             return result;
         }

@@ -12,6 +12,7 @@ namespace SFCtoST
         [STAThread]
         static void Main()
         {
+            Language.CurrentLanguage = new French();
             Application.EnableVisualStyles();
             Application.SetCompatibleTextRenderingDefault(false);
             Application.Run(new FrmMain());

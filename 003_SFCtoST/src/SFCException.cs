@@ -16,7 +16,7 @@ namespace SFCtoST
 
     public class SFCForcingOrderBracketException : SFCGenException
     {
-        public SFCForcingOrderBracketException(string action) : base(TextEnum.ActionsForcingOrder, action, Language.CurrentLanguage.ToString(TextEnum.BracketMissing)) { }
+        public SFCForcingOrderBracketException(string action) : base(TextEnum.Action, action, Language.CurrentLanguage.ToString(TextEnum.GenSFCErrForcingOrderBracket)) { }
     }
     public class SFCForcingOrderUnknownGrafcetException : SFCGenException
     {
@@ -24,7 +24,7 @@ namespace SFCtoST
         /// The localized UnknownGrafcetOrStep text receives two arguments: the localized "unknown
         /// grafcet" label, then the grafcet name.
         /// </summary>
-        public SFCForcingOrderUnknownGrafcetException(string action, string grafcet) : base(TextEnum.ActionsForcingOrder, action, Language.CurrentLanguage.ToString(TextEnum.UnknownGrafcetOrStep, new List<string> { Language.CurrentLanguage.ToString(TextEnum.UnknownGrafcet), grafcet })) { }
+        public SFCForcingOrderUnknownGrafcetException(string action, string grafcet) : base(TextEnum.Action, action, Language.CurrentLanguage.ToString(TextEnum.ErrUnknown_theTypeUnknown_NameUnknown, new List<string> { Language.CurrentLanguage.ToString(TextEnum.theGrafcet), grafcet })) { }
     }
     
     public class SFCForcingOrderUnknownStepException : SFCGenException
@@ -33,6 +33,6 @@ namespace SFCtoST
         /// The steps argument is a comma-separated list, so one exception reports every unknown
         /// step.
         /// </summary>
-        public SFCForcingOrderUnknownStepException(string action, string steps) : base(TextEnum.ActionsForcingOrder, action, Language.CurrentLanguage.ToString(TextEnum.UnknownGrafcetOrStep, new List<string> { Language.CurrentLanguage.ToString(TextEnum.UnknownStep), steps })) { }
+        public SFCForcingOrderUnknownStepException(string action, string steps) : base(TextEnum.Action, action, Language.CurrentLanguage.ToString(TextEnum.ErrUnknown_theTypeUnknown_NameUnknown, new List<string> { Language.CurrentLanguage.ToString(TextEnum.theStep), steps })) { }
     }
 }

@@ -4,14 +4,14 @@ namespace SFCtoST
 {
     public class SFCFileNotFoundException : SFCGenException
     {
-        public SFCFileNotFoundException(string fichier) : base(Language.CurrentLanguage.ToString(TextEnum.FileException1, fichier))
+        public SFCFileNotFoundException(string fichier) : base(Language.CurrentLanguage.ToString(TextEnum.ErrNonexistentFile_File, fichier))
         {
         }
     }
 
     public class SFCEmptyFileException : SFCGenException
     {
-        public SFCEmptyFileException() : base(Language.CurrentLanguage.ToString(TextEnum.FileException2, Language.CurrentLanguage.ToString(TextEnum.EmptyFile)))
+        public SFCEmptyFileException() : base(Language.CurrentLanguage.ToString(TextEnum.ErrEmptyFile_File, Language.CurrentLanguage.ToString(TextEnum.SFC)))
         {
         }
     }
@@ -21,7 +21,7 @@ namespace SFCtoST
         /// <summary>
         /// The sequence number is shown inside the localized "sequence" text.
         /// </summary>
-        public SFCUnlinkedSequenceException(string grafcet, string sequence) : base(TextEnum.Unlinked_sequence, grafcet, Language.CurrentLanguage.ToString(TextEnum.Sequence, sequence))
+        public SFCUnlinkedSequenceException(string grafcet, string sequence) : base(TextEnum.Grafcet, grafcet, Language.CurrentLanguage.ToString(TextEnum.GenSFCErrNoConnection_sequence, sequence))
         {
         }
     }

@@ -91,14 +91,14 @@ namespace SFCtoST
                     st += "END_IF;\r\n\r\n";
                     break;
                 case Type.onEvent:
-                    st += "IF " + etape.Name + " AND " + EqCondition.ToSt(oVariables).AddPatenthesis() + " THEN \r\n";
+                    st += "IF " + etape.Name + " AND " + St.AddPatenthesis(EqCondition.ToSt(oVariables)) + " THEN \r\n";
                     st += "    " + EqAction.ToSt(oVariables) + ";\r\n";
                     st += "END_IF;\r\n\r\n";
                     break;
                 case Type.conditional:
                     if (TxtAction.Contains(":="))
                     {
-                        st += "IF " + etape.Name + " AND " + EqCondition.ToSt(oVariables).AddPatenthesis() + " THEN \r\n";
+                        st += "IF " + etape.Name + " AND " + St.AddPatenthesis(EqCondition.ToSt(oVariables)) + " THEN \r\n";
                         st += "    " + EqAction.ToSt(oVariables) + ";\r\n";
                         st += "END_IF;\r\n\r\n";
                     }
@@ -106,11 +106,11 @@ namespace SFCtoST
                     {
                         if (dctActions.ContainsKey(TxtAction))
                         {
-                            dctActions[TxtAction].Add(etape.Name + " AND " + EqCondition.ToSt(oVariables).AddPatenthesis());
+                            dctActions[TxtAction].Add(etape.Name + " AND " + St.AddPatenthesis(EqCondition.ToSt(oVariables)));
                         }
                         else
                         {
-                            List<string> lst = new List<string>() { etape.Name + " AND " + EqCondition.ToSt(oVariables).AddPatenthesis() };
+                            List<string> lst = new List<string>() { etape.Name + " AND " + St.AddPatenthesis(EqCondition.ToSt(oVariables)) };
                             dctActions.Add(TxtAction, lst);
                         }
                     }
@@ -156,7 +156,7 @@ namespace SFCtoST
                 // On a transition, onEvent and conditional share the same guarded form. Every
                 // other type runs whenever the transition fires.
                 case Type.conditional:
-                    st += "IF " + transition.Name + " AND " + EqCondition.ToSt(oVariables).AddPatenthesis() + " THEN \r\n";
+                    st += "IF " + transition.Name + " AND " + St.AddPatenthesis(EqCondition.ToSt(oVariables)) + " THEN \r\n";
                     st += "    " + EqAction.ToSt(oVariables) + ";\r\n";
                     st += "END_IF;\r\n\r\n";
                     break;
@@ -205,8 +205,8 @@ namespace SFCtoST
         {
             IOVariables output = EqAction.GetOutput();
             // An output that its own equation also reads becomes both.
-            if (output.IO == IOEnum.input)
-                output.IO = IOEnum.both;
+            if (output.IO == IOEnum.Input)
+                output.IO = IOEnum.Output;
             return output;
         }
 

@@ -53,7 +53,7 @@ namespace SFCtoST
                 List<string> temp = new List<string>() { ActionsMainST };
                 // The timer section is added first, so it is the first key when the dictionary is
                 // enumerated.
-                dctTraduction.Add(Language.CurrentLanguage.ToString(TextEnum.Variable_Description), temp);
+                dctTraduction.Add(Language.CurrentLanguage.ToString(TextEnum.Timer), temp);
 
                 //Traduction du Grafcet
                 foreach (KeyValuePair<int, Grafcet> Mastergrafcet in oVariables.dctGrafcet)
@@ -145,7 +145,7 @@ namespace SFCtoST
                 foreach (KeyValuePair<Action, string> actionST in ActionsDctST)
                 {
                     if (actionST.Key.TypeAction == Action.Type.onEvent ||
-                        actionST.Key.TypeAction == Action.Type.continuous ||
+                        actionST.Key.TypeAction == Action.Type.normal ||
                         actionST.Key.TypeAction == Action.Type.conditional)
                     {
                         ActionsMainST += actionST.Value;
@@ -167,7 +167,7 @@ namespace SFCtoST
                 }
 
                 temp = new List<string> { ActionsMainST };
-                dctTraduction.Add(Language.CurrentLanguage.ToString(TextEnum.Variable), temp);
+                dctTraduction.Add(Language.CurrentLanguage.ToString(TextEnum.Action), temp);
 
                 // The errors are raised only after every section is built, so one exception
                 // reports all of them together. The edge rewrite below is then skipped.
@@ -213,12 +213,12 @@ namespace SFCtoST
                             // helper for the next scan; the rewritten expressions compare it with
                             // the current value.
                             ActionsMainST += function + "p := " + function + ";\n";
-                            oVariables.dctEdges.Add(function, new IntVariables<bool>(function, Type.TypeEnum.BOOL));
-                            oVariables.dctEdges.Add(function + "p", new IntVariables<bool>(function + "p", Type.TypeEnum.BOOL));
+                            oVariables.dctEdges.Add(function, new IntVariables<bool>(function, Type.TypeEnum.TypeBool));
+                            oVariables.dctEdges.Add(function + "p", new IntVariables<bool>(function + "p", Type.TypeEnum.TypeBool));
                         }
 
                         temp = new List<string> { ActionsMainST };
-                        dctTraduction.Add(Language.CurrentLanguage.ToString(TextEnum.Front_Description), temp);
+                        dctTraduction.Add(Language.CurrentLanguage.ToString(TextEnum.Edge), temp);
                     }
                 }
 

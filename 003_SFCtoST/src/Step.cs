@@ -1,3 +1,4 @@
+using Type;
 using System;
 using System.Collections.Generic;
 using LanguageClass;
@@ -23,7 +24,7 @@ namespace SFCtoST
         public int idGrafcet { get; set; }
         public bool activation_link { get; set; }                       //true : macro walking was validated and go inside a enclosure step
 
-        internal Step() : base("", Type.TypeEnum.BOOL)
+        internal Step() : base("", TypeEnum.TypeBool)
         {
             lstTransitionPrecedente = new List<Transition>();
             lstTransitionSuivante = new List<Transition>();

@@ -1,3 +1,4 @@
+using Type;
 using System.Collections.Generic;
 
 namespace SFCtoST
@@ -14,7 +15,7 @@ namespace SFCtoST
         public string Typeprecedent { get; set; }
         public int Grafcet { get; set; }
 
-        public Transition() : base("", Type.TypeEnum.BOOL)
+        public Transition() : base("", TypeEnum.TypeBool)
         {
             LstAction = new List<Action>();
             LstPreviousStep = new List<Step>();

@@ -19,16 +19,16 @@ namespace Type
             // Every TypeEnum member is listed, so the lookup cannot miss.
             Dictionary<TypeEnum, string> pairs = new Dictionary<TypeEnum, string>
             {
-                { TypeEnum.TypeBool, LanguageClass.Language.CurrentLanguage.ToString(LanguageClass.TextEnum.Bool) },
-                { TypeEnum.TypeByte, LanguageClass.Language.CurrentLanguage.ToString(LanguageClass.TextEnum.Byte) },
-                { TypeEnum.TypeShort, LanguageClass.Language.CurrentLanguage.ToString(LanguageClass.TextEnum.Short) },
-                { TypeEnum.TypeInt, LanguageClass.Language.CurrentLanguage.ToString(LanguageClass.TextEnum.Int) },
-                { TypeEnum.TypeLong, LanguageClass.Language.CurrentLanguage.ToString(LanguageClass.TextEnum.Long) },
-                { TypeEnum.TypeFloat, LanguageClass.Language.CurrentLanguage.ToString(LanguageClass.TextEnum.Float) },
-                { TypeEnum.TypeDouble, LanguageClass.Language.CurrentLanguage.ToString(LanguageClass.TextEnum.Double) },
-                { TypeEnum.TypeDecimal, LanguageClass.Language.CurrentLanguage.ToString(LanguageClass.TextEnum.Decimal) },
-                { TypeEnum.TypeTime, LanguageClass.Language.CurrentLanguage.ToString(LanguageClass.TextEnum.Time) },
-                { TypeEnum.TypeNull, LanguageClass.Language.CurrentLanguage.ToString(LanguageClass.TextEnum.Null) }
+                { TypeEnum.TypeBool, LanguageClass.Language.CurrentLanguage.ToString(LanguageClass.TextEnum.TypeBool) },
+                { TypeEnum.TypeByte, LanguageClass.Language.CurrentLanguage.ToString(LanguageClass.TextEnum.TypeByte) },
+                { TypeEnum.TypeShort, LanguageClass.Language.CurrentLanguage.ToString(LanguageClass.TextEnum.TypeShort) },
+                { TypeEnum.TypeInt, LanguageClass.Language.CurrentLanguage.ToString(LanguageClass.TextEnum.TypeInt) },
+                { TypeEnum.TypeLong, LanguageClass.Language.CurrentLanguage.ToString(LanguageClass.TextEnum.TypeLong) },
+                { TypeEnum.TypeFloat, LanguageClass.Language.CurrentLanguage.ToString(LanguageClass.TextEnum.TypeFloat) },
+                { TypeEnum.TypeDouble, LanguageClass.Language.CurrentLanguage.ToString(LanguageClass.TextEnum.TypeDouble) },
+                { TypeEnum.TypeDecimal, LanguageClass.Language.CurrentLanguage.ToString(LanguageClass.TextEnum.TypeDecimal) },
+                { TypeEnum.TypeTime, LanguageClass.Language.CurrentLanguage.ToString(LanguageClass.TextEnum.TypeTime) },
+                { TypeEnum.TypeNull, LanguageClass.Language.CurrentLanguage.ToString(LanguageClass.TextEnum.TypeNull) }
             };
             return pairs[type];
         }
