@@ -49,7 +49,7 @@ namespace Bess
                         // "A b : Known" becomes "Ab".
                         string name = variable.Substring(0, variable.IndexOf(":")).Replace(" ", "");
                         // Dictionary.Add throws if the same name appears twice.
-                        variables.Add(name, new Variable(name, TypeEnum.Bool, tipo));
+                        variables.Add(name, new Variable(name, TypeEnum.TypeBool, tipo));
                     }
                 }
             }

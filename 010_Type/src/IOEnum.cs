@@ -13,6 +13,12 @@ namespace Type
         Memory,
         Input,
         Output,
-        Initial
+        Initial,
+        /// <summary>
+        /// Kinds of the BESS solver's symbols, read back from its solution.
+        /// </summary>
+        Knows,
+        Unknown,
+        Bound
     }
 }
