@@ -12,20 +12,20 @@ namespace ExportCodesys17
     {
         private static readonly Dictionary<TypeEnum, string> ListeType = new Dictionary<TypeEnum, string>()
         {
-            { TypeEnum.BOOL, "BOOL" },
-                { TypeEnum.USINT, "WORD" },
-                { TypeEnum.INT, "WORD" },
-                { TypeEnum.UINT, "WORD" },
-                { TypeEnum.TIME, "TIME" },
+            { TypeEnum.TypeBool, "BOOL" },
+                { TypeEnum.TypeByte, "WORD" },
+                { TypeEnum.TypeInt, "WORD" },
+                { TypeEnum.TypeShort, "WORD" },
+                { TypeEnum.TypeTime, "TIME" },
         };
 
         private static readonly Dictionary<TypeEnum, string> SuffixeName = new Dictionary<TypeEnum, string>()
         {
-            { TypeEnum.BOOL, "Bool" },
-                { TypeEnum.USINT, "Word" },
-                { TypeEnum.INT, "Word" },
-                { TypeEnum.UINT, "Word" },
-                { TypeEnum.TIME, "Time" },
+            { TypeEnum.TypeBool, "Bool" },
+                { TypeEnum.TypeByte, "Word" },
+                { TypeEnum.TypeInt, "Word" },
+                { TypeEnum.TypeShort, "Word" },
+                { TypeEnum.TypeTime, "Time" },
         };
 
         public static void Export(Dictionary<string, Variable> variables,string outputFileName, string inputFileName, ICollection<PTimer> timers, string program)
@@ -70,8 +70,8 @@ namespace ExportCodesys17
             {
                 if (gvloi.Attributes["name"] != null && gvloi.Attributes["name"].Value == "FIO")
                 {
-                    AppendVariables(xmlFile, gvloi, variables.Values, IOEnum.input);
-                    AppendVariables(xmlFile, gvloi, variables.Values, IOEnum.output);
+                    AppendVariables(xmlFile, gvloi, variables.Values, IOEnum.Input);
+                    AppendVariables(xmlFile, gvloi, variables.Values, IOEnum.Output);
                 }
             }
 
@@ -89,7 +89,7 @@ namespace ExportCodesys17
                     AppendTrigger(xmlFile, poui["interface"]["localVars"], feTriggers, "FE");
 
                     // Corps du programme
-                    program = STSetIO(variables.Values, IOEnum.input) + "\n" + program + "\n" + STSetIO(variables.Values, IOEnum.output);
+                    program = STSetIO(variables.Values, IOEnum.Input) + "\n" + program + "\n" + STSetIO(variables.Values, IOEnum.Output);
                     poui["body"]["ST"]["xhtml"].InnerText = program;
                 }
             
@@ -115,8 +115,8 @@ namespace ExportCodesys17
 
             // Input and output port mappings are written before Mapping sets the sizes and initial
             // values on the same parameter set.
-            SetPortIO(xmlFile, HostParameterSet, IOEnum.input, variables.Values);
-            SetPortIO(xmlFile, HostParameterSet, IOEnum.output, variables.Values);
+            SetPortIO(xmlFile, HostParameterSet, IOEnum.Input, variables.Values);
+            SetPortIO(xmlFile, HostParameterSet, IOEnum.Output, variables.Values);
             Mapping(NumDoubleoutput, NumDoubleinput, xmlFile, HostParameterSet);
 
             // Sauvegarde
@@ -194,19 +194,19 @@ namespace ExportCodesys17
                     case "1000":
                         // SetInitValue gets the raw count plus offset. It applies its own minimum
                         // of one register.
-                        SetInitValue(xmlFile, parameter, IOEnum.input, Reader.Count["NumericInputCount"] + Reader.Offset["NumericInputOffset"]);
+                        SetInitValue(xmlFile, parameter, IOEnum.Input, Reader.Count["NumericInputCount"] + Reader.Offset["NumericInputOffset"]);
                         break;
 
                     case "2000":
-                        SetInitValue(xmlFile, parameter, IOEnum.output, Reader.Count["NumericOutputCount"] + Reader.Offset["NumericOutputOffset"]);
+                        SetInitValue(xmlFile, parameter, IOEnum.Output, Reader.Count["NumericOutputCount"] + Reader.Offset["NumericOutputOffset"]);
                         break;
 
                     case "3000":
-                        SetInitValue(xmlFile, parameter, IOEnum.input, Reader.Count["BitInputCount"] + Reader.Offset["BitInputOffset"], TypeEnum.BOOL);
+                        SetInitValue(xmlFile, parameter, IOEnum.Input, Reader.Count["BitInputCount"] + Reader.Offset["BitInputOffset"], TypeEnum.TypeBool);
                         break;
                     
                     case "4000":
-                        SetInitValue(xmlFile, parameter, IOEnum.output, Reader.Count["BitOutputCount"] + Reader.Offset["BitOutputOffset"], TypeEnum.BOOL);
+                        SetInitValue(xmlFile, parameter, IOEnum.Output, Reader.Count["BitOutputCount"] + Reader.Offset["BitOutputOffset"], TypeEnum.TypeBool);
                         break;
                 }
             }
@@ -219,9 +219,9 @@ namespace ExportCodesys17
             int inp = 0;
             foreach (Variable variable in variables)
             {
-                if (variable.IO == IOEnum.input)
+                if (variable.IO == IOEnum.Input)
                 {
-                    if (variable.Type == TypeEnum.UINT)
+                    if (variable.Type == TypeEnum.TypeShort)
                     {
                         if (variable.IOPort >= 0)
                         {
@@ -229,9 +229,9 @@ namespace ExportCodesys17
                         }
                     }
                 }
-                else if (variable.IO == IOEnum.output)
+                else if (variable.IO == IOEnum.Output)
                 {
-                    if (variable.Type == TypeEnum.UINT)
+                    if (variable.Type == TypeEnum.TypeShort)
                     {
                         if (variable.IOPort >= 0)
                         {
@@ -248,13 +248,13 @@ namespace ExportCodesys17
             return Tuple.Create(inp, outp);
         }
 
-        private static void AppendVariables(XmlDocument xmlFile, XmlNode varNode, ICollection<Variable> variables, IOEnum IO = IOEnum.none)
+        private static void AppendVariables(XmlDocument xmlFile, XmlNode varNode, ICollection<Variable> variables, IOEnum IO = IOEnum.Memory)
         {
             foreach (Variable variable in variables)
             {
-                // IOEnum.none selects every variable whatever its IO. Any other value selects only
+                // IOEnum.Memory selects every variable whatever its IO. Any other value selects only
                 // the variables with that exact IO.
-                if (variable.IO == IO || IO == IOEnum.none || (variable.IO == IOEnum.undefined && IO == IOEnum.none))
+                if (variable.IO == IO || IO == IOEnum.Memory || (variable.IO == IOEnum.Memory && IO == IOEnum.Memory))
                 {
                     XmlElement variableXml = xmlFile.CreateElement("variable", "http://www.plcopen.org/xml/tc6_0200");
 
@@ -288,7 +288,7 @@ namespace ExportCodesys17
 
             foreach (Variable variable in variables)
             {
-                if (IO == IOEnum.input && variable.IO == IO)
+                if (IO == IOEnum.Input && variable.IO == IO)
                 {
                     // Si en input, effectue que si variable en IO input
                     text += variable.Name + " := FIO." + variable.Name + ";";
@@ -300,7 +300,7 @@ namespace ExportCodesys17
 
                     text += "\n";
                 }
-                else if (variable.IO == IO && IO == IOEnum.output)
+                else if (variable.IO == IO && IO == IOEnum.Output)
                 {
                     text += "FIO." + variable.Name + " := " + variable.Name + ";";
 
@@ -333,14 +333,14 @@ namespace ExportCodesys17
 
             switch (IO)
             {
-                case IOEnum.input:
+                case IOEnum.Input:
                     // Inputs use parameter "1000" for words and "3000" for bits. Outputs use
                     // "2000" and "4000".
                     idW = "3";
                     idC = "1";
                     break;
 
-                case IOEnum.output:
+                case IOEnum.Output:
                     idW = "4";
                     idC = "2";
                     break;
@@ -361,7 +361,7 @@ namespace ExportCodesys17
                     {
                         // One Element is created per word port. If several word variables share a
                         // port, the last one overwrites the text.
-                        if (variable.Value.Key != currentPort && variable.Key.Type != TypeEnum.BOOL)
+                        if (variable.Value.Key != currentPort && variable.Key.Type != TypeEnum.TypeBool)
                         {
                             currentPort = variable.Value.Key;
                             
@@ -371,7 +371,7 @@ namespace ExportCodesys17
                             mapping.AppendChild(portTableXml);
                         }
 
-                        if (variable.Key.Type != TypeEnum.BOOL)
+                        if (variable.Key.Type != TypeEnum.TypeBool)
                         {
                             portTableXml.InnerText = "Application.FIO." + variable.Key.Name;
                         }
@@ -389,7 +389,7 @@ namespace ExportCodesys17
                         // Bits are grouped by byte port. Each bit becomes a child named after the
                         // port with its bit index appended, for example "_x0033_000_2_0_0_3" for
                         // byte 2, bit 3.
-                        if (variable.Value.Key != currentPort && variable.Key.Type == TypeEnum.BOOL)
+                        if (variable.Value.Key != currentPort && variable.Key.Type == TypeEnum.TypeBool)
                         {
                             currentPort = variable.Value.Key;
                             
@@ -399,7 +399,7 @@ namespace ExportCodesys17
                             mapping.AppendChild(portTableXml);
                         }
 
-                        if (variable.Key.Type == TypeEnum.BOOL)
+                        if (variable.Key.Type == TypeEnum.TypeBool)
                         {
                             XmlElement portXml = xmlFile.CreateElement("Element");
                             portXml.SetAttribute("name", currentSubPort +"_"+ variable.Value.Value.ToString());
@@ -422,7 +422,7 @@ namespace ExportCodesys17
                 if (variable.IO == IO)
                 {
                     KeyValuePair<int, int> actualPort;
-                    if (variable.Type == TypeEnum.BOOL)
+                    if (variable.Type == TypeEnum.TypeBool)
                     {
                         // BOOL variables keep IOPort as a bit index that DepartagePort turns into
                         // (byte, bit). Word variables use IOPort as the port with bit 0.
@@ -442,7 +442,7 @@ namespace ExportCodesys17
                             {
                                 break;
                             }
-                            else if (element.Value.Key * 8 + element.Value.Value == actualPort.Key * 8 + actualPort.Value && variable.Type != TypeEnum.BOOL)
+                            else if (element.Value.Key * 8 + element.Value.Value == actualPort.Key * 8 + actualPort.Value && variable.Type != TypeEnum.TypeBool)
                             {
                                 break;
                             }
@@ -474,14 +474,14 @@ namespace ExportCodesys17
         /// bit elements. The children are prepended in descending index order, so they end up
         /// ascending.
         /// </summary>
-        private static void SetInitValue(XmlDocument xmlFile, XmlElement Parameter, IOEnum IO, int AssemblySize, TypeEnum Type = TypeEnum.SINT)
+        private static void SetInitValue(XmlDocument xmlFile, XmlElement Parameter, IOEnum IO, int AssemblySize, TypeEnum Type = TypeEnum.TypeShort)
         {
             // On identifie l'Id de l'assemblée correspondant en fonction de s'il s'agit d'une entrée ou sortie et si variable booleane ou non
             string idW="0";
 
-            if (IO == IOEnum.input)
+            if (IO == IOEnum.Input)
             {
-                if (Type == TypeEnum.BOOL)
+                if (Type == TypeEnum.TypeBool)
                 {
                     idW = "3";
                 }
@@ -490,9 +490,9 @@ namespace ExportCodesys17
                     idW = "1";
                 }
             }
-            else if (IO == IOEnum.output)
+            else if (IO == IOEnum.Output)
             {
-                if (Type == TypeEnum.BOOL)
+                if (Type == TypeEnum.TypeBool)
                 {
                     idW = "4";
                 }
@@ -503,7 +503,7 @@ namespace ExportCodesys17
             }
 
             // On prend en compte le premier cas, celui des bits
-            if (Type == TypeEnum.BOOL)
+            if (Type == TypeEnum.TypeBool)
             {
                 // String définissant le type de la variable
                 Parameter.SetAttribute("type", "std:ARRAY[0.." + Decimal.Round(AssemblySize / 8, 0).ToString() + "] OF BYTE");
@@ -515,7 +515,7 @@ namespace ExportCodesys17
                     XmlElement valueXml = xmlFile.CreateElement("Value");
                     string currentSubPort = "_x003" + idW + "_000_" + (i - 1).ToString() +"_0_0";
                     valueXml.SetAttribute("name", currentSubPort);
-                    if (IO == IOEnum.input)
+                    if (IO == IOEnum.Input)
                     {
                         valueXml.SetAttribute("visiblename","Coils[" + (i - 1).ToString() + "]");
                     }
@@ -555,7 +555,7 @@ namespace ExportCodesys17
                     XmlElement valueXml = xmlFile.CreateElement("Value");
                     string currentSubPort = "_x003" + idW + "_000_" + (i - 1).ToString()+"_0_0";
                     valueXml.SetAttribute("name", currentSubPort);
-                    if (IO == IOEnum.input)
+                    if (IO == IOEnum.Input)
                     {
                         valueXml.SetAttribute("visiblename", "Registres de retenue[" + (i - 1).ToString()+ "]");
                     }

@@ -13,11 +13,11 @@ namespace ExportPlcOpen
 
         private static readonly Dictionary<Type.TypeEnum, string> ListeType = new Dictionary<Type.TypeEnum, string>()
         {
-            { TypeEnum.boolean, "BOOL" },
-            { TypeEnum.word, "WORD" },
-            { TypeEnum.word_E, "WORD" },
-            { TypeEnum.word_V, "WORD" },
-            { TypeEnum.time, "TIME" }
+            { TypeEnum.TypeBool, "BOOL" },
+            { TypeEnum.TypeShort, "WORD" },
+            { TypeEnum.TypeInt, "WORD" },
+            { TypeEnum.TypeDouble, "WORD" },
+            { TypeEnum.TypeTime, "TIME" }
         };
 
         public static void Export(ICollection<Variable> variables, ICollection<PTimer> timers, string outputFileName, string program)
@@ -69,8 +69,8 @@ namespace ExportPlcOpen
             HashSet<string> fallingEdge = TriggerProcess(ref program, "FE");
             
             // Ajouter variables et blocs 
-            AppendVariables(Document, globalVarsNode, variables, IOEnum.input);
-            AppendVariables(Document, globalVarsNode, variables, IOEnum.output);
+            AppendVariables(Document, globalVarsNode, variables, IOEnum.Input);
+            AppendVariables(Document, globalVarsNode, variables, IOEnum.Output);
             AppendTimer(Document, localVarsNode, timers);
             AppendTrigger(Document, localVarsNode, risingEdge, "RE");
             AppendTrigger(Document, localVarsNode, fallingEdge, "FE");
@@ -80,7 +80,7 @@ namespace ExportPlcOpen
             AppendVariables(Document, localVarsNode, variables);
 
             // Ajout de la lecture des entrées et écriture des sorties
-            program = STSetIO(variables, IOEnum.input) + program + STSetIO(variables, IOEnum.output);
+            program = STSetIO(variables, IOEnum.Input) + program + STSetIO(variables, IOEnum.Output);
 
             // Mettre à jour le programme ST
             STnode.InnerText = program;
@@ -105,8 +105,8 @@ namespace ExportPlcOpen
             }
 
             // Change les paramètres du module pour connecter les bonnes entrées/sorties du module à celles du plc      
-            int assemblySizeIn = SetPortIO(Document, HostParameterSet, IOEnum.input, variables);
-            int assemblySizeOut = SetPortIO(Document, HostParameterSet, IOEnum.output, variables);
+            int assemblySizeIn = SetPortIO(Document, HostParameterSet, IOEnum.Input, variables);
+            int assemblySizeOut = SetPortIO(Document, HostParameterSet, IOEnum.Output, variables);
 
             // certains ethernet bridges requierent un minimum de 2 mots par assembly
             if(assemblySizeIn < 2)
@@ -130,12 +130,12 @@ namespace ExportPlcOpen
                 }
                 if (node.Attributes["ParameterId"] != null && node.Attributes["ParameterId"].Value == "1000")
                 {
-                    SetInitValue(Document, node, IOEnum.input, assemblySizeIn);
+                    SetInitValue(Document, node, IOEnum.Input, assemblySizeIn);
 
                 }
                 if (node.Attributes["ParameterId"] != null && node.Attributes["ParameterId"].Value == "2000")
                 {
-                    SetInitValue(Document, node, IOEnum.output, assemblySizeOut);
+                    SetInitValue(Document, node, IOEnum.Output, assemblySizeOut);
                 }
             }
 
@@ -347,12 +347,12 @@ namespace ExportPlcOpen
             string program = "";
             foreach (Variable variable in variables)
             {
-                if (IO == IOEnum.input && variable.IO == IO)
+                if (IO == IOEnum.Input && variable.IO == IO)
                 {
                     program += variable.AlternativeName + " := FIO." + variable.AlternativeName + ";\n";
 
                 }
-                else if (variable.IO == IO && IO == IOEnum.output)
+                else if (variable.IO == IO && IO == IOEnum.Output)
                 {
                     program += "FIO." + variable.AlternativeName + " := " + variable.AlternativeName + ";\n";
 
@@ -378,7 +378,7 @@ namespace ExportPlcOpen
                     KeyValuePair<int, int> port;
                     // A non-boolean variable's IOPort counts words; a boolean's IOPort counts
                     // bits, split into word and bit by SetPort.
-                    if (variable.Type != TypeEnum.boolean)
+                    if (variable.Type != TypeEnum.TypeBool)
                     {
                         port = SetPort(new KeyValuePair<int, int>(variable.IOPort, 0));
                     }
@@ -400,7 +400,7 @@ namespace ExportPlcOpen
                             {
                                 break;
                             }
-                            else if (variablePort.Value.Key * 16 + variablePort.Value.Value == port.Key * 16 + port.Value && variable.Type != TypeEnum.boolean)
+                            else if (variablePort.Value.Key * 16 + variablePort.Value.Value == port.Key * 16 + port.Value && variable.Type != TypeEnum.TypeBool)
                             {
                                 break;
                             }
@@ -412,11 +412,11 @@ namespace ExportPlcOpen
             }
 
             string Param;
-            if (IO == IOEnum.input)
+            if (IO == IOEnum.Input)
             {
                 Param = "1";
             }
-            else if (IO == IOEnum.output)
+            else if (IO == IOEnum.Output)
             {
                 Param = "2";
             }
@@ -458,7 +458,7 @@ namespace ExportPlcOpen
                             Mapping.AppendChild(word);
                         }
 
-                        if (variablePort.Key.Type != TypeEnum.boolean)
+                        if (variablePort.Key.Type != TypeEnum.TypeBool)
                         {
                             word.InnerText = "Application.FIO." + variablePort.Key.AlternativeName;
                         }
@@ -499,11 +499,11 @@ namespace ExportPlcOpen
         private static void SetInitValue(XmlDocument xmlFile, XmlElement Parameter, IOEnum IO, int AssemblySize)
         {
             string Param;
-            if (IO == IOEnum.input)
+            if (IO == IOEnum.Input)
             {
                 Param = "1";
             }
-            else if (IO == IOEnum.output)
+            else if (IO == IOEnum.Output)
             {
                 Param = "2";
             }
@@ -520,13 +520,13 @@ namespace ExportPlcOpen
 
                 string currentWord_str = "_x003" + Param + "_000_" + i.ToString() + "_0_0";
                 Word.SetAttribute("name", currentWord_str);
-                if (IO == IOEnum.input)
+                if (IO == IOEnum.Input)
                 {
-                    Word.SetAttribute("visiblename", Language.CurrentLanguage.ToString(TextEnum.the_Inputs) + "[" + i.ToString() + "]");
+                    Word.SetAttribute("visiblename", Language.CurrentLanguage.ToString(TextEnum.Input) + "[" + i.ToString() + "]");
                 }
                 else
                 {
-                    Word.SetAttribute("visiblename", Language.CurrentLanguage.ToString(TextEnum.the_Outputs) + "[" + i.ToString() + "]");
+                    Word.SetAttribute("visiblename", Language.CurrentLanguage.ToString(TextEnum.Output) + "[" + i.ToString() + "]");
                 }
 
                 for (int j = 0; j < 16; j++)

@@ -3,7 +3,7 @@ namespace ExportUnity
     using System.Collections.Generic;
     using System.Xml;
     using Type;
-    using ExportUnity.Properties;
+    using global::ExportUnity.Properties;
     using SFCtoST;
     using LanguageClass;
 
@@ -11,11 +11,11 @@ namespace ExportUnity
     {
         private static readonly Dictionary<TypeEnum, string> ListeType = new Dictionary<TypeEnum, string>
         {
-            { TypeEnum.BOOL, "EBOOL" },
-            { TypeEnum.BYTE, "INT" },
-            { TypeEnum.INT, "INT" },
-            { TypeEnum.WORD, "INT" },
-            { TypeEnum.TIME, "TIME" },
+            { TypeEnum.TypeBool, "EBOOL" },
+            { TypeEnum.TypeByte, "INT" },
+            { TypeEnum.TypeInt, "INT" },
+            { TypeEnum.TypeShort, "INT" },
+            { TypeEnum.TypeTime, "TIME" },
         };
 
         public static void Export(ICollection<Variable> variables, ICollection<PTimer> timers, string outputFileName,
@@ -38,14 +38,14 @@ namespace ExportUnity
             string param = "";
             foreach (Variable variable in variables)
             {
-                if (variable.IO == IOEnum.INPUT)
+                if (variable.IO == IOEnum.Input)
                 {
                     if (variable.IOPort >= 0)
                     {
                         XmlElement myVariable = source.CreateElement("variables");
                         // BOOL ports are named with "_" and other types with "_M", e.g. an INT on
                         // port 3 becomes the localized input name plus "_M3".
-                        var variableName = $"{Language.CurrentLanguage.ToString(TextEnum.PARAM_INPUT_NAME)}{(variable.Type == TypeEnum.BOOL ? "_" : "_M")}{variable.IOPort}";
+                        var variableName = $"{Language.CurrentLanguage.ToString(TextEnum.GenUnitySensor)}{(variable.Type == TypeEnum.TypeBool ? "_" : "_M")}{variable.IOPort}";
                         myVariable.SetAttribute("name", variableName);
                         // ListeType covers only BOOL, BYTE, INT, WORD and TIME; any other type
                         // throws KeyNotFoundException and aborts the whole export.
@@ -66,7 +66,7 @@ namespace ExportUnity
             // port values into the program variables before the caller's sections run.
             Dictionary<string, string> newProgram = new Dictionary<string, string>
             {
-                {Language.CurrentLanguage.ToString(TextEnum.SECTION_INPUT_NAME), param}
+                {Language.CurrentLanguage.ToString(TextEnum.GenUnityInputsFIOReading), param}
             };
             foreach (KeyValuePair<string, string> parameter in program)
             {
@@ -78,12 +78,12 @@ namespace ExportUnity
             string output = "";
             foreach (Variable variable in variables)
             {
-                if (variable.IO == IOEnum.OUTPUT)
+                if (variable.IO == IOEnum.Output)
                 {
                     if (variable.IOPort >= 0)
                     {
                         XmlElement myVariable = source.CreateElement("variables");
-                        var variableName = $"{Language.CurrentLanguage.ToString(TextEnum.PARAM_OUTPUT_NAME)}{(variable.Type == TypeEnum.BOOL ? "_" : "_M")}{variable.IOPort}";
+                        var variableName = $"{Language.CurrentLanguage.ToString(TextEnum.GenUnityActuator)}{(variable.Type == TypeEnum.TypeBool ? "_" : "_M")}{variable.IOPort}";
                         myVariable.SetAttribute("name", variableName);
                         myVariable.SetAttribute("typeName", ListeType[variable.Type]);
                         if (variable.IOPort != -1)
@@ -100,7 +100,7 @@ namespace ExportUnity
             // Output bindings are added after the caller's sections, so the final order is inputs
             // section, caller's sections, outputs section; a caller key equal to either section
             // name makes Add throw ArgumentException.
-            program.Add(Language.CurrentLanguage.ToString(TextEnum.SECTION_OUTPUT_NAME), output); 
+            program.Add(Language.CurrentLanguage.ToString(TextEnum.GenUnityOutputsFIOWritting), output); 
 
             // Every variable is declared again under its AlternativeName, whether or not it is
             // bound to a port, so the bindings above have a target.
@@ -179,7 +179,7 @@ namespace ExportUnity
         /// </summary>
         private static string GenereVariablePort(Variable output)
         {
-            if (output.Type == TypeEnum.BOOL)
+            if (output.Type == TypeEnum.TypeBool)
             {
                 return "%M" + output.IOPort;
             }
