@@ -5,8 +5,6 @@ using Bess;
 using Type;
 using Xunit;
 
-// BessExe stages its files at the root: these tests run one after the other.
-[Collection("Bess")]
 public class BessTests
 {
     private static string Problem(string body)

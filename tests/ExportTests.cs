@@ -36,7 +36,7 @@ public class ExportTests
 
     private string Program()
     {
-        return FrmMain.ToText(sections);
+        return St.ToText(sections);
     }
 
     private XmlDocument Written(string name)

@@ -65,7 +65,7 @@ public class SFCtoSTTests
         XMLReading reading = new XMLReading();
         reading.Read(Chart(steps), true);
         new GetVariable().Get(reading);
-        return FrmMain.ToText(new St(reading).Traduit(false));
+        return St.ToText(new St(reading).Traduit(false));
     }
 
     private const string Loop = "<step name=\"X1\" type=\"initial\">{0}</step><transition><condition>{1}</condition></transition><step name=\"X2\" type=\"normal\"></step><transition><condition>b</condition></transition>";

@@ -75,27 +75,13 @@ namespace SFCtoST
                 xmlReading.Read(tbxInputFile.Text, true);
                 if (xmlReading.erreur) return;
                 new GetVariable().Get(xmlReading);
-                updateCodeGenere(ToText(new St(xmlReading).Traduit(true)));
+                updateCodeGenere(St.ToText(new St(xmlReading).Traduit(true)));
                 DisplayMessage("********* code ST généré ***************", Color.Green);
             }
             else
             {
                 throw new Exception("Le fichier n'existe pas");
             }
-        }
-
-        /// <summary>
-        /// Joins the translated sections in their order, each under a comment with its name.
-        /// </summary>
-        internal static string ToText(Dictionary<object, List<string>> traduction)
-        {
-            string code = "";
-            if (traduction == null) return code;
-            foreach (KeyValuePair<object, List<string>> section in traduction)
-            {
-                code += "(* " + (section.Key is Grafcet grafcet ? grafcet.nom : section.Key) + " *)\r\n" + string.Join("", section.Value) + "\r\n";
-            }
-            return code;
         }
 
         protected override void Dispose(bool disposing)

@@ -229,6 +229,20 @@ namespace SFCtoST
         }
 
         /// <summary>
+        /// Joins the translated sections in their order, each under a comment with its name.
+        /// </summary>
+        public static string ToText(Dictionary<object, List<string>> traduction)
+        {
+            string code = "";
+            if (traduction == null) return code;
+            foreach (KeyValuePair<object, List<string>> section in traduction)
+            {
+                code += "(* " + (section.Key is Grafcet grafcet ? grafcet.nom : section.Key) + " *)\r\n" + string.Join("", section.Value) + "\r\n";
+            }
+            return code;
+        }
+
+        /// <summary>
         /// Remplace RE et FE dans l'équation
         /// </summary>
         /// <param name="program">The string to be checked</param>

@@ -528,7 +528,7 @@ namespace ModbusTCPIP
             // to registers.
             if (ioEnum == Type.IOEnum.Output)
             {
-                if (typeEnum == Type.TypeEnum.Discrete)
+                if (typeEnum == Type.TypeEnum.TypeBool)
                     SetValue(IOType.OutputCoils, adress, value);
 
                 else
@@ -537,7 +537,7 @@ namespace ModbusTCPIP
 
             else if (ioEnum == Type.IOEnum.Input)
             {
-                if (typeEnum == Type.TypeEnum.Discrete)
+                if (typeEnum == Type.TypeEnum.TypeBool)
                     SetValue(IOType.InputCoils, adress, value);
 
                 else
@@ -595,7 +595,7 @@ namespace ModbusTCPIP
             // unrecognized ioEnum returns null.
             if (ioEnum == Type.IOEnum.Output)
             {
-                if(typeEnum == Type.TypeEnum.Discrete)
+                if(typeEnum == Type.TypeEnum.TypeBool)
                 {
                     if (!OutputCoils.ContainsKey(adress))
                         OutputCoils.Add(adress, false);
@@ -613,7 +613,7 @@ namespace ModbusTCPIP
 
             else if(ioEnum == Type.IOEnum.Input)
             {
-                if (typeEnum == Type.TypeEnum.Discrete)
+                if (typeEnum == Type.TypeEnum.TypeBool)
                 {
                     if (!InputCoils.ContainsKey(adress))
                         InputCoils.Add(adress, false);

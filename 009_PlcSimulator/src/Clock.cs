@@ -55,9 +55,10 @@ namespace PlcSimulator
                 else if (state == Synchronisation.State.waiting)
                 {
                     // The first pass starts every program thread and then parks as paused; leaving
-                    // that pause needs SetPause(false).
-                    StartAll();
+                    // that pause needs SetPause(false). The state is paused before the programs
+                    // start, as their answer may already call SetPause(false).
                     state = Synchronisation.State.pausing;
+                    StartAll();
                     Pause.WaitOne();
                 }
                 // Also counts paused passes, so after a resume programs see a jump in the counter

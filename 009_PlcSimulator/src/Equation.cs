@@ -70,7 +70,63 @@ namespace PlcSimulator
     {
       Sequence = null;
       this.equation = ToString(equation);
-      this.EquationExp = this.Check(equation, TypeEnum.Unknown);
+      this.EquationExp = this.Check(equation, TypeEnum.TypeNull);
+    }
+
+    /// <summary>
+    /// Parses a whole program with the simulator's grammar, the Structured Text that the chart's
+    /// translation writes: statements end with ';', IF ... THEN ... END_IF holds statements, MUL
+    /// and DIV take their arguments separated by commas, TON_ takes its parameter text, and (* *)
+    /// is a comment. The separator added last splits first.
+    /// </summary>
+    internal static KeyValuePair<OperatorEnum, object> Parse(string code)
+    {
+      Parser1<OperatorEnum> parser = new Parser1<OperatorEnum>(OperatorEnum.variable);
+      parser.AddSeparator(OperatorEnum.xor, " XOR ");
+      parser.AddSeparator(OperatorEnum.xnor, " XNOR ");
+      parser.AddSeparator(OperatorEnum.and, " AND ");
+      parser.AddSeparator(OperatorEnum.nand, " NAND ");
+      parser.AddSeparator(OperatorEnum.or, " OR ");
+      parser.AddSeparator(OperatorEnum.nor, " NOR ");
+      parser.AddSeparator(OperatorEnum.plus, "+");
+      parser.AddSeparator(OperatorEnum.minus, "-");
+      parser.AddSeparator(OperatorEnum.equal, "=");
+      parser.AddSeparator(OperatorEnum.different, "<>");
+      parser.AddSeparator(OperatorEnum.lessThanOrEqual, "<=");
+      parser.AddSeparator(OperatorEnum.greaterThanOrEqual, ">=");
+      parser.AddSeparator(OperatorEnum.lessThan, "<");
+      parser.AddSeparator(OperatorEnum.greaterThan, ">");
+      parser.AddSeparator(OperatorEnum.assignment, ":=");
+      parser.AddSeparator(OperatorEnum.comma, ",");
+      parser.AddSeparator(OperatorEnum.lineBreak, "\n");
+      parser.AddSeparator(OperatorEnum.endLine, ";");
+      parser.AddSeparator(OperatorEnum.then, "THEN");
+
+      parser.AddFraming(OperatorEnum.commentary, "(*", "*)");
+      parser.AddFraming(OperatorEnum.ifFunc, "IF", "END_IF");
+      parser.AddFraming(OperatorEnum.mul, "MUL(", ")");
+      parser.AddFraming(OperatorEnum.div, "DIV(", ")");
+      parser.AddFraming(OperatorEnum.not, "NOT(", ")");
+      parser.AddFraming(OperatorEnum.re, "RE(", ")");
+      parser.AddFraming(OperatorEnum.fe, "FE(", ")");
+      parser.AddFraming(OperatorEnum.parenthesis, "(", ")");
+      parser.AddFraming(OperatorEnum.brackets, "[", "]");
+
+      parser.AddFunction(OperatorEnum.not, "NOT ");
+      parser.AddFunction(OperatorEnum.ton, "TON_");
+      parser.AddFunction(OperatorEnum.re, "RE ");
+      parser.AddFunction(OperatorEnum.fe, "FE ");
+
+      foreach (string boolean in new[] { "TRUE", "FALSE", "True", "False", "true", "false", "[0&1]" })
+        parser.AddVariable(OperatorEnum.booleanNumber, boolean);
+      parser.AddVariable(OperatorEnum.intNumber, "+[0-9]");
+      parser.AddVariable(OperatorEnum.doubleNumber, "+[0-9]&.&+[0-9]");
+
+      parser.AddBlank(" ");
+      parser.AddBlank("\r");
+      parser.AddBlank("\t");
+
+      return parser.Parse(code);
     }
 
     /// <summary>
@@ -217,7 +273,7 @@ namespace PlcSimulator
     /// </summary>
     private KeyValuePair<OperatorEnum, object> Check(KeyValuePair<OperatorEnum, object> equation, TypeEnum type)
     {
-      TypeEnum currentType = TypeEnum.Unknown;
+      TypeEnum currentType = TypeEnum.TypeNull;
 
       switch (equation.Key)
       {
@@ -239,7 +295,7 @@ namespace PlcSimulator
           if (!variable.Key.Equals(OperatorEnum.variable))
             throw new SimUnknownOutputException(this.equation, ToString(variable));
           if (!variable.Value.GetType().Equals(typeof(Variable)) && !variable.Value.GetType().Equals(typeof(InitVariable)))
-            throw new SimTypeException(this.equation, Language.CurrentLanguage.ToString(TextEnum.MasterString_1));
+            throw new SimTypeException(this.equation, Language.CurrentLanguage.ToString(TextEnum.SimErrOutputType));
           lequations.Add(variable);
           type = ((Variable)variable.Value).Type;
           variable = Check(((List<KeyValuePair<OperatorEnum, object>>)equation.Value)[1], type);
@@ -247,13 +303,13 @@ namespace PlcSimulator
           return new KeyValuePair<OperatorEnum, object>(equation.Key, lequations);
         case OperatorEnum.ifFunc:
           if (!((KeyValuePair<OperatorEnum, object>)equation.Value).Key.Equals(OperatorEnum.then))
-            throw new SimFormatException(this.equation, Language.CurrentLanguage.ToString(TextEnum.MasterString_3));
+            throw new SimFormatException(this.equation, Language.CurrentLanguage.ToString(TextEnum.SimErrThen));
           variable = ((List<KeyValuePair<OperatorEnum, object>>)((KeyValuePair<OperatorEnum, object>)equation.Value).Value)[0];
           // The body after THEN becomes this equation's nested Sequence at check time, so errors
           // in the body surface while this line is being constructed. The condition at index 0
           // must be boolean.
           this.Sequence = SetSequence(((List<KeyValuePair<OperatorEnum, object>>)((KeyValuePair<OperatorEnum, object>)equation.Value).Value)[1]);
-          return new KeyValuePair<OperatorEnum, object>(OperatorEnum.ifFunc, Check(variable, TypeEnum.Bool));
+          return new KeyValuePair<OperatorEnum, object>(OperatorEnum.ifFunc, Check(variable, TypeEnum.TypeBool));
 
         case OperatorEnum.equal:
         case OperatorEnum.different:
@@ -264,8 +320,8 @@ namespace PlcSimulator
           // A comparison is valid only where a boolean is expected, but both of its operands are
           // checked as Real. Int and SInt pass as well, because TypeCompatibility treats all
           // numeric types as interchangeable.
-          currentType = TypeEnum.Real;
-          if (!TypeCompatibility(type, TypeEnum.Bool))
+          currentType = TypeEnum.TypeDouble;
+          if (!TypeCompatibility(type, TypeEnum.TypeBool))
           {
             lequations = new List<KeyValuePair<OperatorEnum, object>>();
             // The whole list is re-checked for each operand, and only the first and second results
@@ -280,7 +336,7 @@ namespace PlcSimulator
         case OperatorEnum.not:
         case OperatorEnum.re:
         case OperatorEnum.fe:
-          currentType = TypeEnum.Bool;
+          currentType = TypeEnum.TypeBool;
           if (!TypeCompatibility(type, currentType))
             return new KeyValuePair<OperatorEnum, object>(equation.Key,
                                                           Check((KeyValuePair<OperatorEnum, object>)equation.Value, currentType));
@@ -292,7 +348,7 @@ namespace PlcSimulator
         case OperatorEnum.nand:
         case OperatorEnum.xor:
         case OperatorEnum.xnor:
-          currentType = TypeEnum.Bool;
+          currentType = TypeEnum.TypeBool;
           if (!TypeCompatibility(type, currentType))
             return new KeyValuePair<OperatorEnum, object>(equation.Key,
                                                           Check((List<KeyValuePair<OperatorEnum, object>>)equation.Value, currentType));
@@ -300,7 +356,7 @@ namespace PlcSimulator
 
         case OperatorEnum.plus:
         case OperatorEnum.minus:
-          currentType = TypeEnum.Real;
+          currentType = TypeEnum.TypeDouble;
           if (!TypeCompatibility(type, currentType))
             return new KeyValuePair<OperatorEnum, object>(equation.Key,
                                                           Check((List<KeyValuePair<OperatorEnum, object>>)equation.Value, currentType));
@@ -308,18 +364,18 @@ namespace PlcSimulator
 
         case OperatorEnum.mul:
         case OperatorEnum.div:
-          currentType = TypeEnum.Real;
+          currentType = TypeEnum.TypeDouble;
           if (!TypeCompatibility(type, currentType))
           {
 
             // The value of MUL or DIV is a comma node that wraps the argument list. Fewer than two
             // arguments are rejected for both. DIV accepts exactly two.
             if (((List<KeyValuePair<OperatorEnum, object>>)((KeyValuePair<OperatorEnum, object>)equation.Value).Value).Count < 2)
-              throw new SimFormatException(this.equation, Language.CurrentLanguage.ToString(TextEnum.MasterString_4));
+              throw new SimFormatException(this.equation, Language.CurrentLanguage.ToString(TextEnum.GenSFCErrFormat));
 
             if (((List<KeyValuePair<OperatorEnum, object>>)((KeyValuePair<OperatorEnum, object>)equation.Value).Value).Count != 2 &&
                 equation.Key == OperatorEnum.div)
-              throw new SimFormatException(this.equation, Language.CurrentLanguage.ToString(TextEnum.MasterString_4));
+              throw new SimFormatException(this.equation, Language.CurrentLanguage.ToString(TextEnum.GenSFCErrFormat));
 
             // The arguments are checked against the parent's expected type rather than Real, so
             // every argument must match the numeric family that the parent requires.
@@ -347,7 +403,7 @@ namespace PlcSimulator
         // An explicit bracket pair is valid only in a boolean context and only around a
         // comparison. Any other content raises a format error.
         case OperatorEnum.brackets:
-          currentType = TypeEnum.Bool;
+          currentType = TypeEnum.TypeBool;
           if (!TypeCompatibility(type, currentType))
           {
             if (((KeyValuePair<OperatorEnum, object>)equation.Value).Key.Equals(OperatorEnum.equal) ||
@@ -360,7 +416,7 @@ namespace PlcSimulator
               return new KeyValuePair<OperatorEnum, object>(equation.Key,
                                                             Check((KeyValuePair<OperatorEnum, object>)equation.Value, type));
             else
-              throw new SimFormatException(this.equation, Language.CurrentLanguage.ToString(TextEnum.MasterString_81));
+              throw new SimFormatException(this.equation, Language.CurrentLanguage.ToString(TextEnum.SimErrSqrBracket));
           }
           break;
 
@@ -369,31 +425,31 @@ namespace PlcSimulator
         // values are kept, in that same order, for Compile.
         case OperatorEnum.ton:
           if (!((KeyValuePair<OperatorEnum, object>)equation.Value).Key.Equals(OperatorEnum.comma))
-            throw new SimFormatException(this.equation, Language.CurrentLanguage.ToString(TextEnum.MasterString_5));
+            throw new SimFormatException(this.equation, Language.CurrentLanguage.ToString(TextEnum.SimErrTimer));
 
           if (((List<KeyValuePair<OperatorEnum, object>>)((KeyValuePair<OperatorEnum, object>)equation.Value).Value).Count != 3)
-            throw new SimFormatException(this.equation, Language.CurrentLanguage.ToString(TextEnum.MasterString_4));
+            throw new SimFormatException(this.equation, Language.CurrentLanguage.ToString(TextEnum.GenSFCErrFormat));
 
           lequations = new List<KeyValuePair<OperatorEnum, object>>();
 
           variable = ((List<KeyValuePair<OperatorEnum, object>>)
                       ((KeyValuePair<OperatorEnum, object>)equation.Value).Value)[0];
           if (((List<KeyValuePair<OperatorEnum, object>>)variable.Value)[0].Key != OperatorEnum.input)
-            throw new SimFormatException(this.equation, Language.CurrentLanguage.ToString(TextEnum.MasterString_4));
+            throw new SimFormatException(this.equation, Language.CurrentLanguage.ToString(TextEnum.GenSFCErrFormat));
           variable = ((List<KeyValuePair<OperatorEnum, object>>)variable.Value)[1];
           lequations.Add(variable);
 
           variable = ((List<KeyValuePair<OperatorEnum, object>>)
                       ((KeyValuePair<OperatorEnum, object>)equation.Value).Value)[1];
           if (((List<KeyValuePair<OperatorEnum, object>>)variable.Value)[0].Key != OperatorEnum.timeInput)
-            throw new SimFormatException(this.equation, Language.CurrentLanguage.ToString(TextEnum.MasterString_4));
+            throw new SimFormatException(this.equation, Language.CurrentLanguage.ToString(TextEnum.GenSFCErrFormat));
           variable = ((List<KeyValuePair<OperatorEnum, object>>)variable.Value)[1];
           lequations.Add(variable);
 
           variable = ((List<KeyValuePair<OperatorEnum, object>>)
                       ((KeyValuePair<OperatorEnum, object>)equation.Value).Value)[2];
           if (((List<KeyValuePair<OperatorEnum, object>>)variable.Value)[0].Key != OperatorEnum.output)
-            throw new SimFormatException(this.equation, Language.CurrentLanguage.ToString(TextEnum.MasterString_4));
+            throw new SimFormatException(this.equation, Language.CurrentLanguage.ToString(TextEnum.GenSFCErrFormat));
           variable = ((List<KeyValuePair<OperatorEnum, object>>)variable.Value)[1];
           lequations.Add(variable);
 
@@ -402,14 +458,14 @@ namespace PlcSimulator
         // Numeric literals arrive as text and are converted here. Convert uses the current
         // culture, so the decimal separator follows the machine's settings.
         case OperatorEnum.doubleNumber:
-          currentType = TypeEnum.Real;
+          currentType = TypeEnum.TypeDouble;
           if (!TypeCompatibility(type, currentType))
             return new KeyValuePair<OperatorEnum, object>(equation.Key,
                                                           Convert.ToDouble((string)equation.Value));
           break;
 
         case OperatorEnum.intNumber:
-          currentType = TypeEnum.Int;
+          currentType = TypeEnum.TypeInt;
           if (!TypeCompatibility(type, currentType))
             return new KeyValuePair<OperatorEnum, object>(equation.Key,
                                                           Convert.ToInt32((string)equation.Value));
@@ -419,7 +475,7 @@ namespace PlcSimulator
         // gives true, and every other text gives false. A value that is already a bool passes
         // through unchanged.
         case OperatorEnum.booleanNumber:
-          if (type == TypeEnum.Bool)
+          if (type == TypeEnum.TypeBool)
           {
             if (equation.Value.GetType().Equals(typeof(bool)))
               return equation;
@@ -448,7 +504,7 @@ namespace PlcSimulator
             throw new SimUnknownVariableException(this.equation, (string)equation.Value);
 
           if (!equation.Value.GetType().Equals(typeof(Variable)) && !equation.Value.GetType().Equals(typeof(InitVariable)))
-            throw new SimTypeException(this.equation, Language.CurrentLanguage.ToString(TextEnum.MasterString_88, equation.Value.ToString()));
+            throw new SimTypeException(this.equation, Language.CurrentLanguage.ToString(TextEnum.SimUndefinedVar_VarName, equation.Value.ToString()));
 
           // InitVariable is read through the Variable cast here and in Compile, so it must derive
           // from Variable.
@@ -468,7 +524,7 @@ namespace PlcSimulator
       objs.Add(OperatorEnumProcessing.SignToString(OperatorEnumProcessing.StringToOperator(equation.Key.ToString())));
       objs.Add(Type.TypeEnumProcessing.toString(type));
       objs.Add(Type.TypeEnumProcessing.toString(currentType));
-      throw new SimTypeException(this.equation, Language.CurrentLanguage.ToString(TextEnum.MasterString_96, objs));
+      throw new SimTypeException(this.equation, Language.CurrentLanguage.ToString(TextEnum.SimErrType_Oper_Type_RequType, objs));
     }
 
     /// <summary>
@@ -608,8 +664,8 @@ namespace PlcSimulator
     {
       if (currentType == equationType)
         return false;
-      if (currentType == TypeEnum.Int || currentType == TypeEnum.SInt || currentType == TypeEnum.Real)
-        if (equationType == TypeEnum.Int || equationType == TypeEnum.SInt || equationType == TypeEnum.Real)
+      if (currentType == TypeEnum.TypeInt || currentType == TypeEnum.TypeShort || currentType == TypeEnum.TypeDouble)
+        if (equationType == TypeEnum.TypeInt || equationType == TypeEnum.TypeShort || equationType == TypeEnum.TypeDouble)
           return false;
       return true;
     }
@@ -640,14 +696,14 @@ namespace PlcSimulator
           // carried as double.
           switch (((Variable)variable.Value).Type)
           {
-            case TypeEnum.Bool:
+            case TypeEnum.TypeBool:
               Output<bool> output_bool = new Output<bool>();
               output_bool.Subscribe((Variable)variable.Value);
               output_bool.AddInput((Operator<bool>)Compile(lequations[1]));
               return null;
-            case TypeEnum.Int:
-            case TypeEnum.SInt:
-            case TypeEnum.Real:
+            case TypeEnum.TypeInt:
+            case TypeEnum.TypeShort:
+            case TypeEnum.TypeDouble:
               Output<double> output_double = new Output<double>();
               output_double.Subscribe((Variable)variable.Value);
               output_double.AddInput((Operator<double>)Compile(lequations[1]));
@@ -884,14 +940,14 @@ namespace PlcSimulator
           Variable _variable = (Variable)equation.Value;
           switch (_variable.Type)
           {
-            case TypeEnum.Bool:
+            case TypeEnum.TypeBool:
               Input<bool> input_bool = new Input<bool>();
               this.Subscribe(input_bool);
               _variable.Subscribe(input_bool);
               return input_bool;
-            case TypeEnum.Int:
-            case TypeEnum.SInt:
-            case TypeEnum.Real:
+            case TypeEnum.TypeInt:
+            case TypeEnum.TypeShort:
+            case TypeEnum.TypeDouble:
               Input<double> input_double = new Input<double>();
               this.Subscribe(input_double);
               _variable.Subscribe(input_double);

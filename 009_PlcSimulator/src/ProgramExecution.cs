@@ -1,3 +1,4 @@
+using Type;
 using System.Collections.Generic;
 using System.Threading;
 
@@ -10,7 +11,7 @@ namespace PlcSimulator
         /// </summary>
         uint counter;
 
-        public InitVariable(string Name, bool Forcing) : base(Name, Type.TypeEnum.boolean, Type.IOEnum.output, Forcing)
+        public InitVariable(string Name, bool Forcing) : base(Name, TypeEnum.TypeBool, IOEnum.Output, Forcing)
         { }
 
         /// <summary>
@@ -106,6 +107,9 @@ namespace PlcSimulator
         {
             foreach (Equation equation in Equations)
                 equation.Update();
+            // The init flag falls once the first cycles have run with it.
+            foreach (Variable variable in Variables.Values)
+                (variable as InitVariable)?.SetValue();
         }
 
         void SetOutputs()

@@ -16,7 +16,7 @@ namespace PlcSimulator
         {
             // The text reads "[<localized equation word> : <equation> ] <message>", built with the
             // language active when the exception is thrown.
-            Message = "[" + Language.CurrentLanguage.ToString(TextEnum.equation) + " : " + equation + " ] " + message;
+            Message = "[" + Language.CurrentLanguage.ToString(TextEnum.Equation) + " : " + equation + " ] " + message;
         }
 
         public SimErrorEquationException(string message) : base()
@@ -35,21 +35,21 @@ namespace PlcSimulator
     class SimUnknownVariableException : SimErrorEquationException
     {
         public SimUnknownVariableException(string equation, string variable)
-            : base(equation.ToString(), Language.CurrentLanguage.ToString(TextEnum.unknownVariable, new List<string>() { Language.CurrentLanguage.ToString(TextEnum.variable), variable }))
+            : base(equation.ToString(), Language.CurrentLanguage.ToString(TextEnum.ErrUnknown_theTypeUnknown_NameUnknown, new List<string>() { Language.CurrentLanguage.ToString(TextEnum.theVariable), variable }))
         { }
     }
 
     class SimUnknownOutputException : SimErrorEquationException
     {
         public SimUnknownOutputException(string equation, string output)
-            : base(equation.ToString(), Language.CurrentLanguage.ToString(TextEnum.unknownVariable, new List<string>() { Language.CurrentLanguage.ToString(TextEnum.output), output }))
+            : base(equation.ToString(), Language.CurrentLanguage.ToString(TextEnum.ErrUnknown_theTypeUnknown_NameUnknown, new List<string>() { Language.CurrentLanguage.ToString(TextEnum.theOutput), output }))
         { }
     }
 
     class SimIOException : SimErrorEquationException
     {
         public SimIOException(string equation, Variable variable, TextEnum io)
-            : base(equation.ToString(), Language.CurrentLanguage.ToString(TextEnum.notIO, new List<string>() { variable.Name, Language.CurrentLanguage.ToString(io) }))
+            : base(equation.ToString(), Language.CurrentLanguage.ToString(TextEnum.SimErrIO_VarName_aIO, new List<string>() { variable.Name, Language.CurrentLanguage.ToString(io) }))
         { }
     }
 }

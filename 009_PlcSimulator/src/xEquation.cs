@@ -13,7 +13,7 @@ namespace PlcSimulator
     /// live blocks. Every constant and input block it creates subscribes to this equation, so
     /// Update() reaches all of them.
     /// </summary>
-    internal class xEquation : Equation, IObservable<object>
+    internal class xEquation : Type.Equation, IObservable<object>
     {
         private List<Equation> Sequence;
 
@@ -26,7 +26,7 @@ namespace PlcSimulator
         internal xEquation(string expression) : base(expression)
         {
             Sequence = null;
-            this._equationExp = Check(Parse(expression), TypeEnum.Undefined);
+            this._equationExp = Check(Parse(expression), TypeEnum.TypeNull);
             // A Block whose checked contents did not reduce to exactly one element comes back as
             // EOF with a null value, so it ends up here as well.
             if (((KeyValuePair<OperatorEnum, object>)this.EquationExp).Value == null) throw new SimNullEquationException();
@@ -39,63 +39,63 @@ namespace PlcSimulator
         /// </summary>
         protected override KeyValuePair<OperatorEnum, object> Parse(string expression)
         {
-            Parser1<Equation.OperatorEnum> parser = new Parser1<OperatorEnum>(Equation.OperatorEnum.Constr_var);
+            Parser1<OperatorEnum> parser = new Parser1<OperatorEnum>(OperatorEnum.variable);
 
             // Separators
-            parser.AddSeparator(Equation.OperatorEnum.Xor, " XOR ");
-            parser.AddSeparator(Equation.OperatorEnum.Xnor, " XNOR ");
-            parser.AddSeparator(Equation.OperatorEnum.AND, " AND ");
-            parser.AddSeparator(Equation.OperatorEnum.Nand, " NAND ");
-            parser.AddSeparator(Equation.OperatorEnum.OR, " OR ");
-            parser.AddSeparator(Equation.OperatorEnum.Nor, " NOR ");
-            parser.AddSeparator(Equation.OperatorEnum.Addition, "+");
-            parser.AddSeparator(Equation.OperatorEnum.Subtraction, "-");
-            parser.AddSeparator(Equation.OperatorEnum.Equal, "=");
-            parser.AddSeparator(Equation.OperatorEnum.Different, "<>");
-            parser.AddSeparator(Equation.OperatorEnum.Lt_Eq, "<=");
-            parser.AddSeparator(Equation.OperatorEnum.Gt_Eq, ">=");
-            parser.AddSeparator(Equation.OperatorEnum.Lt, "<");
-            parser.AddSeparator(Equation.OperatorEnum.Gt, ">");
-            parser.AddSeparator(Equation.OperatorEnum.Assignement, ":=");
-            parser.AddSeparator(Equation.OperatorEnum.Line, ";");
-            parser.AddSeparator(Equation.OperatorEnum.Then, "THEN");
+            parser.AddSeparator(OperatorEnum.xor, " XOR ");
+            parser.AddSeparator(OperatorEnum.xnor, " XNOR ");
+            parser.AddSeparator(OperatorEnum.and, " AND ");
+            parser.AddSeparator(OperatorEnum.nand, " NAND ");
+            parser.AddSeparator(OperatorEnum.or, " OR ");
+            parser.AddSeparator(OperatorEnum.nor, " NOR ");
+            parser.AddSeparator(OperatorEnum.plus, "+");
+            parser.AddSeparator(OperatorEnum.minus, "-");
+            parser.AddSeparator(OperatorEnum.equal, "=");
+            parser.AddSeparator(OperatorEnum.different, "<>");
+            parser.AddSeparator(OperatorEnum.lessThanOrEqual, "<=");
+            parser.AddSeparator(OperatorEnum.greaterThanOrEqual, ">=");
+            parser.AddSeparator(OperatorEnum.lessThan, "<");
+            parser.AddSeparator(OperatorEnum.greaterThan, ">");
+            parser.AddSeparator(OperatorEnum.assignment, ":=");
+            parser.AddSeparator(OperatorEnum.endLine, ";");
+            parser.AddSeparator(OperatorEnum.then, "THEN");
 
             // Framings
-            parser.AddFraming(Equation.OperatorEnum.Comment, "(*", "*)");
+            parser.AddFraming(OperatorEnum.commentary, "(*", "*)");
             // IF is a framing up to END_IF, and THEN is a separator inside it. Check expects the
             // IF body to be a Then node whose first element is the condition.
-            parser.AddFraming(Equation.OperatorEnum.IF, "IF", "END_IF");
-            parser.AddFraming(Equation.OperatorEnum.Multiplication, "MUL(", ")");
-            parser.AddFraming(Equation.OperatorEnum.Division, "DIV(", ")");
-            parser.AddFraming(Equation.OperatorEnum.NOT, "NOT(", ")");
-            parser.AddFraming(Equation.OperatorEnum.RE, "RE(", ")");
-            parser.AddFraming(Equation.OperatorEnum.FE, "FE(", ")");
+            parser.AddFraming(OperatorEnum.ifFunc, "IF", "END_IF");
+            parser.AddFraming(OperatorEnum.mul, "MUL(", ")");
+            parser.AddFraming(OperatorEnum.div, "DIV(", ")");
+            parser.AddFraming(OperatorEnum.not, "NOT(", ")");
+            parser.AddFraming(OperatorEnum.re, "RE(", ")");
+            parser.AddFraming(OperatorEnum.fe, "FE(", ")");
             // Plain brackets are registered after the named framings that also end in ")", such as
             // MUL(, DIV(, NOT(, RE( and FE(.
-            parser.AddFraming(Equation.OperatorEnum.Brackets, "(", ")");
-            parser.AddFraming(Equation.OperatorEnum.Square, "[", "]");
+            parser.AddFraming(OperatorEnum.parenthesis, "(", ")");
+            parser.AddFraming(OperatorEnum.brackets, "[", "]");
 
             // Functions
-            parser.AddFunction(Equation.OperatorEnum.NOT, "NOT ");
+            parser.AddFunction(OperatorEnum.not, "NOT ");
             // The timer is written as "TON_" followed by its parameter text. That text stays a
             // string here and is parsed by SetReferences with its own grammar.
-            parser.AddFunction(Equation.OperatorEnum.TON, "TON_");
-            parser.AddFunction(Equation.OperatorEnum.RE, "RE ");
-            parser.AddFunction(Equation.OperatorEnum.FE, "FE ");
+            parser.AddFunction(OperatorEnum.ton, "TON_");
+            parser.AddFunction(OperatorEnum.re, "RE ");
+            parser.AddFunction(OperatorEnum.fe, "FE ");
 
             // Variables
-            parser.AddVariable(Equation.OperatorEnum.bool_ConstrVar, "TRUE");
-            parser.AddVariable(Equation.OperatorEnum.bool_ConstrVar, "FALSE");
-            parser.AddVariable(Equation.OperatorEnum.bool_ConstrVar, "True");
-            parser.AddVariable(Equation.OperatorEnum.bool_ConstrVar, "False");
-            parser.AddVariable(Equation.OperatorEnum.bool_ConstrVar, "true");
-            parser.AddVariable(Equation.OperatorEnum.bool_ConstrVar, "false");
+            parser.AddVariable(OperatorEnum.booleanNumber, "TRUE");
+            parser.AddVariable(OperatorEnum.booleanNumber, "FALSE");
+            parser.AddVariable(OperatorEnum.booleanNumber, "True");
+            parser.AddVariable(OperatorEnum.booleanNumber, "False");
+            parser.AddVariable(OperatorEnum.booleanNumber, "true");
+            parser.AddVariable(OperatorEnum.booleanNumber, "false");
             // A lone 0 or 1 is also read as a boolean literal. Check turns it into false or true,
             // or into an int when the target is not boolean.
-            parser.AddVariable(Equation.OperatorEnum.bool_ConstrVar, "[0&1]");
-            parser.AddVariable(Equation.OperatorEnum.int_ConstrVar, "+[0-9]");
+            parser.AddVariable(OperatorEnum.booleanNumber, "[0&1]");
+            parser.AddVariable(OperatorEnum.intNumber, "+[0-9]");
             // Decimals are digits, a dot, then digits, so ".5" and "5." do not match this pattern.
-            parser.AddVariable(Equation.OperatorEnum.dbl_ConstrVar, "+[0-9]&.&+[0-9]");
+            parser.AddVariable(OperatorEnum.doubleNumber, "+[0-9]&.&+[0-9]");
 
             // Blank
             parser.AddBlank(" ");
@@ -201,21 +201,21 @@ namespace PlcSimulator
         /// </summary>
         internal static KeyValuePair<OperatorEnum, object> SetReferences(Dictionary<string, Variable> variables, KeyValuePair<OperatorEnum, object> equation)
         {
-            if (equation.Key.Equals(Equation.OperatorEnum.Comment))
+            if (equation.Key.Equals(OperatorEnum.commentary))
             {
                 return equation;
             }
-            if (equation.Key.Equals(Equation.OperatorEnum.bool_ConstrVar) ||
-                equation.Key.Equals(Equation.OperatorEnum.int_ConstrVar) ||
-                equation.Key.Equals(Equation.OperatorEnum.dbl_ConstrVar) ||
-                equation.Key.Equals(OperatorEnum.IN) ||
-                equation.Key.Equals(OperatorEnum.PT) ||
-                equation.Key.Equals(OperatorEnum.Q) ||
-                equation.Key.Equals(OperatorEnum.Time))
+            if (equation.Key.Equals(OperatorEnum.booleanNumber) ||
+                equation.Key.Equals(OperatorEnum.intNumber) ||
+                equation.Key.Equals(OperatorEnum.doubleNumber) ||
+                equation.Key.Equals(OperatorEnum.input) ||
+                equation.Key.Equals(OperatorEnum.timeInput) ||
+                equation.Key.Equals(OperatorEnum.output) ||
+                equation.Key.Equals(OperatorEnum.time))
             {
                 return equation;
             }
-            if (equation.Key.Equals(Equation.OperatorEnum.TON))
+            if (equation.Key.Equals(OperatorEnum.ton))
             {
                 // A timer still holding raw text has it parsed here. Only the part between the
                 // first "(" and the last ")" is kept, for example "TON_(IN := a, PT := t#5s, Q :=
@@ -226,17 +226,17 @@ namespace PlcSimulator
                     int s = parameters.IndexOf("(");
                     int e = parameters.LastIndexOf(")");
                     parameters = parameters.Substring(s + 1, (e - s) - 1);
-                    Parser1<OperatorEnum> parser = new Parser1<OperatorEnum>(OperatorEnum.Constr_var);
-                    parser.AddSeparator(OperatorEnum.Arrow, "=>");
-                    parser.AddSeparator(OperatorEnum.Assignement, ":=");
-                    parser.AddSeparator(OperatorEnum.Comma, ",");
-                    parser.AddVariable(OperatorEnum.IN, "IN");
-                    parser.AddVariable(OperatorEnum.PT, "PT");
-                    parser.AddVariable(OperatorEnum.Q, "Q");
+                    Parser1<OperatorEnum> parser = new Parser1<OperatorEnum>(OperatorEnum.variable);
+                    parser.AddSeparator(OperatorEnum.affectation, "=>");
+                    parser.AddSeparator(OperatorEnum.assignment, ":=");
+                    parser.AddSeparator(OperatorEnum.comma, ",");
+                    parser.AddVariable(OperatorEnum.input, "IN");
+                    parser.AddVariable(OperatorEnum.timeInput, "PT");
+                    parser.AddVariable(OperatorEnum.output, "Q");
                     // Preset times are "t#" followed by digits and "ms" or "s". The matched text
                     // is kept as a string and converted only in Compile.
-                    parser.AddVariable(OperatorEnum.Time, "t#&+[0-9]&ms");
-                    parser.AddVariable(OperatorEnum.Time, "t#&+[0-9]&s");
+                    parser.AddVariable(OperatorEnum.time, "t#&+[0-9]&ms");
+                    parser.AddVariable(OperatorEnum.time, "t#&+[0-9]&s");
                     parser.AddBlank(" ");
                     KeyValuePair<OperatorEnum, object> ope = parser.Parse(parameters);
                     // The parameter tree is resolved in turn, so the names on the right of each
@@ -244,10 +244,10 @@ namespace PlcSimulator
                     return new KeyValuePair<OperatorEnum, object>(equation.Key, SetReferences(variables, ope));
                 }
             }
-            if (equation.Key.Equals(OperatorEnum.Constr_var))
+            if (equation.Key.Equals(OperatorEnum.variable))
             {
                 Variable variable = SetReferences(variables, (string)equation.Value);
-                return new KeyValuePair<OperatorEnum, object>(OperatorEnum.Constr_var, variable);
+                return new KeyValuePair<OperatorEnum, object>(OperatorEnum.variable, variable);
             }
             if (equation.Value.GetType().Equals(typeof(KeyValuePair<OperatorEnum, object>)))
             {
@@ -282,7 +282,7 @@ namespace PlcSimulator
                 return variables[name];
             }
             List<string> paramMessage = new List<string>();
-            paramMessage.Add(Language.CurrentLanguage.ToString(LanguageClass.TextEnum.SimulObj_VarNotFound));
+            paramMessage.Add(Language.CurrentLanguage.ToString(LanguageClass.TextEnum.SimUndefinedVar_VarName));
             paramMessage.Add(name);
             throw new System.Exception();
         }
@@ -298,13 +298,13 @@ namespace PlcSimulator
             KeyValuePair<OperatorEnum, object> pos;
             List<KeyValuePair<OperatorEnum, object>> posList;
 
-            var1 = TypeEnum.Undefined;
+            var1 = TypeEnum.TypeNull;
 
             switch (equation.Key)
             {
                 // A block is accepted only when exactly one child survives once null-valued
                 // children, such as comments, are dropped.
-                case OperatorEnum.Block:
+                case OperatorEnum.lineBreak:
                    
                     posList = Check((List<KeyValuePair<OperatorEnum, object>>)equation.Value, type);
                     
@@ -312,15 +312,15 @@ namespace PlcSimulator
                     {
                         return posList.First();
                     }
-                    return new KeyValuePair<OperatorEnum, object>(OperatorEnum.EOF, null);
-                case OperatorEnum.Assignement:
+                    return new KeyValuePair<OperatorEnum, object>(OperatorEnum.unknown, null);
+                case OperatorEnum.assignment:
                     posList = new List<KeyValuePair<OperatorEnum, object>>();
                     pos = ((List<KeyValuePair<OperatorEnum, object>>)equation.Value)[0];
 
-                    if (!pos.Key.Equals(Equation.OperatorEnum.Constr_var))
+                    if (!pos.Key.Equals(OperatorEnum.variable))
                     {
                         List<string> paramMessage = new List<string>();
-                        paramMessage.Add(Language.CurrentLanguage.ToString(LanguageClass.TextEnum.SimulObj_ExpectedVar));
+                        paramMessage.Add(Language.CurrentLanguage.ToString(LanguageClass.TextEnum.SimErrOutputType));
                         paramMessage.Add("XXX");
                     }
                     posList.Add(pos);
@@ -332,24 +332,24 @@ namespace PlcSimulator
                     posList.Add(pos);
                     return new KeyValuePair<OperatorEnum, object>(equation.Key, posList);
 
-                case OperatorEnum.IF:
+                case OperatorEnum.ifFunc:
                     KeyValuePair<OperatorEnum, object> then = (KeyValuePair<OperatorEnum, object>)equation.Value;
-                    then.Key.Equals(OperatorEnum.Then);
+                    then.Key.Equals(OperatorEnum.then);
                     // Only the first element after THEN, the condition, is kept and checked as
                     // boolean. The rest of the IF body is not carried into the checked tree.
                     pos = ((List<KeyValuePair<OperatorEnum, object>>)then.Value)[0];
-                    return new KeyValuePair<OperatorEnum, object>(equation.Key, Check(pos, TypeEnum.Bool));
+                    return new KeyValuePair<OperatorEnum, object>(equation.Key, Check(pos, TypeEnum.TypeBool));
 
-                case OperatorEnum.Equal:
-                case OperatorEnum.Different:
-                case OperatorEnum.Lt:
-                case OperatorEnum.Gt:
-                case OperatorEnum.Lt_Eq:
-                case OperatorEnum.Gt_Eq:
+                case OperatorEnum.equal:
+                case OperatorEnum.different:
+                case OperatorEnum.lessThan:
+                case OperatorEnum.greaterThan:
+                case OperatorEnum.lessThanOrEqual:
+                case OperatorEnum.greaterThanOrEqual:
                     // Operands of a comparison are always checked as numbers, while the comparison
                     // itself must sit where a boolean is expected.
-                    var1 = TypeEnum.Double;
-                    if (!TypeCompatibility(type, TypeEnum.Bool))
+                    var1 = TypeEnum.TypeDouble;
+                    if (!TypeCompatibility(type, TypeEnum.TypeBool))
                     {
                         posList = new List<KeyValuePair<OperatorEnum, object>>();
                         // The operand list is checked in full twice, once for each side kept.
@@ -361,31 +361,31 @@ namespace PlcSimulator
                     }
                     break;
 
-                case OperatorEnum.RE:
-                case OperatorEnum.FE:
-                case OperatorEnum.NOT:
-                    var1 = TypeEnum.Bool;
+                case OperatorEnum.re:
+                case OperatorEnum.fe:
+                case OperatorEnum.not:
+                    var1 = TypeEnum.TypeBool;
                     if (!TypeCompatibility(type, var1))
                     {
                         return new KeyValuePair<OperatorEnum, object>(equation.Key, Check((KeyValuePair<OperatorEnum, object>)equation.Value, var1));
                     }
                     break;
-                case OperatorEnum.Xor:
-                case OperatorEnum.Xnor:
-                case OperatorEnum.OR:
-                case OperatorEnum.Nor:
-                case OperatorEnum.AND:
-                case OperatorEnum.Nand:
-                    var1 = TypeEnum.Bool;
+                case OperatorEnum.xor:
+                case OperatorEnum.xnor:
+                case OperatorEnum.or:
+                case OperatorEnum.nor:
+                case OperatorEnum.and:
+                case OperatorEnum.nand:
+                    var1 = TypeEnum.TypeBool;
                     if (!TypeCompatibility(type, var1))
                     {
                         return new KeyValuePair<OperatorEnum, object>(equation.Key, Check((List<KeyValuePair<OperatorEnum, object>>)equation.Value, var1));
                     }
                     break;
 
-                case OperatorEnum.Addition:
-                case OperatorEnum.Subtraction:
-                    var1 = TypeEnum.Double;
+                case OperatorEnum.plus:
+                case OperatorEnum.minus:
+                    var1 = TypeEnum.TypeDouble;
                     if (!TypeCompatibility(type, var1))
                     {
                         return new KeyValuePair<OperatorEnum, object>(equation.Key, Check((List<KeyValuePair<OperatorEnum, object>>)equation.Value, var1));
@@ -393,35 +393,35 @@ namespace PlcSimulator
                     break;
                 // MUL( and DIV( set a type but return nothing here, so they reach the throw at the
                 // end of Check.
-                case OperatorEnum.Multiplication:
-                case OperatorEnum.Division:
-                    var1 = TypeEnum.Double;
+                case OperatorEnum.mul:
+                case OperatorEnum.div:
+                    var1 = TypeEnum.TypeDouble;
                     break;
 
-                case OperatorEnum.Brackets:
+                case OperatorEnum.parenthesis:
                     // A bracket around a comparison is rewritten as Square, so that comparisons
                     // inside boolean expressions go through the Square rule.
-                    if (((KeyValuePair<OperatorEnum, object>)equation.Value).Key.Equals(OperatorEnum.Equal) ||
-                        ((KeyValuePair<OperatorEnum, object>)equation.Value).Key.Equals(OperatorEnum.Different) ||
-                        ((KeyValuePair<OperatorEnum, object>)equation.Value).Key.Equals(OperatorEnum.Lt) ||
-                        ((KeyValuePair<OperatorEnum, object>)equation.Value).Key.Equals(OperatorEnum.Gt) ||
-                        ((KeyValuePair<OperatorEnum, object>)equation.Value).Key.Equals(OperatorEnum.Lt_Eq) ||
-                        ((KeyValuePair<OperatorEnum, object>)equation.Value).Key.Equals(OperatorEnum.Gt_Eq))
+                    if (((KeyValuePair<OperatorEnum, object>)equation.Value).Key.Equals(OperatorEnum.equal) ||
+                        ((KeyValuePair<OperatorEnum, object>)equation.Value).Key.Equals(OperatorEnum.different) ||
+                        ((KeyValuePair<OperatorEnum, object>)equation.Value).Key.Equals(OperatorEnum.lessThan) ||
+                        ((KeyValuePair<OperatorEnum, object>)equation.Value).Key.Equals(OperatorEnum.greaterThan) ||
+                        ((KeyValuePair<OperatorEnum, object>)equation.Value).Key.Equals(OperatorEnum.lessThanOrEqual) ||
+                        ((KeyValuePair<OperatorEnum, object>)equation.Value).Key.Equals(OperatorEnum.greaterThanOrEqual))
                     {
-                        return new KeyValuePair<OperatorEnum, object>(OperatorEnum.Square, Check((KeyValuePair<OperatorEnum, object>)equation.Value, type));
+                        return new KeyValuePair<OperatorEnum, object>(OperatorEnum.brackets, Check((KeyValuePair<OperatorEnum, object>)equation.Value, type));
                     }
                     return new KeyValuePair<OperatorEnum, object>(equation.Key, Check((KeyValuePair<OperatorEnum, object>)equation.Value, type));
 
-                case OperatorEnum.Square:
-                    var1 = TypeEnum.Bool;
+                case OperatorEnum.brackets:
+                    var1 = TypeEnum.TypeBool;
                     if (!TypeCompatibility(type, var1))
                     {
-                        if (((KeyValuePair<OperatorEnum, object>)equation.Value).Key.Equals(OperatorEnum.Equal) ||
-                            ((KeyValuePair<OperatorEnum, object>)equation.Value).Key.Equals(OperatorEnum.Different) ||
-                            ((KeyValuePair<OperatorEnum, object>)equation.Value).Key.Equals(OperatorEnum.Lt) ||
-                            ((KeyValuePair<OperatorEnum, object>)equation.Value).Key.Equals(OperatorEnum.Gt) ||
-                            ((KeyValuePair<OperatorEnum, object>)equation.Value).Key.Equals(OperatorEnum.Lt_Eq) ||
-                            ((KeyValuePair<OperatorEnum, object>)equation.Value).Key.Equals(OperatorEnum.Gt_Eq))
+                        if (((KeyValuePair<OperatorEnum, object>)equation.Value).Key.Equals(OperatorEnum.equal) ||
+                            ((KeyValuePair<OperatorEnum, object>)equation.Value).Key.Equals(OperatorEnum.different) ||
+                            ((KeyValuePair<OperatorEnum, object>)equation.Value).Key.Equals(OperatorEnum.lessThan) ||
+                            ((KeyValuePair<OperatorEnum, object>)equation.Value).Key.Equals(OperatorEnum.greaterThan) ||
+                            ((KeyValuePair<OperatorEnum, object>)equation.Value).Key.Equals(OperatorEnum.lessThanOrEqual) ||
+                            ((KeyValuePair<OperatorEnum, object>)equation.Value).Key.Equals(OperatorEnum.greaterThanOrEqual))
                         {
                             return new KeyValuePair<OperatorEnum, object>(equation.Key, Check((KeyValuePair<OperatorEnum, object>)equation.Value, type));
                         }
@@ -430,12 +430,12 @@ namespace PlcSimulator
                     // Anything else throws.
                     throw new System.Exception();
 
-                case OperatorEnum.TON:
+                case OperatorEnum.ton:
                     then = (KeyValuePair<OperatorEnum, object>)equation.Value;
                     // Timer parameters must be in the fixed order IN, PT, Q. Each one is an
                     // assignment, and element [1] takes its right-hand side, so the names written
                     // on the left are never looked at. The right-hand sides are not type-checked.
-                    then.Key.Equals(OperatorEnum.Comma);
+                    then.Key.Equals(OperatorEnum.comma);
 
                     // IN
                     posList = new List<KeyValuePair<OperatorEnum, object>>();
@@ -455,8 +455,8 @@ namespace PlcSimulator
 
                     return new KeyValuePair<OperatorEnum, object>(equation.Key, posList);
 
-                case OperatorEnum.int_ConstrVar:
-                    var1 = TypeEnum.Int;
+                case OperatorEnum.intNumber:
+                    var1 = TypeEnum.TypeInt;
                     if (!TypeCompatibility(type, var1))
                     {
                         // An integer literal in a numeric context is converted to int here. In a
@@ -465,19 +465,19 @@ namespace PlcSimulator
                     }
                     break;
 
-                case OperatorEnum.dbl_ConstrVar:
-                    var1 = TypeEnum.Double;
+                case OperatorEnum.doubleNumber:
+                    var1 = TypeEnum.TypeDouble;
                     if (!TypeCompatibility(type, var1))
                     {
                         return new KeyValuePair<OperatorEnum, object>(equation.Key, Convert.ToDouble((string)equation.Value));
                     }
                     break;
 
-                case OperatorEnum.bool_ConstrVar:
+                case OperatorEnum.booleanNumber:
                     // In a boolean context "0"/"1" and any casing of "true" map to bool, and any
                     // other text becomes false. In a non-boolean context the text is read as an
                     // int, so "TRUE" there throws a FormatException.
-                    if (type == TypeEnum.Bool)
+                    if (type == TypeEnum.TypeBool)
                     {
                         if (equation.Value.GetType().Equals(typeof(bool)))
                         {
@@ -502,11 +502,11 @@ namespace PlcSimulator
                     }
                     else
                     {
-                        return new KeyValuePair<OperatorEnum, object>(OperatorEnum.int_ConstrVar, Convert.ToInt32((string)equation.Value));
+                        return new KeyValuePair<OperatorEnum, object>(OperatorEnum.intNumber, Convert.ToInt32((string)equation.Value));
                     }
                     break;
 
-                case OperatorEnum.Constr_var:
+                case OperatorEnum.variable:
                     var1 = ((Variable)equation.Value).Type;
                     if (!TypeCompatibility(type, var1))
                     {
@@ -515,8 +515,8 @@ namespace PlcSimulator
                         return new KeyValuePair<OperatorEnum, object>(equation.Key, equation.Value);
                     }
                     break;
-                case OperatorEnum.Comment:
-                    return new KeyValuePair<OperatorEnum, object>(Equation.OperatorEnum.EOF, null);
+                case OperatorEnum.commentary:
+                    return new KeyValuePair<OperatorEnum, object>(OperatorEnum.unknown, null);
             }
             throw new System.Exception();
         }
@@ -550,9 +550,9 @@ namespace PlcSimulator
             {
                 return false;
             }
-            if (currentType == TypeEnum.Int || currentType == TypeEnum.Dint || currentType == TypeEnum.Double)
+            if (currentType == TypeEnum.TypeInt || currentType == TypeEnum.TypeLong || currentType == TypeEnum.TypeDouble)
             {
-                if (equationType == TypeEnum.Int || equationType == TypeEnum.Dint || equationType == TypeEnum.Double)
+                if (equationType == TypeEnum.TypeInt || equationType == TypeEnum.TypeLong || equationType == TypeEnum.TypeDouble)
                 {
                     return false;
                 }
@@ -575,7 +575,7 @@ namespace PlcSimulator
             OperatorEnum op = equation.Key;
             switch (op)
             {
-                case OperatorEnum.Assignement:
+                case OperatorEnum.assignment:
                     List<KeyValuePair<OperatorEnum, object>> assignment_list = (List<KeyValuePair<OperatorEnum, object>>)equation.Value;
                     var type = ((Variable)assignment_list[0].Value).Type;
 
@@ -583,7 +583,7 @@ namespace PlcSimulator
 
                     switch (type)
                     {
-                        case TypeEnum.Bool:
+                        case TypeEnum.TypeBool:
                             // A boolean target drives a bool output. All numeric targets share a
                             // double output.
                             Output<bool> outputBool = new Output<bool>();
@@ -591,9 +591,9 @@ namespace PlcSimulator
                             outputBool.AddInput((Operator<bool>)Compile(assignment_list[1]));
                             return null;
 
-                        case TypeEnum.Double:
-                        case TypeEnum.Dint:
-                        case TypeEnum.Int:
+                        case TypeEnum.TypeDouble:
+                        case TypeEnum.TypeLong:
+                        case TypeEnum.TypeInt:
                             Output<double> output = new Output<double>();
                             output.Subscribe((Variable)assignment_l.Value);
                             output.AddInput((Operator<double>)Compile(assignment_list[1]));
@@ -601,15 +601,15 @@ namespace PlcSimulator
                     }
                     break;
 
-                case OperatorEnum.IF:
+                case OperatorEnum.ifFunc:
                     // The IF block is given the Sequence field and the compiled condition.
                     Operator<bool> operationIf = new IF(Sequence);
                     operationIf.AddInput((Operator<bool>)Compile((KeyValuePair<OperatorEnum, object>)equation.Value));
                     return null;
 
-                case OperatorEnum.Equal:
+                case OperatorEnum.equal:
                     List<KeyValuePair<OperatorEnum, object>> equal_list = (List<KeyValuePair<OperatorEnum, object>>)equation.Value;
-                    Operator<bool> operationEqual = new Equal();
+                    Comparator<double> operationEqual = new Equal();
                     List<Operator<double>> equal_operators = new List<Operator<double>>()
                     { 
                         (Operator<double>)Compile(equal_list[0]),
@@ -617,9 +617,9 @@ namespace PlcSimulator
                     };
                     return ((Equal)operationEqual).AddInputs(equal_operators[0], equal_operators[1]);
 
-                case OperatorEnum.Different:
+                case OperatorEnum.different:
                     List<KeyValuePair<OperatorEnum, object>> different_list = (List<KeyValuePair<OperatorEnum, object>>)equation.Value;
-                    Operator<bool> operationDifferent = new Different();
+                    Comparator<double> operationDifferent = new Different();
                     List<Operator<double>> differents_operators = new List<Operator<double>>()
                     { 
                         (Operator<double>)Compile(different_list[0]),
@@ -627,9 +627,9 @@ namespace PlcSimulator
                     };
                     return ((Different)operationDifferent).AddInputs(differents_operators[0], differents_operators[1]);
 
-                case OperatorEnum.Lt:
+                case OperatorEnum.lessThan:
                     List<KeyValuePair<OperatorEnum, object>> lessThan_list = (List<KeyValuePair<OperatorEnum, object>>)equation.Value;
-                    Operator<bool> operationLessThan = new LessThan();
+                    Comparator<double> operationLessThan = new LessThan();
                     List<Operator<double>> lessThan_operators = new List<Operator<double>>()
                     { 
                         (Operator<double>)Compile(lessThan_list[0]),
@@ -637,9 +637,9 @@ namespace PlcSimulator
                     };
                     return ((LessThan)operationLessThan).AddInputs(lessThan_operators[0], lessThan_operators[1]);
 
-                case OperatorEnum.Gt:
+                case OperatorEnum.greaterThan:
                     List<KeyValuePair<OperatorEnum, object>> greaterThan_list = (List<KeyValuePair<OperatorEnum, object>>)equation.Value;
-                    Operator<bool> operationGreaterThan = new GreaterThan();
+                    Comparator<double> operationGreaterThan = new GreaterThan();
                     List<Operator<double>> greaterThan_operators = new List<Operator<double>>()
                     { 
                         (Operator<double>)Compile(greaterThan_list[0]),
@@ -647,9 +647,9 @@ namespace PlcSimulator
                     };
                     return ((GreaterThan)operationGreaterThan).AddInputs(greaterThan_operators[0], greaterThan_operators[1]);
 
-                case OperatorEnum.Lt_Eq:
+                case OperatorEnum.lessThanOrEqual:
                     List<KeyValuePair<OperatorEnum, object>> lessThanOrEqual_list = (List<KeyValuePair<OperatorEnum, object>>)equation.Value;
-                    Operator<bool> operationLessThanOrEqual = new LessThanOrEqual();
+                    Comparator<double> operationLessThanOrEqual = new LessThanOrEqual();
                     List<Operator<double>> lessThanOrEqual_operators = new List<Operator<double>>()
                     { 
                         (Operator<double>)Compile(lessThanOrEqual_list[0]),
@@ -657,9 +657,9 @@ namespace PlcSimulator
                     };
                     return ((LessThanOrEqual)operationLessThanOrEqual).AddInputs(lessThanOrEqual_operators[0], lessThanOrEqual_operators[1]);
 
-                case OperatorEnum.Gt_Eq:
+                case OperatorEnum.greaterThanOrEqual:
                     List<KeyValuePair<OperatorEnum, object>> greaterThanOrEqual_list = (List<KeyValuePair<OperatorEnum, object>>)equation.Value;
-                    Operator<bool> operationGreaterThanOrEqual = new GreaterThanOrEqual();
+                    Comparator<double> operationGreaterThanOrEqual = new GreaterThanOrEqual();
                     List<Operator<double>> greaterThanOrEqual_operators = new List<Operator<double>>()
                     { 
                         (Operator<double>)Compile(greaterThanOrEqual_list[0]),
@@ -667,25 +667,25 @@ namespace PlcSimulator
                     };
                     return ((GreaterThanOrEqual)operationGreaterThanOrEqual).AddInputs(greaterThanOrEqual_operators[0], greaterThanOrEqual_operators[1]);
 
-                case OperatorEnum.RE:
+                case OperatorEnum.re:
                     KeyValuePair<OperatorEnum, object> operandRe = (KeyValuePair<OperatorEnum, object>)equation.Value;
                     Operator<bool> operationRe = new Re();
                     operationRe.AddInput((Operator<bool>)Compile(operandRe));
                     return operationRe;
 
-                case OperatorEnum.FE:
+                case OperatorEnum.fe:
                     KeyValuePair<OperatorEnum, object> operandFe = (KeyValuePair<OperatorEnum, object>)equation.Value;
                     Operator<bool> operationFe = new Fe();
                     operationFe.AddInput((Operator<bool>)Compile(operandFe));
                     return operationFe;
 
-                case OperatorEnum.NOT:
+                case OperatorEnum.not:
                     KeyValuePair<OperatorEnum, object> operandNot = (KeyValuePair<OperatorEnum, object>)equation.Value;
                     Operator<bool> operationNot = new Not();
                     operationNot.AddInput((Operator<bool>)Compile(operandNot));
                     return operationNot;
 
-                case OperatorEnum.OR:
+                case OperatorEnum.or:
                     List<KeyValuePair<OperatorEnum, object>> or_list = (List<KeyValuePair<OperatorEnum, object>>)equation.Value;
                     Operator<bool> operationOr = new Or();
                     foreach (KeyValuePair<OperatorEnum, object> or_operand in or_list)
@@ -694,7 +694,7 @@ namespace PlcSimulator
                     }
                     return operationOr;
 
-                case OperatorEnum.Nor:
+                case OperatorEnum.nor:
                     List<KeyValuePair<OperatorEnum, object>> nor_list = (List<KeyValuePair<OperatorEnum, object>>)equation.Value;
                     Operator<bool> operationNor = new Nor();
                     foreach (KeyValuePair<OperatorEnum, object> nor_operand in nor_list)
@@ -703,7 +703,7 @@ namespace PlcSimulator
                     }
                     return operationNor;
 
-                case OperatorEnum.AND:
+                case OperatorEnum.and:
                     List<KeyValuePair<OperatorEnum, object>> and_list = (List<KeyValuePair<OperatorEnum, object>>)equation.Value;
                     Operator<bool> operationAnd = new And();
                     foreach (KeyValuePair<OperatorEnum, object> and_operand in and_list)
@@ -712,7 +712,7 @@ namespace PlcSimulator
                     }
                     return operationAnd;
 
-                case OperatorEnum.Nand:
+                case OperatorEnum.nand:
                     List<KeyValuePair<OperatorEnum, object>> nand_list = (List<KeyValuePair<OperatorEnum, object>>)equation.Value;
                     Operator<bool> operationNand = new Nand();
                     foreach (KeyValuePair<OperatorEnum, object> nand_operand in nand_list)
@@ -721,7 +721,7 @@ namespace PlcSimulator
                     }
                     return operationNand;
 
-                case OperatorEnum.Xor:
+                case OperatorEnum.xor:
                     List<KeyValuePair<OperatorEnum, object>> xor_list = (List<KeyValuePair<OperatorEnum, object>>)equation.Value;
                     Operator<bool> operationXor = new Xor();
                     foreach (KeyValuePair<OperatorEnum, object> xor_operand in xor_list)
@@ -730,7 +730,7 @@ namespace PlcSimulator
                     }
                     return operationXor;
 
-                case OperatorEnum.Xnor:
+                case OperatorEnum.xnor:
                     List<KeyValuePair<OperatorEnum, object>> xnor_list = (List<KeyValuePair<OperatorEnum, object>>)equation.Value;
                     Operator<bool> operationXnor = new Xnor();
                     foreach (KeyValuePair<OperatorEnum, object> xnor_operand in xnor_list)
@@ -739,7 +739,7 @@ namespace PlcSimulator
                     }
                     return operationXnor;
 
-                case OperatorEnum.Addition:
+                case OperatorEnum.plus:
                     List<KeyValuePair<OperatorEnum, object>> add_list = (List<KeyValuePair<OperatorEnum, object>>)equation.Value;
                     Operator<double> operationAdd = new Addition();
                     foreach (KeyValuePair<OperatorEnum, object> add_operand in add_list)
@@ -748,7 +748,7 @@ namespace PlcSimulator
                     }
                     return operationAdd;
 
-                case OperatorEnum.Subtraction:
+                case OperatorEnum.minus:
                     List<KeyValuePair<OperatorEnum, object>> sub_list = (List<KeyValuePair<OperatorEnum, object>>)equation.Value;
                     // For "a - b - c" the result is an Addition block fed with a and with a
                     // Subtraction block, and that Subtraction block is fed with b and c. Only the
@@ -770,7 +770,7 @@ namespace PlcSimulator
                     }
                     operationSubAdd.AddInput(operationSubSub);
                     return operationSubAdd;
-                case OperatorEnum.Multiplication:
+                case OperatorEnum.mul:
                     List<KeyValuePair<OperatorEnum, object>> mul_list = (List<KeyValuePair<OperatorEnum, object>>)equation.Value;
                     Operator<double> operationMul = new Multiplication();
                     foreach (KeyValuePair<OperatorEnum, object> mul_operand in mul_list)
@@ -779,7 +779,7 @@ namespace PlcSimulator
                     }
                     return operationMul;
 
-                case OperatorEnum.Division:
+                case OperatorEnum.div:
                     List<KeyValuePair<OperatorEnum, object>> div_list = (List<KeyValuePair<OperatorEnum, object>>)equation.Value;
                     // Built the same way as subtraction: the first operand feeds a Multiplication,
                     // and the remaining operands feed a Division block that is itself an input of
@@ -801,13 +801,13 @@ namespace PlcSimulator
                     return operationDivMul;
 
                 // Brackets and Square add no block of their own; they compile to their content.
-                case OperatorEnum.Brackets:
+                case OperatorEnum.parenthesis:
                     return Compile((KeyValuePair<OperatorEnum, object>)equation.Value);
 
-                case OperatorEnum.Square:
+                case OperatorEnum.brackets:
                     return Compile((KeyValuePair<OperatorEnum, object>)equation.Value);
 
-                case OperatorEnum.TON:
+                case OperatorEnum.ton:
                     Operator<bool> operationTon = new Ton();
                     // Element [0] is IN, [1] is PT and [2] is Q, in the order fixed by Check.
                     operationTon.AddInput((Operator<bool>)Compile(((List<KeyValuePair<OperatorEnum, object>>)equation.Value)[0]));
@@ -821,7 +821,7 @@ namespace PlcSimulator
                     // PT
                     KeyValuePair<OperatorEnum, object> PT = ((List<KeyValuePair<OperatorEnum, object>>)equation.Value)[1];
                     Output<ushort> operationPT = new Output<ushort>();
-                    if (PT.Key.Equals(OperatorEnum.Time))
+                    if (PT.Key.Equals(OperatorEnum.time))
                     {
                         ushort time = 0;
                         try
@@ -860,33 +860,33 @@ namespace PlcSimulator
 
                     return operationTon;
 
-                case OperatorEnum.int_ConstrVar:
-                case OperatorEnum.dbl_ConstrVar:
+                case OperatorEnum.intNumber:
+                case OperatorEnum.doubleNumber:
                     // Integer and double literals both become double constants, which matches the
                     // double outputs used for all numeric types.
                     Operator<double> operationDoubleVal = new Constant<double>(Convert.ToDouble(equation.Value));
                     this.Subscribe((Constant<double>)operationDoubleVal);
                     return operationDoubleVal;
 
-                case OperatorEnum.bool_ConstrVar:
+                case OperatorEnum.booleanNumber:
                     Operator<bool> operationBoolVal = new Constant<bool>((bool)equation.Value);
                     this.Subscribe((Constant<bool>)operationBoolVal);
                     return operationBoolVal;
 
-                case OperatorEnum.Constr_var:
+                case OperatorEnum.variable:
                     Variable item2 = (Variable)equation.Value;
                     switch (item2.Type)
                     {
-                        case TypeEnum.Bool:
+                        case TypeEnum.TypeBool:
                             // Each use of a variable gets its own input block. That block listens
                             // to the variable for value changes and to this equation for Update().
                             Operator<bool> operationBoolIn = new Input<bool>();
                             this.Subscribe((Input<bool>)operationBoolIn);
                             item2.Subscribe((Input<bool>)operationBoolIn);
                             return operationBoolIn;
-                        case TypeEnum.Double:
-                        case TypeEnum.Dint:
-                        case TypeEnum.Int:
+                        case TypeEnum.TypeDouble:
+                        case TypeEnum.TypeLong:
+                        case TypeEnum.TypeInt:
                             Operator<double> operationDoubleIn = new Input<double>();
                             this.Subscribe((Input<double>)operationDoubleIn);
                             item2.Subscribe((Input<double>)operationDoubleIn);
