@@ -51,13 +51,13 @@ public class ExportTests
     {
         Reader reader = new Reader("data/fio.xml");
         Assert.Equal(16, Reader.Count["BitInputCount"]);
-        Assert.Equal(0, Reader.Offset["NumericOutputOffset"]);
+        Assert.Equal(5, Reader.Offset["NumericOutputOffset"]);
         Assert.Equal(8, Reader.Offset.Count + Reader.Count.Count);
         Variable level = reader.Variables["Level"];
         Assert.Equal(IOEnum.Input, level.IO);
         Assert.Equal(TypeEnum.TypeShort, level.Type);
         Assert.Equal(IOEnum.Output, reader.Variables["Pump"].IO);
-        Assert.Equal(1, reader.Variables["Pump"].IOPort);
+        Assert.Equal(17, reader.Variables["Pump"].IOPort);
     }
 
     [Fact]
@@ -139,7 +139,7 @@ public class ExportTests
         string code = string.Join("\n", document.GetElementsByTagName("STSource").Cast<XmlElement>().Select(s => s.InnerText));
         Assert.Contains("FT2 := X2 AND RE(c);", code);
         Assert.Contains("start := sensor_0;", code);
-        Assert.Contains("actuator_0 := Lamp;", code);
+        Assert.Contains("actuator_16 := Lamp;", code);
         Assert.Equal(sections.Count + 2, document.GetElementsByTagName("sectionDesc").Count);
     }
 

@@ -71,11 +71,11 @@ public class SimulatorTests
             simulation.Connect.Checked = true;
             WaitFor(() => Shown(simulation, TextEnum.SimWStartPLC));
             WaitFor(() => (bool)Value(simulation, "X1") && !(bool)Value(simulation, "init"));
-            WaitFor(() => Equals(true, MemoryMap.Instance.Get(MemoryType.Output, true, 0)));
+            WaitFor(() => Equals(true, MemoryMap.Instance.Get(MemoryType.Output, true, 16)));
 
             MemoryMap.Instance.Set(MemoryType.Input, true, 0, true);
             WaitFor(() => (bool)Value(simulation, "X2"));
-            WaitFor(() => Equals(false, MemoryMap.Instance.Get(MemoryType.Output, true, 0)));
+            WaitFor(() => Equals(false, MemoryMap.Instance.Get(MemoryType.Output, true, 16)));
             Assert.False((bool)Value(simulation, "X1"));
             Assert.Equal((short)1, Value(simulation, "Count"));
             WaitFor(() => simulation.Table.Rows.Cast<DataGridViewRow>().Any(r => (string)r.Cells[0].Value == "X2" && (string)r.Cells[4].Value == "True"));
@@ -85,7 +85,7 @@ public class SimulatorTests
             lamp.Cells[5].Value = true;
             Thread.Sleep(100);
             Assert.Equal(true, Value(simulation, "Lamp"));
-            WaitFor(() => Equals(true, MemoryMap.Instance.Get(MemoryType.Output, true, 0)));
+            WaitFor(() => Equals(true, MemoryMap.Instance.Get(MemoryType.Output, true, 16)));
 
             simulation.Connect.Checked = false;
             WaitFor(() => Shown(simulation, TextEnum.SimWStopPLC));
@@ -121,15 +121,16 @@ public class SimulatorTests
             {
                 NetworkStream stream = client.GetStream();
                 WaitFor(() => simulation.Messages.Items.Cast<string>().Any(m => m.StartsWith(Language.CurrentLanguage.ToString(TextEnum.SimConectedClient))));
-                WaitFor(() => Request(stream, 0x02, 0, 0, 0, 2).SequenceEqual(new byte[] { 0x02, 1, 0b01 }));
+                WaitFor(() => Request(stream, 0x02, 0, 16, 0, 2).SequenceEqual(new byte[] { 0x02, 1, 0b01 }));
 
-                // Coil 0 is the input start; register 0 the input Level.
-                Assert.Equal(new byte[] { 0x06, 0, 0, 0, 9 }, Request(stream, 0x06, 0, 0, 0, 9));
+                // Coil 0 is the input start, holding register 1 the input Level; discrete input 16 is the
+                // output Lamp, input register 5 the output Count.
+                Assert.Equal(new byte[] { 0x06, 0, 1, 0, 9 }, Request(stream, 0x06, 0, 1, 0, 9));
                 WaitFor(() => Equals((short)9, Value(simulation, "Level")));
                 Assert.Equal(new byte[] { 0x0F, 0, 0, 0, 2 }, Request(stream, 0x0F, 0, 0, 0, 2, 1, 0b01));
                 WaitFor(() => (bool)Value(simulation, "X2"));
-                WaitFor(() => Request(stream, 0x02, 0, 0, 0, 2).SequenceEqual(new byte[] { 0x02, 1, 0b00 }));
-                Assert.Equal(new byte[] { 0x04, 2, 0, 1 }, Request(stream, 0x04, 0, 0, 0, 1));
+                WaitFor(() => Request(stream, 0x02, 0, 16, 0, 2).SequenceEqual(new byte[] { 0x02, 1, 0b00 }));
+                Assert.Equal(new byte[] { 0x04, 2, 0, 1 }, Request(stream, 0x04, 0, 5, 0, 1));
                 Assert.Equal(new byte[] { 0x87, 0x01 }, Request(stream, 0x07));
             }
             WaitFor(() => simulation.Messages.Items.Cast<string>().Any(m => m.StartsWith(Language.CurrentLanguage.ToString(TextEnum.SimDisconectedClient))));

@@ -44,8 +44,8 @@ namespace GReSTIC
             if (enabled[MainWindow.Field.Codesys])
                 result += TestPortCodesys();
 
-            result += MergeIO(Type.IOEnum.INPUT);
-            result += MergeIO(Type.IOEnum.OUTPUT);
+            result += MergeIO(Type.IOEnum.Input);
+            result += MergeIO(Type.IOEnum.Output);
             MergeMemory();
             result += ChangeVarName(finalVariables.Values, characterReplacement);
 
@@ -68,8 +68,8 @@ namespace GReSTIC
                     if (!SFCVariables.ContainsKey(kv.Key))
                     {
                         var s = new List<string>
-                            {Language.CurrentLanguage.ToString(TextEnum.Sheet), Language.CurrentLanguage.ToString(TextEnum.Present), kv.Key};
-                        result += Language.CurrentLanguage.ToString(TextEnum.NotUsedInSFC, s) + "\n";
+                            {Language.CurrentLanguage.ToString(TextEnum.SFC), Language.CurrentLanguage.ToString(TextEnum.theVariable), kv.Key};
+                        result += Language.CurrentLanguage.ToString(TextEnum.GenIncoherence_TypeFile_theTypeVar_NameVar, s) + "\n";
                     }
                 }
 
@@ -81,13 +81,13 @@ namespace GReSTIC
                         finalVariables.Add(kv.Key, kv.Value);
                         // A chart I/O variable that is missing from the FIO list is exported as
                         // memory. This changes the shared SFC object.
-                        kv.Value.IO = Type.IOEnum.MEMORY;
+                        kv.Value.IO = Type.IOEnum.Memory;
                     }
                     if (!FIOVariables.ContainsKey(kv.Key))
                     {
                         var s = new List<string>
-                            {Language.CurrentLanguage.ToString(TextEnum.FIO), Language.CurrentLanguage.ToString(TextEnum.Present), kv.Key};
-                        addInFIOResult += Language.CurrentLanguage.ToString(TextEnum.NotUsedInSFC, s) + "\n";
+                            {Language.CurrentLanguage.ToString(TextEnum.FIO), Language.CurrentLanguage.ToString(TextEnum.theVariable), kv.Key};
+                        addInFIOResult += Language.CurrentLanguage.ToString(TextEnum.GenIncoherence_TypeFile_theTypeVar_NameVar, s) + "\n";
                     }
                 }
             return result + addInFIOResult;
@@ -100,7 +100,7 @@ namespace GReSTIC
         private void MergeMemory()
         {
             foreach (KeyValuePair<string, Type.Variable> kv in SFCVariables)
-                if (kv.Value.IO == Type.IOEnum.MEMORY || kv.Value.IO == Type.IOEnum.TEMPORARY)
+                if (kv.Value.IO == Type.IOEnum.Memory || kv.Value.IO == Type.IOEnum.Initial)
                     if (!finalVariables.ContainsKey(kv.Key))
                         finalVariables.Add(kv.Key, kv.Value);
         }
@@ -162,7 +162,7 @@ namespace GReSTIC
                                                        variable.AlternativeName.Length - j) + i;
                     }
                     var s = new List<string> {variable.Name, variable.AlternativeName};
-                    result += Language.CurrentLanguage.ToString(TextEnum.ChangedName, s) + "\n";
+                    result += Language.CurrentLanguage.ToString(TextEnum.GenReplaceCharacter_OldVarName_NewVarName, s) + "\n";
                 }
             }
             return result;
@@ -179,14 +179,14 @@ namespace GReSTIC
             if (Math.Abs(FIOReader.Reader.Offset["BitInputOffset"] + FIOReader.Reader.Count["BitInputCount"] / 2d -
                          FIOReader.Reader.Offset["BitOutputOffset"] - FIOReader.Reader.Count["BitOutputCount"] / 2d) <
                 FIOReader.Reader.Count["BitInputCount"] / 2d + FIOReader.Reader.Count["BitOutputCount"] / 2d)
-                return Language.CurrentLanguage.ToString(TextEnum.FIOMayBePortConfigurationProblem,
-                                                         Language.CurrentLanguage.ToString(TextEnum.Bit)) + "\n";
+                return Language.CurrentLanguage.ToString(TextEnum.GenUnityErrOverlap_Type,
+                                                         Language.CurrentLanguage.ToString(TextEnum.TypeBool)) + "\n";
 
             if (Math.Abs(FIOReader.Reader.Offset["NumericInputOffset"] + FIOReader.Reader.Count["NumericInputCount"] / 2d -
                          FIOReader.Reader.Offset["NumericOutputOffset"] - FIOReader.Reader.Count["NumericOutputCount"] / 2d) <
                 FIOReader.Reader.Count["NumericInputCount"] / 2d + FIOReader.Reader.Count["NumericOutputCount"] / 2d)
-                return Language.CurrentLanguage.ToString(TextEnum.FIOMayBePortConfigurationProblem,
-                                                         Language.CurrentLanguage.ToString(TextEnum.Numeric)) + "\n";
+                return Language.CurrentLanguage.ToString(TextEnum.GenUnityErrOverlap_Type,
+                                                         Language.CurrentLanguage.ToString(TextEnum.TypeShort)) + "\n";
             return "";
         }
         /// <summary>
@@ -199,13 +199,13 @@ namespace GReSTIC
             if (Math.Abs(FIOReader.Reader.Offset["BitInputOffset"] + FIOReader.Reader.Count["BitInputCount"] / 2d -
                          (FIOReader.Reader.Offset["NumericInputOffset"] * 16 + FIOReader.Reader.Count["NumericInputCount"] * 8)) <
                 FIOReader.Reader.Count["BitInputCount"] / 2d + FIOReader.Reader.Count["NumericInputCount"] * 8)
-                return Language.CurrentLanguage.ToString(TextEnum.CodesysCouldHaveAProblem,
+                return Language.CurrentLanguage.ToString(TextEnum.GenCodesysErrOverlap_IO,
                                                          Language.CurrentLanguage.ToString(TextEnum.Input)) + "\n";
 
             if (Math.Abs(FIOReader.Reader.Offset["BitOutputOffset"] + FIOReader.Reader.Count["BitOutputCount"] / 2d -
                          (FIOReader.Reader.Offset["NumericOutputOffset"] * 16 + FIOReader.Reader.Count["NumericOutputCount"] * 8)) <
                 FIOReader.Reader.Count["BitOutputCount"] / 2d + FIOReader.Reader.Count["NumericOutputCount"] * 8)
-                return Language.CurrentLanguage.ToString(TextEnum.CodesysCouldHaveAProblem,
+                return Language.CurrentLanguage.ToString(TextEnum.GenCodesysErrOverlap_IO,
                                                          Language.CurrentLanguage.ToString(TextEnum.Output)) + "\n";
             return "";
         }

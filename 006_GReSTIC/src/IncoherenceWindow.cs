@@ -34,11 +34,11 @@ namespace GReSTIC
 
         private void UpdateLanguage()
         {
-            Text = Language.CurrentLanguage.ToString(TextEnum.incohMessage);
-            label1.Text = Language.CurrentLanguage.ToString(TextEnum.incohMessage1);
-            label2.Text = Language.CurrentLanguage.ToString(TextEnum.incohMessage2);
-            buttonGenerer.Text = Language.CurrentLanguage.ToString(TextEnum.generate);
-            buttonAnnuler.Text = Language.CurrentLanguage.ToString(TextEnum.cancel);
+            Text = Language.CurrentLanguage.ToString(TextEnum.IWName);
+            label1.Text = Language.CurrentLanguage.ToString(TextEnum.IWText1);
+            label2.Text = Language.CurrentLanguage.ToString(TextEnum.IWText2);
+            buttonGenerer.Text = Language.CurrentLanguage.ToString(TextEnum.MWGeneration);
+            buttonAnnuler.Text = Language.CurrentLanguage.ToString(TextEnum.OptWCancel);
         }
 
         private void DisplayMessage()

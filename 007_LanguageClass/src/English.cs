@@ -24,6 +24,7 @@ namespace LanguageClass
 				{TextEnum.Unity,"Unity Pro- EcoStruxure Control Expert"},
 				{TextEnum.Codesys,"CoDeSys"},
 				{TextEnum.Text,"Text"},
+				{TextEnum.PlcOpen,"PLCopen"},
 				{TextEnum.Json,"Json"},
 				{TextEnum.MWErrorExt_Ext,"The file must be a {} file"},
 				{TextEnum.MWBrowse,"Browse"},

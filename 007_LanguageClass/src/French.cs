@@ -24,6 +24,7 @@ namespace LanguageClass
 				{TextEnum.Unity,"Unity Pro- EcoStruxure Control Expert"},
 				{TextEnum.Codesys,"CoDeSys"},
 				{TextEnum.Text,"Texte"},
+				{TextEnum.PlcOpen,"PLCopen"},
 				{TextEnum.Json,"Json"},
 				{TextEnum.MWErrorExt_Ext,"Le fichier doit être un fichier {}"},
 				{TextEnum.MWBrowse,"Parcourir"},

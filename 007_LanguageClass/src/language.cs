@@ -7,6 +7,7 @@ namespace LanguageClass
 	public enum TextEnum
 	{
 		MWAppName, //Main window
+		PlcOpen, //Main window: the PLCopen export
 		FIO, SFC, Bess, Unity, Codesys, Text, Json, MWErrorExt_Ext, MWBrowse, MWSourceFiles, //button/label/warning name
 		MWDestinationFiles, MWGeneration, MWSimulation, MWOption, MWError, //button/label/warning name
 		OptWSave, OptWCancel, OptWLanguage, OptWSplitGrafcet, OptWEdge, //Option window
