@@ -39,6 +39,21 @@ public class ExportTests
         return St.ToText(sections);
     }
 
+    /// <summary>The chart's timers and a timer with an end delay, as "2s/X1/5s" gives.</summary>
+    private List<PTimer> Timers()
+    {
+        PTimer delayed = (PTimer)Activator.CreateInstance(typeof(PTimer), System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance, null, new object[] { "2s", "X1", "5s" }, null);
+        delayed.Numero = 1;
+        return getVariable.GetTimers().Values.Concat(new[] { delayed }).ToList();
+    }
+
+    /// <summary>Each declaration typed by a PLCopen derived type, as "name:type".</summary>
+    private static List<string> Derived(XmlDocument document)
+    {
+        return document.GetElementsByTagName("derived", "http://www.plcopen.org/xml/tc6_0200").Cast<XmlElement>()
+            .Select(d => ((XmlElement)d.ParentNode.ParentNode).GetAttribute("name") + ":" + d.GetAttribute("name")).ToList();
+    }
+
     private XmlDocument Written(string name)
     {
         XmlDocument document = new XmlDocument();
@@ -75,7 +90,7 @@ public class ExportTests
     public void CodesysExportHoldsProgramVariablesTimersAndTriggers()
     {
         new Reader("data/fio.xml");
-        ExportCodesys17.ExportCodesys_3_5_17.Export(variables, Path.Combine(folder, "codesys.xml"), "chart.xml", getVariable.GetTimers().Values, Program());
+        ExportCodesys17.ExportCodesys_3_5_17.Export(variables, Path.Combine(folder, "codesys.xml"), "chart.xml", Timers(), Program());
         XmlDocument document = Written("codesys.xml");
         string body = document.GetElementsByTagName("xhtml")[0].InnerText;
         Assert.Contains("X2 := (FTX1 OR X2", body);
@@ -83,8 +98,7 @@ public class ExportTests
         Assert.Contains("start := FIO.start;", body);
         Assert.Contains("FIO.Lamp := Lamp;", body);
         string declarations = document.GetElementsByTagName("localVars")[0].OuterXml;
-        Assert.Contains("name=\"TON_0\"", declarations);
-        Assert.Contains("name=\"RE0\"", declarations);
+        Assert.Equal(new[] { "RE0:R_TRIG", "TON_0:TON", "TON_1_1:TON", "TON_1_2:TON" }, Derived(document).OrderBy(d => d));
         Assert.Contains("name=\"init\"", declarations);
         Assert.Contains("name=\"start\"", document.GetElementsByTagName("globalVars")[0].OuterXml);
     }
@@ -115,14 +129,12 @@ public class ExportTests
     [Fact]
     public void PlcOpenExportHoldsProgramVariablesTimersAndTriggers()
     {
-        ExportPlcOpen.ExportPlcOpen.Export(variables.Values, getVariable.GetTimers().Values, Path.Combine(folder, "plcopen.xml"), Program());
+        ExportPlcOpen.ExportPlcOpen.Export(variables.Values, Timers(), Path.Combine(folder, "plcopen.xml"), Program());
         XmlDocument document = Written("plcopen.xml");
         string body = document.GetElementsByTagName("xhtml")[0].InnerText;
         Assert.Contains("X2 := (FTX1 OR X2", body);
         Assert.Contains("RE0", body);
-        string declarations = document.GetElementsByTagName("localVars")[0].OuterXml;
-        Assert.Contains("name=\"TON_0\"", declarations);
-        Assert.Contains("name=\"RE0\"", declarations);
+        Assert.Equal(new[] { "RE0:R_TRIG", "TON_0:TON", "TON_1_1:TON", "TON_1_2:TON" }, Derived(document).OrderBy(d => d));
         Assert.Contains("name=\"Lamp\"", document.GetElementsByTagName("globalVars")[0].OuterXml);
     }
 

@@ -697,8 +697,8 @@ namespace ExportCodesys17
 
                 // Trigger declarations are typed as the standard R_TRIG or F_TRIG function blocks,
                 // matching the RE and FE names.
-                XmlElement varTypeXml = xmlFile.CreateElement("type");
-                XmlElement baseDerivedXml = xmlFile.CreateElement("derived");
+                XmlElement varTypeXml = xmlFile.CreateElement("type", "http://www.plcopen.org/xml/tc6_0200");
+                XmlElement baseDerivedXml = xmlFile.CreateElement("derived", "http://www.plcopen.org/xml/tc6_0200");
                 if (function == "RE")
                 {
                     baseDerivedXml.SetAttribute("name", "R_TRIG");
@@ -719,8 +719,8 @@ namespace ExportCodesys17
         {
             foreach (PTimer timer in timers)
             {
-                // Timers whose T2 key is "inf" are declared as TON_n. All others get TON_n_0,
-                // since the loop below runs once.
+                // Timers whose T2 key is "inf" are declared as TON_n. All others get TON_n_1 and
+                // TON_n_2, the two timers of their code.
                 if (timer.T2.Key == "inf")
                 {
                     XmlElement timerXml = xmlFile.CreateElement("variable", "http://www.plcopen.org/xml/tc6_0200");
@@ -728,7 +728,8 @@ namespace ExportCodesys17
                     timerXml.SetAttribute("name", "TON_" + timer.Numero.ToString());
 
                     XmlElement varTypeXml = xmlFile.CreateElement("type", "http://www.plcopen.org/xml/tc6_0200");
-                    XmlElement baseDerivedXml = xmlFile.CreateElement("TON", "http://www.plcopen.org/xml/tc6_0200");
+                    XmlElement baseDerivedXml = xmlFile.CreateElement("derived", "http://www.plcopen.org/xml/tc6_0200");
+                    baseDerivedXml.SetAttribute("name", "TON");
 
                     varTypeXml.AppendChild(baseDerivedXml);
 
@@ -738,14 +739,15 @@ namespace ExportCodesys17
                 }
                 else
                 {
-                    for (int i = 0; i < 1; i++)
+                    for (int i = 1; i < 3; i++)
                     {
                         XmlElement timerXml = xmlFile.CreateElement("variable", "http://www.plcopen.org/xml/tc6_0200");
 
                         timerXml.SetAttribute("name", "TON_" + timer.Numero.ToString() + "_" + i.ToString());
 
                         XmlElement varTypeXml = xmlFile.CreateElement("type", "http://www.plcopen.org/xml/tc6_0200");
-                        XmlElement baseDerivedXml = xmlFile.CreateElement("TON", "http://www.plcopen.org/xml/tc6_0200");
+                        XmlElement baseDerivedXml = xmlFile.CreateElement("derived", "http://www.plcopen.org/xml/tc6_0200");
+                        baseDerivedXml.SetAttribute("name", "TON");
 
                         varTypeXml.AppendChild(baseDerivedXml);
 

@@ -233,9 +233,9 @@ namespace ExportPlcOpen
                 XmlElement variable = xmlFile.CreateElement("variable", "http://www.plcopen.org/xml/tc6_0200");
                 variable.SetAttribute("name", trigger);
 
-                XmlElement type = xmlFile.CreateElement("type");
+                XmlElement type = xmlFile.CreateElement("type", "http://www.plcopen.org/xml/tc6_0200");
 
-                XmlElement derived = xmlFile.CreateElement("derived");
+                XmlElement derived = xmlFile.CreateElement("derived", "http://www.plcopen.org/xml/tc6_0200");
 
                 if(function == "RE")
                 {
@@ -267,7 +267,8 @@ namespace ExportPlcOpen
 
                     XmlElement typeTON = xmlFile.CreateElement("type", "http://www.plcopen.org/xml/tc6_0200");
 
-                    XmlElement listTON = xmlFile.CreateElement("TON", "http://www.plcopen.org/xml/tc6_0200");
+                    XmlElement listTON = xmlFile.CreateElement("derived", "http://www.plcopen.org/xml/tc6_0200");
+                    listTON.SetAttribute("name", "TON");
 
                     typeTON.AppendChild(listTON);
 
@@ -277,16 +278,18 @@ namespace ExportPlcOpen
                 }
                 else
                 {
-                    // This loop runs once, so a timer whose T2 key is not "inf" gets a single
-                    // instance named with the suffix "_0".
-                    for (int i = 0; i < 1; i++)
+                    // A timer whose T2 key is not "inf" gets the two instances of its code,
+                    // named with the suffixes "_1" and "_2".
+                    for (int i = 1; i < 3; i++)
                     {
                         XmlElement variableTON = xmlFile.CreateElement("variable", "http://www.plcopen.org/xml/tc6_0200");
                         variableTON.SetAttribute("name", "TON_" + timer.Numero.ToString() + "_" + i.ToString());
 
                         XmlElement typeTON = xmlFile.CreateElement("type", "http://www.plcopen.org/xml/tc6_0200");
 
-                        XmlElement listTON = xmlFile.CreateElement("TON", "http://www.plcopen.org/xml/tc6_0200");
+                        XmlElement listTON = xmlFile.CreateElement("derived", "http://www.plcopen.org/xml/tc6_0200");
+                        listTON.SetAttribute("name", "TON");
+                    listTON.SetAttribute("name", "TON");
 
                         typeTON.AppendChild(listTON);
 
