@@ -121,4 +121,19 @@ public class SFCtoSTTests
         XMLReading reading = new XMLReading();
         Assert.Throws<SFCUnlinkedSequenceException>(() => reading.Read(chart, true));
     }
+
+    [Fact]
+    public void NegatedOperatorsNegateTheWholeOperation()
+    {
+        Assert.Contains("FTX1 := X1 AND (NOT (a OR b));", Convert(string.Format(Loop, "", "a nor b")));
+        Assert.Contains("FTX1 := X1 AND NOT (a AND b);", Convert(string.Format(Loop, "", "a nand b")));
+        Assert.Contains("FTX1 := X1 AND NOT (a XOR b);", Convert(string.Format(Loop, "", "a xnor b")));
+    }
+
+    [Fact]
+    public void EnclosureOfAStepThatIsNeverLeftHasPlainConditions()
+    {
+        string st = Convert("<step name=\"X9\" type=\"initialEnclosing\"></step></sequence></grafcet><grafcet name=\"G2\" type=\"enclosure\" owner=\"X9\"><sequence id=\"2\">" + string.Format(Loop, "", "a"));
+        Assert.Contains("X2 := (FTX1 OR X2 AND NOT FTX2) AND NOT init;", st);
+    }
 }

@@ -188,9 +188,9 @@ namespace SFCtoST
 
                 case OperatorEnum.nor:
                     if (type != TypeEnum.TypeBool) { throw new SFCTypeOperatorException(_expression, TextEnum.TypeInt, TextEnum.OperNor); }
-                    // NOR is written with NOT on each following operand, so "a nor b" renders as
-                    // "a OR NOT b".
-                    return OperatorToString(" OR NOT ", (List<KeyValuePair<OperatorEnum, Object>>)equation.Value, type, oVariables);
+                    // NOR is written as the negated disjunction, so "a nor b" renders as
+                    // "NOT (a OR b)".
+                    return "NOT (" + OperatorToString(" OR ", (List<KeyValuePair<OperatorEnum, Object>>)equation.Value, type, oVariables) + ")";
 
                 case OperatorEnum.mul:
                     if (type == TypeEnum.TypeBool) { throw new SFCTypeOperatorException(_expression, TextEnum.TypeBool, TextEnum.OperMultiply); }
@@ -228,7 +228,7 @@ namespace SFCtoST
 
                 case OperatorEnum.nand:
                     if (type != TypeEnum.TypeBool) { throw new SFCTypeOperatorException(_expression, TextEnum.TypeInt, TextEnum.OperNand); }
-                    return OperatorToString(" AND NOT ", (List<KeyValuePair<OperatorEnum, Object>>)equation.Value, type, oVariables);
+                    return "NOT (" + OperatorToString(" AND ", (List<KeyValuePair<OperatorEnum, Object>>)equation.Value, type, oVariables) + ")";
 
                 case OperatorEnum.xor:
                     if (type != TypeEnum.TypeBool) { throw new SFCTypeOperatorException(_expression, TextEnum.TypeInt, TextEnum.OperXor); }
@@ -236,7 +236,7 @@ namespace SFCtoST
 
                 case OperatorEnum.xnor:
                     if (type != TypeEnum.TypeBool) { throw new SFCTypeOperatorException(_expression, TextEnum.TypeInt, TextEnum.OperXnor); }
-                    return OperatorToString(" XNOR ", (List<KeyValuePair<OperatorEnum, Object>>)equation.Value, type, oVariables);
+                    return "NOT (" + OperatorToString(" XOR ", (List<KeyValuePair<OperatorEnum, Object>>)equation.Value, type, oVariables) + ")";
 
                 case OperatorEnum.parenthesis:
                     string[] Parenthesis = { "(", ")" };
@@ -413,14 +413,14 @@ namespace SFCtoST
             {
                 string name = tempo.Replace(" ", "");
                 // Two slash-separated parts give a two-argument PTimer and three parts a
-                // three-argument one. Dictionary.Add throws if two timers reduce to the same key.
+                // three-argument one. Two timers that reduce to the same key are the same timer.
                 if (name.Split('/').Length == 2)
                 {
-                    temporisations.Add(name, new PTimer(name.Split('/')[0], name.Split('/')[1]));
+                    temporisations[name] = new PTimer(name.Split('/')[0], name.Split('/')[1]);
                 }
                 else
                 {
-                    temporisations.Add(name, new PTimer(name.Split('/')[0], name.Split('/')[1], name.Split('/')[2]));
+                    temporisations[name] = new PTimer(name.Split('/')[0], name.Split('/')[1], name.Split('/')[2]);
                 }
             }
 

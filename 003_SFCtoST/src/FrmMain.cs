@@ -19,8 +19,8 @@ namespace SFCtoST
         private void btnInputFile_Click(object sender, EventArgs e)
         {
             _openFileDialog1 = new OpenFileDialog();
-            _openFileDialog1.ShowDialog();
-            tbxInputFile.Text = _openFileDialog1.FileName;
+            if (_openFileDialog1.ShowDialog() == DialogResult.OK)
+                tbxInputFile.Text = _openFileDialog1.FileName;
         }
 
         private void btnGenereST_Click(object sender, EventArgs e)

@@ -320,8 +320,7 @@ namespace SFCtoST
             }
         }
         /// <summary>
-        /// IO becomes both if either side is both, and otherwise input, even when both sides were
-        /// output. The type becomes the widest one, in the order Double, Integer, Word, Boolean.
+        /// IO becomes Output if either side is Output (written), and otherwise Input. The type becomes the widest one, in the order Double, Integer, Word, Boolean.
         /// For example, (Word, input) and (Integer, both) give (Integer, both).
         /// </summary>
         private KeyValuePair<TypeEnum, IOEnum> PriorityType(KeyValuePair<TypeEnum, IOEnum> type1, KeyValuePair<TypeEnum, IOEnum> type2)

@@ -170,7 +170,7 @@ namespace SFCtoST
                 // Needs the owner resolved by Grafcet.SetOwner; without an owner the extra term is
                 // skipped.
                 if ((grafcet.TypeGrafcet == Grafcet.Type.enclosure || (grafcet.TypeGrafcet == Grafcet.Type.macro && TypeStep == TypeS.exit))
-                        && grafcet.owner != null)
+                        && grafcet.owner != null && grafcet.owner.lstTransitionSuivante.Count > 0)
                 {
                     r = St.AddPatenthesis(r);
                     r += " AND NOT ";
@@ -184,8 +184,9 @@ namespace SFCtoST
             if ((grafcet.TypeGrafcet == Grafcet.Type.enclosure && activation_link)
                 || (grafcet.TypeGrafcet == Grafcet.Type.macro && TypeStep == TypeS.entry))
             {
-                // An empty r means no preceding transition, so no OR separator is written.
-                if (!string.IsNullOrEmpty(r))
+                // An empty r means no preceding transition, and no owner no term, so no OR
+                // separator is written.
+                if (!string.IsNullOrEmpty(r) && grafcet.owner != null)
                 {
                     r += " OR ";
                 }
@@ -214,7 +215,7 @@ namespace SFCtoST
             if ((grafcet.TypeGrafcet == Grafcet.Type.enclosure || (grafcet.TypeGrafcet == Grafcet.Type.macro && TypeStep == TypeS.exit))
                 && grafcet.owner != null)
             {
-                if (!string.IsNullOrEmpty(r))
+                if (!string.IsNullOrEmpty(r) && grafcet.owner.lstTransitionSuivante.Count > 0)
                 {
                     r += " OR ";
                 }

@@ -248,7 +248,7 @@ namespace SFCtoST
                     dct = new Dictionary<int, int>();
                     foreach (KeyValuePair<int, int> pair in dctJump)
                     {
-                        dct.Add(pair.Value, pair.Key);
+                        dct[pair.Value] = pair.Key;
                     }
                 }
 
