@@ -97,6 +97,7 @@ public class SimulatorTests
         byte[] frame = new byte[] { 0, 1, 0, 0, 0, (byte)(pdu.Length + 1), 1 }.Concat(pdu).ToArray();
         stream.Write(frame, 0, frame.Length);
         byte[] answer = new byte[260];
+        WaitFor(() => stream.DataAvailable);
         int read = stream.Read(answer, 0, answer.Length);
         return answer.Skip(7).Take(read - 7).ToArray();
     }
@@ -132,8 +133,24 @@ public class SimulatorTests
                 WaitFor(() => Request(stream, 0x02, 0, 16, 0, 2).SequenceEqual(new byte[] { 0x02, 1, 0b00 }));
                 Assert.Equal(new byte[] { 0x04, 2, 0, 1 }, Request(stream, 0x04, 0, 5, 0, 1));
                 Assert.Equal(new byte[] { 0x87, 0x01 }, Request(stream, 0x07));
+
+                // Replies go to the client that asks, also while and after a later client is connected.
+                using (new TcpClient("127.0.0.1", port))
+                {
+                    WaitFor(() => simulation.Messages.Items.Cast<string>().Count(m => m.StartsWith(Language.CurrentLanguage.ToString(TextEnum.SimConectedClient))) == 2);
+                    Assert.Equal(new byte[] { 0x03, 2, 0, 9 }, Request(stream, 0x03, 0, 1, 0, 1));
+                }
+                WaitFor(() => simulation.Messages.Items.Cast<string>().Any(m => m.StartsWith(Language.CurrentLanguage.ToString(TextEnum.SimDisconectedClient))));
+                // Read/write multiple registers writes, then reads holding registers.
+                Assert.Equal(new byte[] { 0x17, 2, 0, 9 }, Request(stream, 0x17, 0, 1, 0, 1, 0, 3, 0, 1, 2, 0, 7));
+                // A frame shorter than its header says gets no answer.
+                stream.Write(new byte[] { 0, 1, 0, 0, 0, 6, 1, 0x03, 0, 1, 0 }, 0, 11);
+                Thread.Sleep(200);
+                Assert.Equal(new byte[] { 0x03, 2, 0, 9 }, Request(stream, 0x03, 0, 1, 0, 1));
+                // A 259-byte frame, the largest, is read whole: 123 registers are more than one write takes.
+                Assert.Equal(new byte[] { 0x90, 0x03 }, Request(stream, new byte[] { 0x10, 0, 1, 0, 123, 246 }.Concat(new byte[246]).ToArray()));
             }
-            WaitFor(() => simulation.Messages.Items.Cast<string>().Any(m => m.StartsWith(Language.CurrentLanguage.ToString(TextEnum.SimDisconectedClient))));
+            WaitFor(() => simulation.Messages.Items.Cast<string>().Count(m => m.StartsWith(Language.CurrentLanguage.ToString(TextEnum.SimDisconectedClient))) == 2);
             simulation.Connect.Checked = false;
             WaitFor(() => Shown(simulation, TextEnum.SimWStopPLC));
         }

@@ -83,7 +83,7 @@ namespace ModbusTCPIP
             List<byte> result = null;
 
             if (byteCount != values.Count)
-                return ExceptionProcess(function, Exception.SLAVE_DEVICE_FAILURE);
+                return ExceptionProcess(function, Exception.ILLEGAL_DATA_VALUE);
 
             switch (function)
             {
@@ -127,23 +127,23 @@ namespace ModbusTCPIP
         }
 
         /// <summary>
-        /// The write runs before its result is looked at, so registers may already have changed
-        /// even when the read part fails and an exception is returned.
+        /// The write runs first, so a read of the written registers returns the new values; they
+        /// may have changed even when the read part fails and an exception is returned.
         /// </summary>
         internal List<byte> ReadWrite(ushort readAdress, ushort readCount, ushort writeAdress, ushort writeCount, byte byteCount, List<byte> values)
         {
-            List<byte> read  = Read(ModbusFunctions.READ_INPUT_REGISTERS, readAdress, readCount);
             List<byte> write = Write(ModbusFunctions.WRITE_MULTIPLE_REGISTERS, writeAdress, writeCount, byteCount, values);
+            List<byte> read  = Read(ModbusFunctions.READ_OUTPUT_REGISTERS, readAdress, readCount);
 
             // Success on both sides: the read response is reused with its function code replaced
             // by READ_WRITE_REGISTERS.
-            if (read[0] == (byte)ModbusFunctions.READ_INPUT_REGISTERS && write[0] == (byte)ModbusFunctions.WRITE_MULTIPLE_REGISTERS)
+            if (read[0] == (byte)ModbusFunctions.READ_OUTPUT_REGISTERS && write[0] == (byte)ModbusFunctions.WRITE_MULTIPLE_REGISTERS)
             {
                 read[0] = (byte)ModbusFunctions.READ_WRITE_REGISTERS;
                 return read;
             }
 
-            else if (read[0] != (byte)ModbusFunctions.READ_INPUT_REGISTERS)
+            else if (read[0] != (byte)ModbusFunctions.READ_OUTPUT_REGISTERS)
             {
                 // A failed read already carries an exception code in byte 1; only the function
                 // byte is rewritten, to the combined code plus 0x80.
@@ -166,7 +166,7 @@ namespace ModbusTCPIP
             // Checks run in order and the first failing one decides the exception code, so a zero
             // count wins over a bad range.
             if (count == 0)
-                exception = Exception.ILLEGAL_FUNCTION;
+                exception = Exception.ILLEGAL_DATA_VALUE;
             else if (count > MAX_INPUTS_COILS_IN_READ)
                 exception = Exception.ILLEGAL_DATA_VALUE;
             else if (!Exist(InputCoils, adress, count))
@@ -190,7 +190,7 @@ namespace ModbusTCPIP
             Exception exception = Exception.NO_ERROR;
 
             if (count == 0)
-                exception = Exception.ILLEGAL_FUNCTION;
+                exception = Exception.ILLEGAL_DATA_VALUE;
             else if (count > MAX_INPUTS_COILS_IN_READ)
                 exception = Exception.ILLEGAL_DATA_VALUE;
             else if (!Exist(OutputCoils, adress, count))
@@ -212,7 +212,7 @@ namespace ModbusTCPIP
             Exception exception = Exception.NO_ERROR;
 
             if (count == 0)
-                exception = Exception.ILLEGAL_FUNCTION;
+                exception = Exception.ILLEGAL_DATA_VALUE;
             else if (count > MAX_INPUTS_REGISTERS_IN_READ)
                 exception = Exception.ILLEGAL_DATA_VALUE;
             else if (!Exist(InputRegisters, adress, count))
@@ -235,7 +235,7 @@ namespace ModbusTCPIP
             Exception exception = Exception.NO_ERROR;
 
             if(count==0)
-                exception = Exception.ILLEGAL_FUNCTION;
+                exception = Exception.ILLEGAL_DATA_VALUE;
             else if (count > MAX_INPUTS_REGISTERS_IN_READ)
                 exception = Exception.ILLEGAL_DATA_VALUE;
             else if (!Exist(OutputRegisters, adress, count))
@@ -309,7 +309,7 @@ namespace ModbusTCPIP
             Exception exception = Exception.NO_ERROR;
 
             if (count == 0)
-                exception = Exception.ILLEGAL_FUNCTION;
+                exception = Exception.ILLEGAL_DATA_VALUE;
             else if (count > MAX_OUTPUTS_COILS_IN_WRITE)
                 exception = Exception.ILLEGAL_DATA_VALUE;
             else if (values.Count < (count + 7) / 8)
@@ -334,7 +334,7 @@ namespace ModbusTCPIP
             Exception exception = Exception.NO_ERROR;
 
             if (count == 0)
-                exception = Exception.ILLEGAL_FUNCTION;
+                exception = Exception.ILLEGAL_DATA_VALUE;
             else if (count > MAX_OUTPUTS_REGISTERS_IN_WRITE)
                 exception = Exception.ILLEGAL_DATA_VALUE;
             else if (values.Count < count * 2)

@@ -22,7 +22,7 @@ namespace ModbusTCPIP
         //Slave номер нашего сервера
         private readonly byte SlaveID;
 
-        //IP адрес мастера; Сервер не может работать с разными мастерами одновременно
+        //IP адрес последнего подключившегося мастера; ответ уходит клиенту, отправившему запрос
         private IPEndPoint MasterIP;
 
         //Ссылка на класс Gateway, где хранится вся память
@@ -51,8 +51,8 @@ namespace ModbusTCPIP
         }
 
         /// <summary>
-        /// Only the most recently connected master is remembered, so replies always go to that
-        /// endpoint.
+        /// The most recently connected master is remembered; replies go to the client that sent
+        /// the request.
         /// </summary>
         private void MasterConnected(object sender, TCPClientConnectionEventArgs e)
         {
@@ -80,7 +80,7 @@ namespace ModbusTCPIP
                 // Byte 6 is the unit identifier and byte 7 the function code; the header passed on
                 // is bytes 0..6 and the PDU starts at 7.
                 if (buffer[6] == SlaveID)
-                    DataProcess((ModbusFunctions)buffer[7], buffer.GetRange(0, 7), buffer.GetRange(7, buffer.Count - 7));
+                    DataProcess(e.Client, (ModbusFunctions)buffer[7], buffer.GetRange(0, 7), buffer.GetRange(7, buffer.Count - 7));
 
                 else
                 {
@@ -98,11 +98,11 @@ namespace ModbusTCPIP
             }
 
             // Byte 5 is the low byte of the length field, which counts unit id plus PDU; extra
-            // trailing bytes beyond length + 6 are dropped.
+            // trailing bytes beyond length + 6 are dropped, a packet shorter than that is refused.
             if (data.Count > data[5] + 6) 
                 data = data.GetRange(0, data[5] + 6);
 
-            else if (data[5] < data.Count - 6)
+            else if (data[5] > data.Count - 6)
             {
                 ErrorModbus?.Invoke(this, new ModbusErrorEventArgs($"WRONG MESSAGE LENGTH", data));
                 return false;
@@ -121,10 +121,11 @@ namespace ModbusTCPIP
         /// Блок принятия решения передавать пакет по назначению (на чтение в Gateway) или ответить сразу
         /// Если Gateway отсутствует или в нем происходит ошибка формирует пакет с Exception
         /// </summary>
+        /// <param name="client">Клиент, отправивший пакет; ответ уходит ему</param>
         /// <param name="function">Modbus функция</param>
         /// <param name="header">Заголочек пакета, этот блок возвращается</param>
         /// <param name="data">Информация пакета, она передается в класс Gateway</param>
-        private void DataProcess(ModbusFunctions function, List<byte> header, List<byte> data)
+        private void DataProcess(TcpClient client, ModbusFunctions function, List<byte> header, List<byte> data)
         {
             // Starts as the function code alone so an exception reply can be built if the Gateway
             // is missing or the code is unknown.
@@ -179,7 +180,7 @@ namespace ModbusTCPIP
             }
 
             if(exception == Gateway.Exception.NO_ERROR)       
-                Write(header, message);
+                Write(client, header, message);
 
             else
             {
@@ -187,7 +188,7 @@ namespace ModbusTCPIP
                 // byte alone.
                 message[0] += 128;
                 message.Add((byte)exception);
-                Write(header, message);
+                Write(client, header, message);
             }
         }
 
@@ -197,14 +198,13 @@ namespace ModbusTCPIP
             return (ushort)((byte1 * 256) + byte2);
         }
 
-        private void Write(List<byte> header, List<byte> message)
+        private void Write(TcpClient client, List<byte> header, List<byte> message)
         {
             message.InsertRange(0, header);
             // Length field is recomputed: all bytes after the first six, i.e. unit id plus PDU.
             message[5] = (byte)(message.Count - 6);
 
-            // Fails with a null reference when no master is connected.
-            Write(MasterIP.ToString(), message);
+            Write(client, message);
         }
 
         //Список функций Modbus

@@ -69,8 +69,11 @@ namespace ModbusTCPIP
         public TcpClient GetClient(String endPoint)
         {
             // Returns null when no client is stored under this endpoint string.
-            if (dctClient.ContainsKey(endPoint))
-                return dctClient[endPoint];
+            lock (clients)
+            {
+                if (dctClient.ContainsKey(endPoint))
+                    return dctClient[endPoint];
+            }
             return null;
         }
         /// <summary>
@@ -82,8 +85,11 @@ namespace ModbusTCPIP
         {
             // Connection order is taken from the dictionary's enumeration order, for an index from
             // 0 to Count - 1. A negative index is not rejected here.
-            if (dctClient.Count > connexionOrder)
-                return dctClient.ElementAt(connexionOrder).Value;
+            lock (clients)
+            {
+                if (dctClient.Count > connexionOrder)
+                    return dctClient.ElementAt(connexionOrder).Value;
+            }
             return null;
         }
 
@@ -108,8 +114,11 @@ namespace ModbusTCPIP
             // otherwise it could stay blocked on the handle.
             WaitingStartingClient.Set();
             server.Stop();
-            foreach (TcpClient client in clients)
-                client.Close();
+            lock (clients)
+            {
+                foreach (TcpClient client in clients)
+                    client.Close();
+            }
         }
 
 
@@ -124,10 +133,13 @@ namespace ModbusTCPIP
             // Any write failure, such as a closed socket, is caught and reported as false.
             try
             {
-                if (dctClient.ContainsKey(iPEndPoint))
+                lock (clients)
                 {
-                    dctClient[iPEndPoint].GetStream().Write(data.ToArray(), 0, data.Count);
-                    return true;
+                    if (dctClient.ContainsKey(iPEndPoint))
+                    {
+                        dctClient[iPEndPoint].GetStream().Write(data.ToArray(), 0, data.Count);
+                        return true;
+                    }
                 }
             }
             catch { }
@@ -147,10 +159,13 @@ namespace ModbusTCPIP
             {
                 // Only clients this server accepted and still holds are written to; any other
                 // client returns false.
-                if (dctClient.ContainsValue(client))
+                lock (clients)
                 {
-                    client.GetStream().Write(data.ToArray(), 0, data.Count);
-                    return true;
+                    if (dctClient.ContainsValue(client))
+                    {
+                        client.GetStream().Write(data.ToArray(), 0, data.Count);
+                        return true;
+                    }
                 }
             }
             catch { }
@@ -189,7 +204,8 @@ namespace ModbusTCPIP
             {
                 //Get the client that connected
                 client = ((TcpListener)asyncResult.AsyncState).EndAcceptTcpClient(asyncResult);
-                clients.Add(client);
+                lock (clients)
+                    clients.Add(client);
 
                 // Get connexions infos
                 stream = client.GetStream();
@@ -198,7 +214,8 @@ namespace ModbusTCPIP
                 endPoint = (IPEndPoint)client.Client.RemoteEndPoint;
 
                 // Store client informations
-                dctClient.Add(endPoint.ToString(), client);
+                lock (clients)
+                    dctClient.Add(endPoint.ToString(), client);
 
                 // Raise the connexion event
                 ClientConnected?.Invoke(this, new TCPClientConnectionEventArgs(endPoint));
@@ -210,8 +227,9 @@ namespace ModbusTCPIP
                 //While client is connected
                 while (running && client.Connected)
                 {
-                    // Read to the end of the client's sock
-                    byte[] resultBuilder = new byte[256];
+                    // Read to the end of the client's sock; 260 bytes hold the largest Modbus TCP
+                    // frame
+                    byte[] resultBuilder = new byte[260];
                     int bytesRead = stream.Read(resultBuilder, 0, resultBuilder.Length);
                     // Zero bytes means the client closed its side; this leaves the loop and goes
                     // to the disconnect cleanup.
@@ -219,14 +237,14 @@ namespace ModbusTCPIP
                         break;
 
                     List<byte> result;
-                    // Only the bytes actually read are kept; with a 256-byte buffer and 10 bytes
+                    // Only the bytes actually read are kept; with a 260-byte buffer and 10 bytes
                     // read, Data holds 10 bytes.
                     result = result = resultBuilder.Take(bytesRead).ToList();
 
                     // Raise evvent
                     DataReceived?.Invoke(this, new TCPClientDataReceivedEventArgs(client, result));
-                    // Each read returns at most 256 bytes, so one message may arrive in several
-                    // events, or several messages in one.
+                    // Each read returns at most 260 bytes, one whole frame, but TCP may still
+                    // split a message across events or join several in one.
                     Thread.Sleep(1);
                 }
             }
@@ -243,7 +261,8 @@ namespace ModbusTCPIP
                 client?.Close();
                 // Runs even when the accept itself failed; client is then null and nothing is
                 // removed.
-                clients.Remove(client);
+                lock (clients)
+                    clients.Remove(client);
 
                 // raise disconnected event
                 if (endPoint != null)
@@ -251,7 +270,8 @@ namespace ModbusTCPIP
                     ClientDisconnected?.Invoke(this, new TCPClientConnectionEventArgs(endPoint));
                     // The connection event is raised before the key is removed, so a handler can
                     // still look the client up by its endpoint.
-                    dctClient.Remove(endPoint.ToString());
+                    lock (clients)
+                        dctClient.Remove(endPoint.ToString());
                 }
 
             }
