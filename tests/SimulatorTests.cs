@@ -168,11 +168,12 @@ public class SimulatorTests
     {
         Type.Variable a = new Type.Variable("a", Type.TypeEnum.TypeBool, Type.IOEnum.Memory);
         Type.Variable n = new Type.Variable("n", Type.TypeEnum.TypeInt, Type.IOEnum.Memory);
-        using (Simulation simulation = Program("a := b;\nIF a n := 1; END_IF;\nn := MUL(n,);\na := n;", a, n))
+        using (Simulation simulation = Program("a := b;\nIF a n := 1; END_IF;\nn := MUL(n,);\na := n;\nn := TRUE + 1;\nTON_1 (IN := z, PT := t#5ms, Q => a);", a, n))
         {
             Assert.False(simulation.CheckProgram());
             string[] messages = simulation.Messages.Items.Cast<string>().ToArray();
             Assert.Contains(messages, m => m.Contains(Language.CurrentLanguage.ToString(TextEnum.ErrUnknown_theTypeUnknown_NameUnknown, new List<string> { "The variable", "b" })));
+            Assert.Contains(messages, m => m.Contains(Language.CurrentLanguage.ToString(TextEnum.ErrUnknown_theTypeUnknown_NameUnknown, new List<string> { "The variable", "z" })));
             Assert.Contains(messages, m => m.Contains(Language.CurrentLanguage.ToString(TextEnum.SimErrThen)));
             Assert.Contains(messages, m => m.Contains(Language.CurrentLanguage.ToString(TextEnum.GenSFCErrFormat)));
             Assert.Contains(messages, m => m.Contains("(required type"));
@@ -225,20 +226,31 @@ public class SimulatorTests
             cycle();
             Assert.Equal(false, Value(simulation, "q"));
         }
+        // 70 s are more milliseconds than a preset holds.
+        using (Simulation simulation = Program("TON_0 (IN := a, PT := t#70s, Q => q);",
+            new Type.Variable("a", Type.TypeEnum.TypeBool, Type.IOEnum.Input), new Type.Variable("q", Type.TypeEnum.TypeBool, Type.IOEnum.Output)))
+        {
+            Assert.False(simulation.CompileProgram());
+            Assert.Contains(simulation.Messages.Items.Cast<string>(), m => m.Contains(Language.CurrentLanguage.ToString(TextEnum.SimErrTimer)));
+        }
     }
 
     [Fact]
     public void ComparisonsAndArithmetic()
     {
-        using (Simulation simulation = Program("n := MUL(x, 3) - DIV(x, 4);\nm := x + 1;\nc := (x > 4) AND [x <= 10];\nd := x <> 10;",
+        // Decimal literals take a dot, also where the culture's separator is a comma.
+        System.Globalization.CultureInfo culture = Thread.CurrentThread.CurrentCulture;
+        Thread.CurrentThread.CurrentCulture = new System.Globalization.CultureInfo("fr-FR");
+        using (Simulation simulation = Program("n := MUL(x, 3) - DIV(x, 4);\nm := x + 1;\ne := x + 0.5;\nc := (x > 4) AND [x <= 10];\nd := x <> 10;",
             new Type.Variable("x", Type.TypeEnum.TypeInt, Type.IOEnum.Input), new Type.Variable("n", Type.TypeEnum.TypeDouble, Type.IOEnum.Output),
             new Type.Variable("m", Type.TypeEnum.TypeInt, Type.IOEnum.Output), new Type.Variable("c", Type.TypeEnum.TypeBool, Type.IOEnum.Output),
-            new Type.Variable("d", Type.TypeEnum.TypeBool, Type.IOEnum.Output)))
+            new Type.Variable("d", Type.TypeEnum.TypeBool, Type.IOEnum.Output), new Type.Variable("e", Type.TypeEnum.TypeDouble, Type.IOEnum.Output)))
         {
             System.Action cycle = Compiled(simulation);
             simulation.Variables["x"].Value = 10;
             cycle();
             Assert.Equal(27.5, Value(simulation, "n"));
+            Assert.Equal(10.5, Value(simulation, "e"));
             Assert.Equal(11, Value(simulation, "m"));
             Assert.Equal(true, Value(simulation, "c"));
             Assert.Equal(false, Value(simulation, "d"));
@@ -247,5 +259,6 @@ public class SimulatorTests
             Assert.Equal(false, Value(simulation, "c"));
             Assert.Equal(true, Value(simulation, "d"));
         }
+        Thread.CurrentThread.CurrentCulture = culture;
     }
 }

@@ -422,7 +422,8 @@ namespace PlcSimulator
 
         // A timer needs exactly three named arguments in the fixed order IN, PT, Q. Each argument
         // is a pair whose index 0 is the name and index 1 is the bound value. Only the bound
-        // values are kept, in that same order, for Compile.
+        // values are kept, in that same order, for Compile: IN and Q checked as Booleans, PT as a
+        // time when it names a variable.
         case OperatorEnum.ton:
           if (!((KeyValuePair<OperatorEnum, object>)equation.Value).Key.Equals(OperatorEnum.comma))
             throw new SimFormatException(this.equation, Language.CurrentLanguage.ToString(TextEnum.SimErrTimer));
@@ -437,31 +438,31 @@ namespace PlcSimulator
           if (((List<KeyValuePair<OperatorEnum, object>>)variable.Value)[0].Key != OperatorEnum.input)
             throw new SimFormatException(this.equation, Language.CurrentLanguage.ToString(TextEnum.GenSFCErrFormat));
           variable = ((List<KeyValuePair<OperatorEnum, object>>)variable.Value)[1];
-          lequations.Add(variable);
+          lequations.Add(Check(variable, TypeEnum.TypeBool));
 
           variable = ((List<KeyValuePair<OperatorEnum, object>>)
                       ((KeyValuePair<OperatorEnum, object>)equation.Value).Value)[1];
           if (((List<KeyValuePair<OperatorEnum, object>>)variable.Value)[0].Key != OperatorEnum.timeInput)
             throw new SimFormatException(this.equation, Language.CurrentLanguage.ToString(TextEnum.GenSFCErrFormat));
           variable = ((List<KeyValuePair<OperatorEnum, object>>)variable.Value)[1];
-          lequations.Add(variable);
+          lequations.Add(variable.Key.Equals(OperatorEnum.variable) ? Check(variable, TypeEnum.TypeTime) : variable);
 
           variable = ((List<KeyValuePair<OperatorEnum, object>>)
                       ((KeyValuePair<OperatorEnum, object>)equation.Value).Value)[2];
           if (((List<KeyValuePair<OperatorEnum, object>>)variable.Value)[0].Key != OperatorEnum.output)
             throw new SimFormatException(this.equation, Language.CurrentLanguage.ToString(TextEnum.GenSFCErrFormat));
           variable = ((List<KeyValuePair<OperatorEnum, object>>)variable.Value)[1];
-          lequations.Add(variable);
+          lequations.Add(Check(variable, TypeEnum.TypeBool));
 
           return new KeyValuePair<OperatorEnum, object>(equation.Key, lequations);
 
-        // Numeric literals arrive as text and are converted here. Convert uses the current
-        // culture, so the decimal separator follows the machine's settings.
+        // Numeric literals arrive as text and are converted here. A decimal literal is read with
+        // the invariant culture, so its separator is the dot on every machine.
         case OperatorEnum.doubleNumber:
           currentType = TypeEnum.TypeDouble;
           if (!TypeCompatibility(type, currentType))
             return new KeyValuePair<OperatorEnum, object>(equation.Key,
-                                                          Convert.ToDouble((string)equation.Value));
+                                                          Convert.ToDouble((string)equation.Value, System.Globalization.CultureInfo.InvariantCulture));
           break;
 
         case OperatorEnum.intNumber:
@@ -473,7 +474,8 @@ namespace PlcSimulator
 
         // In a boolean context, "0" gives false and "1" gives true. "true" in any letter case also
         // gives true, and every other text gives false. A value that is already a bool passes
-        // through unchanged.
+        // through unchanged. In a numeric context only a digit text gives a number; TRUE or FALSE
+        // is a type error.
         case OperatorEnum.booleanNumber:
           if (type == TypeEnum.TypeBool)
           {
@@ -492,9 +494,10 @@ namespace PlcSimulator
             }
               
           }
+          else if (int.TryParse(equation.Value as string, out int booleanValue))
+            return new KeyValuePair<OperatorEnum, object>(OperatorEnum.intNumber, booleanValue);
           else
-            return new KeyValuePair<OperatorEnum, object>(OperatorEnum.intNumber,
-                                                        Convert.ToInt32((string)equation.Value));
+            currentType = TypeEnum.TypeBool;
           break;
 
         case OperatorEnum.variable:
@@ -566,6 +569,8 @@ namespace PlcSimulator
 
           case OperatorEnum.ifFunc:
             return "IF " + ToString(((KeyValuePair<OperatorEnum, object>)equation.Value)) + " END_IF";
+          case OperatorEnum.then:
+            return ToString((List<KeyValuePair<OperatorEnum, object>>)equation.Value, " THEN ");
 
           case OperatorEnum.equal:
             return ToString((List<KeyValuePair<OperatorEnum, object>>)equation.Value, " = ");
@@ -624,7 +629,7 @@ namespace PlcSimulator
           case OperatorEnum.booleanNumber: return (string)equation.Value;
 
           case OperatorEnum.variable:
-            if (equation.Value.GetType().Equals(typeof(Variable)))
+            if (equation.Value is Variable)
               return ((Variable)equation.Value).Name;
             else if (equation.Value.GetType().Equals(typeof(string)))
               return (string)equation.Value;
@@ -899,10 +904,10 @@ namespace PlcSimulator
               }
               else if (((string)pair.Value).EndsWith("s"))
               {
-                t = (ushort)(Convert.ToUInt16(((string)pair.Value).Replace("t#", "").Replace("s", "")) * 1000);
+                t = Convert.ToUInt16(Convert.ToUInt16(((string)pair.Value).Replace("t#", "").Replace("s", "")) * 1000);
               }
             }
-            catch (OverflowException) { }
+            catch (OverflowException) { throw new SimFormatException(this.equation, Language.CurrentLanguage.ToString(TextEnum.SimErrTimer)); }
 
             Constant<ushort> uintTime = new Constant<ushort>(t);
             // Leaf operators subscribe to this equation so that Update can reach every constant

@@ -354,9 +354,10 @@ namespace PlcSimulator
             {
                 previousState = (from input in Inputs
                                  select input).First().Value;
-                // Thread.Abort stops a pending delay so a late wake-up cannot set Value after the
-                // input has dropped.
+                // Thread.Abort stops a pending delay and Join waits for it, so a late wake-up cannot
+                // set Value after the input has dropped.
                 Timer.Abort();
+                Timer.Join();
                 Value = false;
             }
             previousState = (from input in Inputs

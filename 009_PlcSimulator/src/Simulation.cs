@@ -194,7 +194,7 @@ namespace PlcSimulator
             }
             catch (Exception e)
             {
-                Message(e.Message);
+                Message(e is SimErrorEquationException error ? error.Message : e.Message);
             }
             return compiled;
         }

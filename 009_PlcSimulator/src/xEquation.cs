@@ -19,14 +19,18 @@ namespace PlcSimulator
 
         private HashSet<IObserver<object>> observers;
 
+        // The program's variables, which the names of the line and of an IF body refer to.
+        private readonly Dictionary<string, Variable> variables;
+
         /// <summary>
-        /// The tree is checked with no expected type. Check yields a null value for a comment-only
+        /// The names are resolved, then the tree is checked with no expected type. Check yields a null value for a comment-only
         /// or empty line, and such a line is refused here rather than kept as an empty equation.
         /// </summary>
-        internal xEquation(string expression) : base(expression)
+        internal xEquation(string expression, Dictionary<string, Variable> variables) : base(expression)
         {
             Sequence = null;
-            this._equationExp = Check(Parse(expression), TypeEnum.TypeNull);
+            this.variables = variables;
+            this._equationExp = Check(SetReferences(variables, Parse(expression)), TypeEnum.TypeNull);
             // A Block whose checked contents did not reduce to exactly one element comes back as
             // EOF with a null value, so it ends up here as well.
             if (((KeyValuePair<OperatorEnum, object>)this.EquationExp).Value == null) throw new SimNullEquationException();
@@ -57,6 +61,7 @@ namespace PlcSimulator
             parser.AddSeparator(OperatorEnum.lessThan, "<");
             parser.AddSeparator(OperatorEnum.greaterThan, ">");
             parser.AddSeparator(OperatorEnum.assignment, ":=");
+            parser.AddSeparator(OperatorEnum.comma, ",");
             parser.AddSeparator(OperatorEnum.endLine, ";");
             parser.AddSeparator(OperatorEnum.then, "THEN");
 
@@ -220,9 +225,9 @@ namespace PlcSimulator
                 // A timer still holding raw text has it parsed here. Only the part between the
                 // first "(" and the last ")" is kept, for example "TON_(IN := a, PT := t#5s, Q :=
                 // b)" gives "IN := a, PT := t#5s, Q := b".
-                if (((KeyValuePair<Equation.OperatorEnum, object>)equation.Value).Value.GetType().Equals(typeof(string)))
+                if (((KeyValuePair<OperatorEnum, object>)equation.Value).Value.GetType().Equals(typeof(string)))
                 {
-                    string parameters = (string)((KeyValuePair<Equation.OperatorEnum, object>)equation.Value).Value;
+                    string parameters = (string)((KeyValuePair<OperatorEnum, object>)equation.Value).Value;
                     int s = parameters.IndexOf("(");
                     int e = parameters.LastIndexOf(")");
                     parameters = parameters.Substring(s + 1, (e - s) - 1);
@@ -335,9 +340,11 @@ namespace PlcSimulator
                 case OperatorEnum.ifFunc:
                     KeyValuePair<OperatorEnum, object> then = (KeyValuePair<OperatorEnum, object>)equation.Value;
                     then.Key.Equals(OperatorEnum.then);
-                    // Only the first element after THEN, the condition, is kept and checked as
-                    // boolean. The rest of the IF body is not carried into the checked tree.
+                    // Only the first element, the condition, is kept and checked as boolean. The
+                    // body, the text between THEN and END_IF, becomes the Sequence of the IF block.
                     pos = ((List<KeyValuePair<OperatorEnum, object>>)then.Value)[0];
+                    int body = _expression.IndexOf("THEN") + 4;
+                    Sequence = Equation.SetSequence(Equation.SetReferences(variables, Equation.Parse(_expression.Substring(body, _expression.LastIndexOf("END_IF") - body))));
                     return new KeyValuePair<OperatorEnum, object>(equation.Key, Check(pos, TypeEnum.TypeBool));
 
                 case OperatorEnum.equal:
@@ -391,11 +398,14 @@ namespace PlcSimulator
                         return new KeyValuePair<OperatorEnum, object>(equation.Key, Check((List<KeyValuePair<OperatorEnum, object>>)equation.Value, var1));
                     }
                     break;
-                // MUL( and DIV( set a type but return nothing here, so they reach the throw at the
-                // end of Check.
+                // The value of MUL( and DIV( is a comma node; its arguments are checked as numbers.
                 case OperatorEnum.mul:
                 case OperatorEnum.div:
                     var1 = TypeEnum.TypeDouble;
+                    if (!TypeCompatibility(type, var1))
+                    {
+                        return new KeyValuePair<OperatorEnum, object>(equation.Key, Check((List<KeyValuePair<OperatorEnum, object>>)((KeyValuePair<OperatorEnum, object>)equation.Value).Value, var1));
+                    }
                     break;
 
                 case OperatorEnum.parenthesis:
@@ -755,11 +765,12 @@ namespace PlcSimulator
                     // first operand goes to the Addition directly.
                     Operator<double> operationSubSub = new Subtraction();
                     Operator<double> operationSubAdd = new Addition();
+                    int sub_index = 0;
                     foreach (KeyValuePair<OperatorEnum, object> sub_operand in sub_list)
                     {
-                        // The first operand is picked out by value equality with the first list
-                        // entry.
-                        if (sub_operand.Equals(sub_list.First()))
+                        // The first operand is picked out by its position, since a later operand
+                        // may equal it.
+                        if (sub_index++ == 0)
                         {
                             operationSubAdd.AddInput((Operator<double>)Compile(sub_operand));
                         }
@@ -786,9 +797,10 @@ namespace PlcSimulator
                     // that Multiplication.
                     Operator<double> operationDivDiv = new Division();
                     Operator<double> operationDivMul = new Multiplication();
+                    int div_index = 0;
                     foreach (KeyValuePair<OperatorEnum, object> div_operand in div_list)
                     {
-                        if (div_operand.Equals(div_list.First()))
+                        if (div_index++ == 0)
                         {
                             operationDivMul.AddInput((Operator<double>)Compile(div_operand));
                         }
@@ -834,11 +846,12 @@ namespace PlcSimulator
                             }
                             else if (((string)PT.Value).EndsWith("s"))
                             {
-                                time = (ushort)(Convert.ToUInt16(((string)PT.Value).Replace("t#", "").Replace("s", "")) * 1000);
+                                time = Convert.ToUInt16(Convert.ToUInt16(((string)PT.Value).Replace("t#", "").Replace("s", "")) * 1000);
                             }
                         }
                         catch (OverflowException)
                         {
+                            throw new SimFormatException(_expression, Language.CurrentLanguage.ToString(TextEnum.SimErrTimer));
                         }
                         // A literal preset becomes a constant block subscribed to this equation. A
                         // variable preset is fed through an input block that listens to both the
