@@ -226,12 +226,19 @@ public class SimulatorTests
             cycle();
             Assert.Equal(false, Value(simulation, "q"));
         }
-        // 70 s are more milliseconds than a preset holds.
+        // 70 s are more milliseconds than a preset holds, written in the code or typed in the table.
         using (Simulation simulation = Program("TON_0 (IN := a, PT := t#70s, Q => q);",
-            new Type.Variable("a", Type.TypeEnum.TypeBool, Type.IOEnum.Input), new Type.Variable("q", Type.TypeEnum.TypeBool, Type.IOEnum.Output)))
+            new Type.Variable("a", Type.TypeEnum.TypeBool, Type.IOEnum.Input), new Type.Variable("q", Type.TypeEnum.TypeBool, Type.IOEnum.Output),
+            new Type.Variable("p", Type.TypeEnum.TypeTime, Type.IOEnum.Memory)))
         {
             Assert.False(simulation.CompileProgram());
             Assert.Contains(simulation.Messages.Items.Cast<string>(), m => m.Contains(Language.CurrentLanguage.ToString(TextEnum.SimErrTimer)));
+            DataGridViewRow preset = simulation.Table.Rows.Cast<DataGridViewRow>().First(r => (string)r.Cells[0].Value == "p");
+            preset.Cells[4].Value = "t#5s";
+            preset.Cells[5].Value = true;
+            preset.Cells[4].Value = "t#70s";
+            preset.Cells[5].Value = false;
+            Assert.Equal((ushort)5000, Value(simulation, "p"));
         }
     }
 

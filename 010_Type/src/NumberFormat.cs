@@ -354,7 +354,7 @@ namespace Type
                 {
                     value = value.Substring(2, value.Length - 3);
                     // Seconds become milliseconds: "t#2s" gives 2000.
-                    return Convert.ToInt32(ushort.Parse(value) * 1000);
+                    return Convert.ToInt32(Convert.ToUInt16(ushort.Parse(value) * 1000));
                 }
             }
             catch { }
