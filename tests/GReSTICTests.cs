@@ -150,6 +150,26 @@ public class GReSTICTests : IDisposable
             Assert.Contains("Factory I/O : 2.5.2", items);
             Assert.Contains(items, i => i.EndsWith("CODESYS 3.5.17.1"));
         }
+        // A machine without the uninstall list still opens the dialog.
+        const string path = @"SOFTWARE\Wow6432Node\Microsoft\Windows\CurrentVersion\Uninstall";
+        Dictionary<string, string[]> entries;
+        using (Microsoft.Win32.RegistryKey uninstall = Microsoft.Win32.Registry.LocalMachine.OpenSubKey(path))
+            entries = uninstall.GetSubKeyNames().ToDictionary(n => n, n => { using (Microsoft.Win32.RegistryKey entry = uninstall.OpenSubKey(n)) return new[] { (string)entry.GetValue("DisplayName"), (string)entry.GetValue("DisplayVersion") }; });
+        Microsoft.Win32.Registry.LocalMachine.DeleteSubKeyTree(path);
+        try
+        {
+            using (GReSTIC.Version version = new GReSTIC.Version())
+                Assert.DoesNotContain("Factory I/O : 2.5.2", version.Controls.OfType<ComboBox>().SelectMany(c => c.Items.Cast<string>()));
+        }
+        finally
+        {
+            foreach (KeyValuePair<string, string[]> entry in entries)
+                using (Microsoft.Win32.RegistryKey key = Microsoft.Win32.Registry.LocalMachine.CreateSubKey(path + @"\" + entry.Key))
+                {
+                    key.SetValue("DisplayName", entry.Value[0]);
+                    key.SetValue("DisplayVersion", entry.Value[1]);
+                }
+        }
     }
 
     [Fact]

@@ -84,7 +84,11 @@ namespace GReSTIC
             // On 64-bit Windows this view holds only 32-bit programs' entries, so 64-bit installs
             // registered outside it are not seen.
             string uninstallKey = @"SOFTWARE\Wow6432Node\Microsoft\Windows\CurrentVersion\Uninstall";
-            string[] subkeys = rk.OpenSubKey(uninstallKey).GetSubKeyNames();
+            // A machine without this view lists nothing.
+            RegistryKey uninstall = rk.OpenSubKey(uninstallKey);
+            if (uninstall == null) return list;
+            string[] subkeys = uninstall.GetSubKeyNames();
+            uninstall.Close();
 
             for (int i = 0; i < subkeys.Length; i++)
             {
@@ -96,11 +100,13 @@ namespace GReSTIC
                 if (DisplayName == nameToApp)
                 {
                     string DisplayVersion = (string)sk.GetValue("DisplayVersion");
+                    sk.Close();
                     list = DisplayName + " : " + DisplayVersion;
                     // The first matching subkey wins; enumeration order decides between
                     // duplicates.
                     break;
                 }
+                sk.Close();
             }
 
             return list;
