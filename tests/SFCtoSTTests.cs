@@ -136,4 +136,16 @@ public class SFCtoSTTests
         string st = Convert("<step name=\"X9\" type=\"initialEnclosing\"></step></sequence></grafcet><grafcet name=\"G2\" type=\"enclosure\" owner=\"X9\"><sequence id=\"2\">" + string.Format(Loop, "", "a"));
         Assert.Contains("X2 := (FTX1 OR X2 AND NOT FTX2) AND NOT init;", st);
     }
+
+    [Fact]
+    public void BranchesJumpingBackToOneSequence()
+    {
+        // X1 leads through an empty sequence to a divergence whose two branches jump back to X1.
+        // A chart that fails to link opens a message box, so the result is awaited on a thread.
+        System.Threading.Tasks.Task<string> st = System.Threading.Tasks.Task.Run(() => Convert("<step name=\"X1\" type=\"initial\"></step></sequence><sequence id=\"5\"></sequence><jump seqid_from=\"1\" seqid_to=\"5\" />"
+            + "<hlink type=\"div or\" seqid=\"5\"><b seqid=\"2\" /><b seqid=\"3\" /></hlink><sequence id=\"2\"><transition><condition>a</condition></transition><step name=\"X2\" type=\"normal\"></step><transition><condition>b</condition></transition></sequence><jump seqid_from=\"2\" seqid_to=\"1\" />"
+            + "<sequence id=\"3\"><transition><condition>c</condition></transition><step name=\"X3\" type=\"normal\"></step><transition><condition>d</condition></transition></sequence><jump seqid_from=\"3\" seqid_to=\"1\" /><sequence id=\"4\">"));
+        Assert.True(st.Wait(10000), "timed out");
+        Assert.Contains("X1 := FTX2 OR FTX3 OR X1 AND NOT (FT1 OR FT2) OR init;", st.Result);
+    }
 }
