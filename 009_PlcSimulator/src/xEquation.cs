@@ -23,8 +23,9 @@ namespace PlcSimulator
         private readonly Dictionary<string, Variable> variables;
 
         /// <summary>
-        /// The names are resolved, then the tree is checked with no expected type. Check yields a null value for a comment-only
-        /// or empty line, and such a line is refused here rather than kept as an empty equation.
+        /// The names are resolved, then the tree is checked with no expected type. Check yields a
+        /// null value for a comment-only or empty line, and such a line is refused here rather
+        /// than kept as an empty equation.
         /// </summary>
         internal xEquation(string expression, Dictionary<string, Variable> variables) : base(expression)
         {
