@@ -7,9 +7,9 @@ public class ParserTests
 {
     private enum C { text, and, or, assign, less, lessEq, semicolon, paren, mul, ifBlock, then, not, ton, boolean, integer, timer, time }
 
-    private static Parser1<C> Grammar()
+    private static Parser<C> Grammar()
     {
-        Parser1<C> parser = new Parser1<C>(C.text);
+        Parser<C> parser = new Parser<C>(C.text);
         parser.AddSeparator(C.less, "<");
         parser.AddSeparator(C.lessEq, "<=");
         parser.AddSeparator(C.and, " AND ");
@@ -109,9 +109,9 @@ public class ParserTests
     public void CategoriesAreFoundAtEveryDepthOrOnlyFirst()
     {
         KeyValuePair<C, object> tree = Grammar().Parse("a := b; IF c THEN d := e; END_IF; f := g");
-        Assert.Equal(new HashSet<object> { "a", "b", "c", "d", "e", "f", "g" }, Parser1<C>.GetCategory(C.text, tree));
-        Assert.Equal(2, Parser1<C>.GetCategory(C.semicolon, tree).Count);
-        HashSet<object> firsts = Parser1<C>.GetFirstsCategory(C.semicolon, tree);
+        Assert.Equal(new HashSet<object> { "a", "b", "c", "d", "e", "f", "g" }, Parser<C>.GetCategory(C.text, tree));
+        Assert.Equal(2, Parser<C>.GetCategory(C.semicolon, tree).Count);
+        HashSet<object> firsts = Parser<C>.GetFirstsCategory(C.semicolon, tree);
         Assert.Single(firsts);
         Assert.Equal(3, ((List<KeyValuePair<C, object>>)new List<object>(firsts)[0]).Count);
     }

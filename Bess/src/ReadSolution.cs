@@ -23,11 +23,11 @@ namespace Bess
             Parse(solution);
 
             //recolecta todos los símbolos
-            var symbols = Parser1<OperatorEnum>.GetCategory(OperatorEnum.SYMBOLS, parseFile);
+            var symbols = Parser<OperatorEnum>.GetCategory(OperatorEnum.SYMBOLS, parseFile);
 
             foreach (KeyValuePair<OperatorEnum, object> symbol in symbols) //evalua cada símbolo del bloque
             {
-                var symbolLine = Parser1<OperatorEnum>.GetCategory(OperatorEnum.endLine, symbol);
+                var symbolLine = Parser<OperatorEnum>.GetCategory(OperatorEnum.endLine, symbol);
                 foreach (var line in symbolLine) // estudia la línea del símbolo
                 {
                     // Only the first token of each symbol line is examined.
@@ -74,7 +74,7 @@ namespace Bess
                     }
                 }
             }
-            var assignations = Parser1<OperatorEnum>.GetCategory(OperatorEnum.assignment, parseFile);
+            var assignations = Parser<OperatorEnum>.GetCategory(OperatorEnum.assignment, parseFile);
             //--------------------------
             foreach (List<KeyValuePair<OperatorEnum, object>> assignation in assignations)
             {
@@ -140,7 +140,7 @@ namespace Bess
         //--------------------------------------------------------------
         private void Parse(string solution)
         {
-            Parser1<OperatorEnum> parser = new Parser1<OperatorEnum>(OperatorEnum.other);
+            Parser<OperatorEnum> parser = new Parser<OperatorEnum>(OperatorEnum.other);
 
             parser.AddSeparator(OperatorEnum.assignment, ":=");
             parser.AddSeparator(OperatorEnum.endLine, ";");

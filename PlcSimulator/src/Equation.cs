@@ -81,7 +81,7 @@ namespace PlcSimulator
     /// </summary>
     internal static KeyValuePair<OperatorEnum, object> Parse(string code)
     {
-      Parser1<OperatorEnum> parser = new Parser1<OperatorEnum>(OperatorEnum.variable);
+      Parser<OperatorEnum> parser = new Parser<OperatorEnum>(OperatorEnum.variable);
       parser.AddSeparator(OperatorEnum.xor, " XOR ");
       parser.AddSeparator(OperatorEnum.xnor, " XNOR ");
       parser.AddSeparator(OperatorEnum.and, " AND ");
@@ -141,7 +141,7 @@ namespace PlcSimulator
       // Each element of the returned set is a list of statements. When the code holds no
       // end-of-line separator, the whole node is wrapped as a one-statement list so that the loops
       // below still run once.
-      HashSet<object> STs = Parser1<OperatorEnum>.GetFirstsCategory(OperatorEnum.endLine, code);
+      HashSet<object> STs = Parser<OperatorEnum>.GetFirstsCategory(OperatorEnum.endLine, code);
       if (STs.Count == 0)
         STs.Add(new List<KeyValuePair<OperatorEnum, object>>() { code });
 
@@ -202,7 +202,7 @@ namespace PlcSimulator
           int parenthesis = text.IndexOf("(");
           int lastParenthesis = text.LastIndexOf(")");
           text = text.Substring(parenthesis + 1, lastParenthesis - parenthesis - 1);
-          Parser1<OperatorEnum> parser = new Parser1<OperatorEnum>(OperatorEnum.variable);
+          Parser<OperatorEnum> parser = new Parser<OperatorEnum>(OperatorEnum.variable);
           parser.AddSeparator(OperatorEnum.affectation, "=>");
           parser.AddSeparator(OperatorEnum.assignment, ":=");
           parser.AddSeparator(OperatorEnum.comma, ",");

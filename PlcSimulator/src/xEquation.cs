@@ -44,7 +44,7 @@ namespace PlcSimulator
         /// </summary>
         protected override KeyValuePair<OperatorEnum, object> Parse(string expression)
         {
-            Parser1<OperatorEnum> parser = new Parser1<OperatorEnum>(OperatorEnum.variable);
+            Parser<OperatorEnum> parser = new Parser<OperatorEnum>(OperatorEnum.variable);
 
             // Separators
             parser.AddSeparator(OperatorEnum.xor, " XOR ");
@@ -232,7 +232,7 @@ namespace PlcSimulator
                     int s = parameters.IndexOf("(");
                     int e = parameters.LastIndexOf(")");
                     parameters = parameters.Substring(s + 1, (e - s) - 1);
-                    Parser1<OperatorEnum> parser = new Parser1<OperatorEnum>(OperatorEnum.variable);
+                    Parser<OperatorEnum> parser = new Parser<OperatorEnum>(OperatorEnum.variable);
                     parser.AddSeparator(OperatorEnum.affectation, "=>");
                     parser.AddSeparator(OperatorEnum.assignment, ":=");
                     parser.AddSeparator(OperatorEnum.comma, ",");

@@ -28,7 +28,7 @@ namespace SFCtoST
         {
             // Unmatched text falls back to OperatorEnum.variable, so any token that is not an
             // operator, framing, function or literal is treated as a variable name.
-            Parser1<OperatorEnum> Message = new Parser1<OperatorEnum>(OperatorEnum.variable);
+            Parser<OperatorEnum> Message = new Parser<OperatorEnum>(OperatorEnum.variable);
 
             // Word operators carry surrounding spaces so they only match as separate words, never
             // inside a name such as "band".
@@ -269,7 +269,7 @@ namespace SFCtoST
                     // separators, so the whole text comes back as a single Variable node.
                     if (type != TypeEnum.TypeBool)
                     {
-                        Parser1<OperatorEnum> Temporisations = new Parser1<OperatorEnum>(OperatorEnum.variable);
+                        Parser<OperatorEnum> Temporisations = new Parser<OperatorEnum>(OperatorEnum.variable);
 
                         equation = Temporisations.Parse((string)equation.Value);
                         return EquationToString(equation, type, oVariables);
@@ -342,7 +342,7 @@ namespace SFCtoST
         internal Dictionary<string, IOVariables> GetInputs()
         {
             // définit la partie droite de l'affectation si elle existe sinon, toute l'équation.
-            HashSet<Object> outEqAffect = ParserClass.Parser1<OperatorEnum>.GetCategory<OperatorEnum>(OperatorEnum.assignment, EquationExp);
+            HashSet<Object> outEqAffect = ParserClass.Parser<OperatorEnum>.GetCategory<OperatorEnum>(OperatorEnum.assignment, EquationExp);
             // When there is an assignment, only its right-hand side is searched for inputs;
             // otherwise the whole equation is searched.
             KeyValuePair<OperatorEnum, Object> expAffect;
@@ -356,15 +356,15 @@ namespace SFCtoST
             // Variables inside square brackets are added first and typed Integer. Because later
             // additions skip existing keys, a name that also appears outside the brackets stays
             // Integer.
-            HashSet<Object> outEqParent = ParserClass.Parser1<OperatorEnum>.GetCategory<OperatorEnum>(OperatorEnum.brackets, expAffect);
+            HashSet<Object> outEqParent = ParserClass.Parser<OperatorEnum>.GetCategory<OperatorEnum>(OperatorEnum.brackets, expAffect);
             foreach (Object expParent in outEqParent)
             {
-                outDummy = ParserClass.Parser1<string>.GetCategory<OperatorEnum>(OperatorEnum.variable, new KeyValuePair<OperatorEnum, Object>(OperatorEnum.brackets, expParent));
+                outDummy = ParserClass.Parser<string>.GetCategory<OperatorEnum>(OperatorEnum.variable, new KeyValuePair<OperatorEnum, Object>(OperatorEnum.brackets, expParent));
                 foreach (string variable in outDummy) { if (!inputs.ContainsKey(variable)) { inputs.Add(variable, new IOVariables(variable, TypeEnum.TypeInt, IOEnum.Input)); } }
             }
 
             // récupère les variables sur le premier niveau de parsage -> ie <> entre parenthèse
-            outDummy = ParserClass.Parser1<OperatorEnum>.GetCategory<OperatorEnum>(OperatorEnum.variable, expAffect);
+            outDummy = ParserClass.Parser<OperatorEnum>.GetCategory<OperatorEnum>(OperatorEnum.variable, expAffect);
             // Names not already found inside brackets are typed Boolean.
             foreach (string variable in outDummy) { if (!inputs.ContainsKey(variable)) { inputs.Add(variable, new IOVariables(variable, TypeEnum.TypeBool, IOEnum.Input)); } }
 
@@ -377,7 +377,7 @@ namespace SFCtoST
         /// <returns>Lun IOVariable</returns>
         internal IOVariables GetOutput()
         {
-            HashSet<Object> outEqAffect = ParserClass.Parser1<OperatorEnum>.GetCategory<OperatorEnum>(OperatorEnum.assignment, EquationExp);
+            HashSet<Object> outEqAffect = ParserClass.Parser<OperatorEnum>.GetCategory<OperatorEnum>(OperatorEnum.assignment, EquationExp);
             // Without an assignment, the equation must name exactly one variable, which then
             // serves as the output; zero or several names raise a format error.
             if (outEqAffect.Count == 0)
@@ -407,7 +407,7 @@ namespace SFCtoST
         {
             Dictionary<string, PTimer> temporisations = new Dictionary<string, PTimer>();
 
-            HashSet<Object> outTimers = ParserClass.Parser1<OperatorEnum>.GetCategory<OperatorEnum>(OperatorEnum.timer, EquationExp);
+            HashSet<Object> outTimers = ParserClass.Parser<OperatorEnum>.GetCategory<OperatorEnum>(OperatorEnum.timer, EquationExp);
 
             foreach (string tempo in outTimers)
             {
@@ -434,11 +434,11 @@ namespace SFCtoST
         /// </summary>
         private TypeEnum GetOutputType(KeyValuePair<OperatorEnum, Object> equation)
         {
-            if (ParserClass.Parser1<OperatorEnum>.GetCategory<OperatorEnum>(OperatorEnum.brackets, equation).Count > 0) { return TypeEnum.TypeBool; }
-            else if (ParserClass.Parser1<OperatorEnum>.GetCategory<OperatorEnum>(OperatorEnum.time, equation).Count > 0) { return TypeEnum.TypeTime; }
-            else if (ParserClass.Parser1<OperatorEnum>.GetCategory<OperatorEnum>(OperatorEnum.intNumber, equation).Count > 0) { return TypeEnum.TypeInt; }
-            else if (ParserClass.Parser1<OperatorEnum>.GetCategory<OperatorEnum>(OperatorEnum.minus, equation).Count > 0) { return TypeEnum.TypeInt; }
-            else if (ParserClass.Parser1<OperatorEnum>.GetCategory<OperatorEnum>(OperatorEnum.plus, equation).Count > 0 && ParserClass.Parser1<OperatorEnum>.GetCategory<OperatorEnum>(OperatorEnum.booleanNumber, equation).Count > 0) { return TypeEnum.TypeInt; }
+            if (ParserClass.Parser<OperatorEnum>.GetCategory<OperatorEnum>(OperatorEnum.brackets, equation).Count > 0) { return TypeEnum.TypeBool; }
+            else if (ParserClass.Parser<OperatorEnum>.GetCategory<OperatorEnum>(OperatorEnum.time, equation).Count > 0) { return TypeEnum.TypeTime; }
+            else if (ParserClass.Parser<OperatorEnum>.GetCategory<OperatorEnum>(OperatorEnum.intNumber, equation).Count > 0) { return TypeEnum.TypeInt; }
+            else if (ParserClass.Parser<OperatorEnum>.GetCategory<OperatorEnum>(OperatorEnum.minus, equation).Count > 0) { return TypeEnum.TypeInt; }
+            else if (ParserClass.Parser<OperatorEnum>.GetCategory<OperatorEnum>(OperatorEnum.plus, equation).Count > 0 && ParserClass.Parser<OperatorEnum>.GetCategory<OperatorEnum>(OperatorEnum.booleanNumber, equation).Count > 0) { return TypeEnum.TypeInt; }
             else { return TypeEnum.TypeBool; }
         }
 

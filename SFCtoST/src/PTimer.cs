@@ -7,7 +7,7 @@ namespace SFCtoST
 {
     public class PTimer
     {
-        private static Parser1<string> parser;
+        private static Parser<string> parser;
         public string Name { get; set; }
         public int Numero { get; set; }
         public KeyValuePair<string, long> T1 { get; set; }
@@ -43,7 +43,7 @@ namespace SFCtoST
             // The parser is static and built on first use, then shared by all instances.
             if (parser is null)
             {
-                parser = new Parser1<string>("variable");
+                parser = new Parser<string>("variable");
                 parser.AddBlank(" ");
                 parser.AddVariable("seconde", "+0-9&? &s");
                 parser.AddVariable("milliseconde", "+0-9&? &ms");

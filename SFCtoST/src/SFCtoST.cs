@@ -384,11 +384,11 @@ namespace SFCtoST
             {
                 //Ajoute les étapes que l'on doit activer dans cette action
                 int end = TxtAction.LastIndexOf("}");
-                Parser1<string> parser = new Parser1<string>("ETAPES");
+                Parser<string> parser = new Parser<string>("ETAPES");
                 parser.AddSeparator("VIRGULE", ",");
                 parser.AddBlank(" ");
                 var p = parser.Parse(TxtAction.Substring(start + 1, end - start - 1));
-                var endpoints = Parser1<string>.GetCategory<string>("ETAPES", p);
+                var endpoints = Parser<string>.GetCategory<string>("ETAPES", p);
 
                 string errStep = "";
                 foreach (string oEndPoint in endpoints)

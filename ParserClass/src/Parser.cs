@@ -8,7 +8,7 @@ namespace ParserClass
     /// operands, a framing or function node holds its parsed content, and a leaf holds its text.
     /// The separator category added last splits first; at one position the longest match wins.
     /// </summary>
-    public class Parser1<T>
+    public class Parser<T>
     {
         private enum Kind { Blank, Separator, Open, Function, Variable, Text }
 
@@ -49,7 +49,7 @@ namespace ParserClass
         private readonly List<string> blanks = new List<string>();
         private readonly List<KeyValuePair<T, List<Element>>> variables = new List<KeyValuePair<T, List<Element>>>();
 
-        public Parser1(T defaultCategory)
+        public Parser(T defaultCategory)
         {
             this.defaultCategory = defaultCategory;
         }
