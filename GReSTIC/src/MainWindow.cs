@@ -121,7 +121,7 @@ namespace GReSTIC
 
         private void Browse(Field field)
         {
-            FileDialog dialog = field <= Field.Bess ? (FileDialog)new OpenFileDialog() : new SaveFileDialog();
+            FileDialog dialog = field <= Field.Bess ? new OpenFileDialog() : new SaveFileDialog();
             dialog.Filter = Language.CurrentLanguage.ToString(Files[field].Key) + "|*" + Files[field].Value;
             if (dialog.ShowDialog(this) == DialogResult.OK) Paths[field].Text = dialog.FileName;
         }

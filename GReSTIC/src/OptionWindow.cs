@@ -59,7 +59,7 @@ namespace GReSTIC
             mainWindow.Option.Update(options);
             if ((LanguageChoice.SelectedIndex == 1) != (Language.CurrentLanguage is French))
             {
-                Language.CurrentLanguage = LanguageChoice.SelectedIndex == 1 ? (Language)new French() : new English();
+                Language.CurrentLanguage = LanguageChoice.SelectedIndex == 1 ? new French() : new English();
                 mainWindow.UpdateLanguage();
             }
             Close();

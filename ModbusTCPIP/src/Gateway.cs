@@ -147,14 +147,14 @@ namespace ModbusTCPIP
             {
                 // A failed read already carries an exception code in byte 1; only the function
                 // byte is rewritten, to the combined code plus 0x80.
-                read[0] = (byte)((byte)ModbusFunctions.READ_WRITE_REGISTERS + 128);
+                read[0] = (byte)(ModbusFunctions.READ_WRITE_REGISTERS + 128);
                 return read;
             }
             else
             {
                 // Read succeeded but write failed, so the write's exception response is returned
                 // under the combined function code.
-                write[0] = (byte)((byte)ModbusFunctions.READ_WRITE_REGISTERS + 128);
+                write[0] = (byte)(ModbusFunctions.READ_WRITE_REGISTERS + 128);
                 return write;
             }
         }

@@ -484,13 +484,13 @@ namespace PlcSimulator
             else if (equation.Value.GetType().Equals(typeof(string)))
             {
               if ((string)equation.Value == "0")
-                return new KeyValuePair<OperatorEnum, object>(equation.Key,(bool)false);
+                return new KeyValuePair<OperatorEnum, object>(equation.Key, false);
               else if((string)equation.Value == "1")
-                return new KeyValuePair<OperatorEnum, object>(equation.Key, (bool)true);
+                return new KeyValuePair<OperatorEnum, object>(equation.Key, true);
               else if (((string)equation.Value).ToLower() == "true")
-                return new KeyValuePair<OperatorEnum, object>(equation.Key, (bool)true);
+                return new KeyValuePair<OperatorEnum, object>(equation.Key, true);
               else
-                return new KeyValuePair<OperatorEnum, object>(equation.Key, (bool)false);
+                return new KeyValuePair<OperatorEnum, object>(equation.Key, false);
             }
               
           }

@@ -241,9 +241,9 @@ namespace PlcSimulator
                 (variable as InitVariable)?.Reset();
             update = new UpdateVariables();
             update.SetVariables(Variables);
-            update.Subscribe((IObserver<object>)this);
+            update.Subscribe(this);
             ProgramExecution program = new ProgramExecution(update, Variables, equations);
-            update.Subscribe((IObserver<Synchronisation>)program);
+            update.Subscribe(program);
             clock = new Clock(this, (ushort)Time.Value);
             clock.Subscribe(program);
             program.Subscribe(clock);

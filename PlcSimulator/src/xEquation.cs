@@ -34,7 +34,7 @@ namespace PlcSimulator
             this._equationExp = Check(SetReferences(variables, Parse(expression)), TypeEnum.TypeNull);
             // A Block whose checked contents did not reduce to exactly one element comes back as
             // EOF with a null value, so it ends up here as well.
-            if (((KeyValuePair<OperatorEnum, object>)this.EquationExp).Value == null) throw new SimNullEquationException();
+            if (this.EquationExp.Value == null) throw new SimNullEquationException();
             return;
         }
 
@@ -450,18 +450,18 @@ namespace PlcSimulator
 
                     // IN
                     posList = new List<KeyValuePair<OperatorEnum, object>>();
-                    pos = (KeyValuePair<OperatorEnum, object>)((List<KeyValuePair<OperatorEnum, object>>)then.Value)[0];
-                    pos = (KeyValuePair<OperatorEnum, object>)((List<KeyValuePair<OperatorEnum, object>>)pos.Value)[1];
+                    pos = ((List<KeyValuePair<OperatorEnum, object>>)then.Value)[0];
+                    pos = ((List<KeyValuePair<OperatorEnum, object>>)pos.Value)[1];
                     posList.Add(pos);
 
                     // PT
-                    pos = (KeyValuePair<OperatorEnum, object>)((List<KeyValuePair<OperatorEnum, object>>)then.Value)[1];
-                    pos = (KeyValuePair<OperatorEnum, object>)((List<KeyValuePair<OperatorEnum, object>>)pos.Value)[1];
+                    pos = ((List<KeyValuePair<OperatorEnum, object>>)then.Value)[1];
+                    pos = ((List<KeyValuePair<OperatorEnum, object>>)pos.Value)[1];
                     posList.Add(pos);
 
                     // Q
-                    pos = (KeyValuePair<OperatorEnum, object>)((List<KeyValuePair<OperatorEnum, object>>)then.Value)[2];
-                    pos = (KeyValuePair<OperatorEnum, object>)((List<KeyValuePair<OperatorEnum, object>>)pos.Value)[1];
+                    pos = ((List<KeyValuePair<OperatorEnum, object>>)then.Value)[2];
+                    pos = ((List<KeyValuePair<OperatorEnum, object>>)pos.Value)[1];
                     posList.Add(pos);
 
                     return new KeyValuePair<OperatorEnum, object>(equation.Key, posList);
@@ -578,7 +578,7 @@ namespace PlcSimulator
         /// </summary>
         public void Compile()
         {
-            Compile((KeyValuePair<OperatorEnum, object>)EquationExp);
+            Compile(EquationExp);
         }
 
         private object Compile(KeyValuePair<OperatorEnum, object> equation)

@@ -331,7 +331,7 @@ namespace SFCtoST
             }
             else
             {  // sinon il faut parenthèser
-                return stringOperator + EquationToString(new KeyValuePair<OperatorEnum, Object>(framing, (object)equation), type, oVariables);
+                return stringOperator + EquationToString(new KeyValuePair<OperatorEnum, Object>(framing, equation), type, oVariables);
             }
         }
 

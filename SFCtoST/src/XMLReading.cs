@@ -142,7 +142,7 @@ namespace SFCtoST
 
                         // Sequence ids come from the file. A duplicate id in one Grafcet throws,
                         // because dctSequence is only cleared when a new Grafcet starts.
-                        isequence = Convert.ToInt32((string)child.Attributes["id"].InnerText);
+                        isequence = Convert.ToInt32(child.Attributes["id"].InnerText);
                         dctSequence.Add(isequence, 0);
 
                         break;
