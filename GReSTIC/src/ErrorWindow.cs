@@ -11,7 +11,7 @@ namespace GReSTIC
     {
         private readonly MainWindow mainWindow;
         private IContainer components;
-        private PictureBox pictureBox1;
+        private PictureBox pictureBoxError;
         private Button buttonOk;
         private RichTextBox richTextBoxError;
 
@@ -49,21 +49,21 @@ namespace GReSTIC
         private void InitializeComponent()
         {
             System.ComponentModel.ComponentResourceManager resources = new System.ComponentModel.ComponentResourceManager(typeof(ErrorWindow));
-            pictureBox1 = new System.Windows.Forms.PictureBox();
+            pictureBoxError = new System.Windows.Forms.PictureBox();
             buttonOk = new System.Windows.Forms.Button();
             richTextBoxError = new System.Windows.Forms.RichTextBox();
-            ((ISupportInitialize)(pictureBox1)).BeginInit();
+            ((ISupportInitialize)(pictureBoxError)).BeginInit();
             SuspendLayout();
 
-            pictureBox1.BackgroundImage = (System.Drawing.Image)resources.GetObject("pictureBox1.BackgroundImage");
-            pictureBox1.BackgroundImageLayout = ImageLayout.Zoom;
-            pictureBox1.InitialImage = null;
-            pictureBox1.Location = new System.Drawing.Point(15, 14);
-            pictureBox1.Margin = new Padding(3, 2, 3, 2);
-            pictureBox1.Name = "pictureBox1";
-            pictureBox1.Size = new System.Drawing.Size(80, 74);
-            pictureBox1.TabIndex = 1;
-            pictureBox1.TabStop = false;
+            pictureBoxError.BackgroundImage = (System.Drawing.Image)resources.GetObject("pictureBox1.BackgroundImage");
+            pictureBoxError.BackgroundImageLayout = ImageLayout.Zoom;
+            pictureBoxError.InitialImage = null;
+            pictureBoxError.Location = new System.Drawing.Point(15, 14);
+            pictureBoxError.Margin = new Padding(3, 2, 3, 2);
+            pictureBoxError.Name = "pictureBox1";
+            pictureBoxError.Size = new System.Drawing.Size(80, 74);
+            pictureBoxError.TabIndex = 1;
+            pictureBoxError.TabStop = false;
 
             buttonOk.Anchor = ((AnchorStyles)((AnchorStyles.Bottom | AnchorStyles.Right)));
             buttonOk.Location = new System.Drawing.Point(508, 169);
@@ -91,12 +91,12 @@ namespace GReSTIC
             ClientSize = new System.Drawing.Size(624, 206);
             Controls.Add(richTextBoxError);
             Controls.Add(buttonOk);
-            Controls.Add(pictureBox1);
+            Controls.Add(pictureBoxError);
             Margin = new Padding(3, 2, 3, 2);
             Name = "ErrorWindow";
             Text = "Error";
             FormClosing += new FormClosingEventHandler(ErrorWindow_FormClosing);
-            ((ISupportInitialize)(pictureBox1)).EndInit();
+            ((ISupportInitialize)(pictureBoxError)).EndInit();
             ResumeLayout(false);
         }
     }

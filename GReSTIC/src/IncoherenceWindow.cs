@@ -17,9 +17,9 @@ namespace GReSTIC
         public static string TextIncoherence;
         private readonly Generation Gen;
         private IContainer components;
-        private Label label1;
+        private Label labelIncoherence;
         private ListBox incoherenceList;
-        private Label label2;
+        private Label labelQuestion;
         private Button buttonGenerer;
         private Button buttonAnnuler;
 
@@ -35,8 +35,8 @@ namespace GReSTIC
         private void UpdateLanguage()
         {
             Text = Language.CurrentLanguage.ToString(TextEnum.IWName);
-            label1.Text = Language.CurrentLanguage.ToString(TextEnum.IWText1);
-            label2.Text = Language.CurrentLanguage.ToString(TextEnum.IWText2);
+            labelIncoherence.Text = Language.CurrentLanguage.ToString(TextEnum.IWText1);
+            labelQuestion.Text = Language.CurrentLanguage.ToString(TextEnum.IWText2);
             buttonGenerer.Text = Language.CurrentLanguage.ToString(TextEnum.MWGeneration);
             buttonAnnuler.Text = Language.CurrentLanguage.ToString(TextEnum.OptWCancel);
         }
@@ -86,21 +86,21 @@ namespace GReSTIC
 
         private void InitializeComponent()
         {
-            this.label1 = new System.Windows.Forms.Label();
+            this.labelIncoherence = new System.Windows.Forms.Label();
             this.incoherenceList = new System.Windows.Forms.ListBox();
-            this.label2 = new System.Windows.Forms.Label();
+            this.labelQuestion = new System.Windows.Forms.Label();
             this.buttonGenerer = new System.Windows.Forms.Button();
             this.buttonAnnuler = new System.Windows.Forms.Button();
             this.SuspendLayout();
             // 
-            // label1
+            // labelIncoherence
             // 
-            this.label1.AutoSize = true;
-            this.label1.Location = new System.Drawing.Point(12, 9);
-            this.label1.Name = "label1";
-            this.label1.Size = new System.Drawing.Size(380, 17);
-            this.label1.TabIndex = 0;
-            this.label1.Text = "Le fichier Factory I/O et le fichier SFC Edit sont incohérent :";
+            this.labelIncoherence.AutoSize = true;
+            this.labelIncoherence.Location = new System.Drawing.Point(12, 9);
+            this.labelIncoherence.Name = "label1";
+            this.labelIncoherence.Size = new System.Drawing.Size(380, 17);
+            this.labelIncoherence.TabIndex = 0;
+            this.labelIncoherence.Text = "Le fichier Factory I/O et le fichier SFC Edit sont incohérent :";
             // 
             // incoherenceList
             // 
@@ -114,15 +114,15 @@ namespace GReSTIC
             this.incoherenceList.Size = new System.Drawing.Size(425, 212);
             this.incoherenceList.TabIndex = 1;
             // 
-            // label2
+            // labelQuestion
             // 
-            this.label2.Anchor = ((System.Windows.Forms.AnchorStyles)(((System.Windows.Forms.AnchorStyles.Bottom | System.Windows.Forms.AnchorStyles.Left)))); 
-            this.label2.AutoSize = true;
-            this.label2.Location = new System.Drawing.Point(9, 259);
-            this.label2.Name = "label2";
-            this.label2.Size = new System.Drawing.Size(305, 17);
-            this.label2.TabIndex = 2;
-            this.label2.Text = "Voulez vous quand même générer la solution ?";
+            this.labelQuestion.Anchor = ((System.Windows.Forms.AnchorStyles)(((System.Windows.Forms.AnchorStyles.Bottom | System.Windows.Forms.AnchorStyles.Left)))); 
+            this.labelQuestion.AutoSize = true;
+            this.labelQuestion.Location = new System.Drawing.Point(9, 259);
+            this.labelQuestion.Name = "label2";
+            this.labelQuestion.Size = new System.Drawing.Size(305, 17);
+            this.labelQuestion.TabIndex = 2;
+            this.labelQuestion.Text = "Voulez vous quand même générer la solution ?";
             // 
             // buttonGenerer
             // 
@@ -153,9 +153,9 @@ namespace GReSTIC
             this.ClientSize = new System.Drawing.Size(449, 310);
             this.Controls.Add(this.buttonAnnuler);
             this.Controls.Add(this.buttonGenerer);
-            this.Controls.Add(this.label2);
+            this.Controls.Add(this.labelQuestion);
             this.Controls.Add(this.incoherenceList);
-            this.Controls.Add(this.label1);
+            this.Controls.Add(this.labelIncoherence);
             this.Name = "IncoherenceWindow";
             this.Text = "Incohérence entre les fichiers";
             this.FormClosed += new System.Windows.Forms.FormClosedEventHandler(this.IncoherenceWindow_FormClosed);

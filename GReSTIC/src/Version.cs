@@ -14,11 +14,11 @@ namespace GReSTIC
     public class Version : Form
     {
         private IContainer components;
-        private Label label3;
+        private Label labelFactoryIo;
         private ComboBox comboBoxFactoryIo;
-        private Label label2;
+        private Label labelCodeSys;
         private ComboBox comboBoxCodeSys;
-        private Label label1;
+        private Label labelControlExpert;
         private ComboBox comboBoxControlExpert;
 
         public Version()
@@ -222,32 +222,32 @@ namespace GReSTIC
         /// Empty handlers are wired in InitializeComponent; deleting one means deleting its += line
         /// there too.
         /// </summary>
-        private void comboBox2_SelectedIndexChanged(object sender, EventArgs e)
+        private void comboBoxCodeSys_SelectedIndexChanged(object sender, EventArgs e)
         {
 
         }
 
-        private void comboBox1_SelectedIndexChanged(object sender, EventArgs e)
+        private void comboBoxControlExpert_SelectedIndexChanged(object sender, EventArgs e)
         {
 
         }
 
-        private void comboBox3_SelectedIndexChanged(object sender, EventArgs e)
+        private void comboBoxFactoryIo_SelectedIndexChanged(object sender, EventArgs e)
         {
 
         }
 
-        private void label2_Click(object sender, EventArgs e)
+        private void labelCodeSys_Click(object sender, EventArgs e)
         {
 
         }
 
-        private void label3_Click(object sender, EventArgs e)
+        private void labelFactoryIo_Click(object sender, EventArgs e)
         {
 
         }
 
-        private void label1_Click(object sender, EventArgs e)
+        private void labelControlExpert_Click(object sender, EventArgs e)
         {
 
         }
@@ -263,23 +263,23 @@ namespace GReSTIC
 
         private void InitializeComponent()
         {
-            this.label3 = new System.Windows.Forms.Label();
+            this.labelFactoryIo = new System.Windows.Forms.Label();
             this.comboBoxFactoryIo = new System.Windows.Forms.ComboBox();
-            this.label2 = new System.Windows.Forms.Label();
+            this.labelCodeSys = new System.Windows.Forms.Label();
             this.comboBoxCodeSys = new System.Windows.Forms.ComboBox();
-            this.label1 = new System.Windows.Forms.Label();
+            this.labelControlExpert = new System.Windows.Forms.Label();
             this.comboBoxControlExpert = new System.Windows.Forms.ComboBox();
             this.SuspendLayout();
             // 
-            // label3
+            // labelFactoryIo
             // 
-            this.label3.AutoSize = true;
-            this.label3.Location = new System.Drawing.Point(89, 237);
-            this.label3.Name = "label3";
-            this.label3.Size = new System.Drawing.Size(61, 13);
-            this.label3.TabIndex = 19;
-            this.label3.Text = "Factory I/O";
-            this.label3.Click += new System.EventHandler(this.label3_Click);
+            this.labelFactoryIo.AutoSize = true;
+            this.labelFactoryIo.Location = new System.Drawing.Point(89, 237);
+            this.labelFactoryIo.Name = "label3";
+            this.labelFactoryIo.Size = new System.Drawing.Size(61, 13);
+            this.labelFactoryIo.TabIndex = 19;
+            this.labelFactoryIo.Text = "Factory I/O";
+            this.labelFactoryIo.Click += new System.EventHandler(this.labelFactoryIo_Click);
             // 
             // comboBoxFactoryIo
             // 
@@ -288,17 +288,17 @@ namespace GReSTIC
             this.comboBoxFactoryIo.Name = "comboBox3";
             this.comboBoxFactoryIo.Size = new System.Drawing.Size(301, 21);
             this.comboBoxFactoryIo.TabIndex = 18;
-            this.comboBoxFactoryIo.SelectedIndexChanged += new System.EventHandler(this.comboBox3_SelectedIndexChanged);
+            this.comboBoxFactoryIo.SelectedIndexChanged += new System.EventHandler(this.comboBoxFactoryIo_SelectedIndexChanged);
             // 
-            // label2
+            // labelCodeSys
             // 
-            this.label2.AutoSize = true;
-            this.label2.Location = new System.Drawing.Point(89, 158);
-            this.label2.Name = "label2";
-            this.label2.Size = new System.Drawing.Size(51, 13);
-            this.label2.TabIndex = 17;
-            this.label2.Text = "CoDeSys";
-            this.label2.Click += new System.EventHandler(this.label2_Click);
+            this.labelCodeSys.AutoSize = true;
+            this.labelCodeSys.Location = new System.Drawing.Point(89, 158);
+            this.labelCodeSys.Name = "label2";
+            this.labelCodeSys.Size = new System.Drawing.Size(51, 13);
+            this.labelCodeSys.TabIndex = 17;
+            this.labelCodeSys.Text = "CoDeSys";
+            this.labelCodeSys.Click += new System.EventHandler(this.labelCodeSys_Click);
             // 
             // comboBoxCodeSys
             // 
@@ -307,17 +307,17 @@ namespace GReSTIC
             this.comboBoxCodeSys.Name = "comboBox2";
             this.comboBoxCodeSys.Size = new System.Drawing.Size(301, 21);
             this.comboBoxCodeSys.TabIndex = 16;
-            this.comboBoxCodeSys.SelectedIndexChanged += new System.EventHandler(this.comboBox2_SelectedIndexChanged);
+            this.comboBoxCodeSys.SelectedIndexChanged += new System.EventHandler(this.comboBoxCodeSys_SelectedIndexChanged);
             // 
-            // label1
+            // labelControlExpert
             // 
-            this.label1.AutoSize = true;
-            this.label1.Location = new System.Drawing.Point(89, 79);
-            this.label1.Name = "label1";
-            this.label1.Size = new System.Drawing.Size(66, 13);
-            this.label1.TabIndex = 15;
-            this.label1.Text = "Unity Pro XL";
-            this.label1.Click += new System.EventHandler(this.label1_Click);
+            this.labelControlExpert.AutoSize = true;
+            this.labelControlExpert.Location = new System.Drawing.Point(89, 79);
+            this.labelControlExpert.Name = "label1";
+            this.labelControlExpert.Size = new System.Drawing.Size(66, 13);
+            this.labelControlExpert.TabIndex = 15;
+            this.labelControlExpert.Text = "Unity Pro XL";
+            this.labelControlExpert.Click += new System.EventHandler(this.labelControlExpert_Click);
             // 
             // comboBoxControlExpert
             // 
@@ -326,7 +326,7 @@ namespace GReSTIC
             this.comboBoxControlExpert.Name = "comboBox1";
             this.comboBoxControlExpert.Size = new System.Drawing.Size(301, 21);
             this.comboBoxControlExpert.TabIndex = 14;
-            this.comboBoxControlExpert.SelectedIndexChanged += new System.EventHandler(this.comboBox1_SelectedIndexChanged);
+            this.comboBoxControlExpert.SelectedIndexChanged += new System.EventHandler(this.comboBoxControlExpert_SelectedIndexChanged);
             // 
             // Version
             // 
@@ -334,11 +334,11 @@ namespace GReSTIC
             this.AutoScaleMode = System.Windows.Forms.AutoScaleMode.Font;
             this.AutoSizeMode = System.Windows.Forms.AutoSizeMode.GrowAndShrink;
             this.ClientSize = new System.Drawing.Size(604, 320);
-            this.Controls.Add(this.label3);
+            this.Controls.Add(this.labelFactoryIo);
             this.Controls.Add(this.comboBoxFactoryIo);
-            this.Controls.Add(this.label2);
+            this.Controls.Add(this.labelCodeSys);
             this.Controls.Add(this.comboBoxCodeSys);
-            this.Controls.Add(this.label1);
+            this.Controls.Add(this.labelControlExpert);
             this.Controls.Add(this.comboBoxControlExpert);
             this.Name = "Version";
             this.Text = "Version";

@@ -484,9 +484,9 @@ namespace ModbusTCPIP
         /// <summary>
         /// Splits a 16-bit value big-endian, as Modbus requires: 0x1234 gives [0x12, 0x34].
         /// </summary>
-        internal static List<byte> ToByte(ushort ushort1)
+        internal static List<byte> ToByte(ushort value)
         {
-            return new List<byte> { (byte)(ushort1 >> 8), (byte)(ushort1 & 255) };
+            return new List<byte> { (byte)(value >> 8), (byte)(value & 255) };
         }
 
         /// <summary>

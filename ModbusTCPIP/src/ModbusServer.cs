@@ -192,10 +192,10 @@ namespace ModbusTCPIP
             }
         }
 
-        internal static ushort ToUshort(byte byte1, byte byte2)
+        internal static ushort ToUshort(byte high, byte low)
         {
             // Big-endian join: 0x12 and 0x34 give 0x1234.
-            return (ushort)((byte1 * 256) + byte2);
+            return (ushort)((high * 256) + low);
         }
 
         private void Write(TcpClient client, List<byte> header, List<byte> message)

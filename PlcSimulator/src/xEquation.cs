@@ -888,22 +888,22 @@ namespace PlcSimulator
                     return operationBoolVal;
 
                 case OperatorEnum.variable:
-                    Variable item2 = (Variable)equation.Value;
-                    switch (item2.Type)
+                    Variable variable = (Variable)equation.Value;
+                    switch (variable.Type)
                     {
                         case TypeEnum.TypeBool:
                             // Each use of a variable gets its own input block. That block listens
                             // to the variable for value changes and to this equation for Update().
                             Operator<bool> operationBoolIn = new Input<bool>();
                             this.Subscribe((Input<bool>)operationBoolIn);
-                            item2.Subscribe((Input<bool>)operationBoolIn);
+                            variable.Subscribe((Input<bool>)operationBoolIn);
                             return operationBoolIn;
                         case TypeEnum.TypeDouble:
                         case TypeEnum.TypeLong:
                         case TypeEnum.TypeInt:
                             Operator<double> operationDoubleIn = new Input<double>();
                             this.Subscribe((Input<double>)operationDoubleIn);
-                            item2.Subscribe((Input<double>)operationDoubleIn);
+                            variable.Subscribe((Input<double>)operationDoubleIn);
                             return operationDoubleIn;
                     }
                     break;

@@ -9,15 +9,15 @@ namespace SFCtoST
         public delegate void dCreateColumn(string text);
         public delegate void dCreateColumnIO(string text);
         private IContainer components = null;
-        private OpenFileDialog _openFileDialog1;
+        private OpenFileDialog _inputFileDialog;
         private Button btnInputFile;
         private TextBox tbxInputFile;
-        private Label label1;
+        private Label labelSfcFile;
         private OpenFileDialog openFileDialog;
         private Button btnGenereST;
-        internal ColumnHeader ColumnHeader1;
+        internal ColumnHeader ColumnHeaderMessage;
         internal ListView LvExecution;
-        private Label label2;
+        private Label labelCodeSt;
         private RichTextBox txtCodeSt;
     }
 }

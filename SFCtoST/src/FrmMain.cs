@@ -18,9 +18,9 @@ namespace SFCtoST
 
         private void btnInputFile_Click(object sender, EventArgs e)
         {
-            _openFileDialog1 = new OpenFileDialog();
-            if (_openFileDialog1.ShowDialog() == DialogResult.OK)
-                tbxInputFile.Text = _openFileDialog1.FileName;
+            _inputFileDialog = new OpenFileDialog();
+            if (_inputFileDialog.ShowDialog() == DialogResult.OK)
+                tbxInputFile.Text = _inputFileDialog.FileName;
         }
 
         private void btnGenereST_Click(object sender, EventArgs e)
@@ -97,12 +97,12 @@ namespace SFCtoST
         {
             this.btnInputFile = new System.Windows.Forms.Button();
             this.tbxInputFile = new System.Windows.Forms.TextBox();
-            this.label1 = new System.Windows.Forms.Label();
+            this.labelSfcFile = new System.Windows.Forms.Label();
             this.openFileDialog = new System.Windows.Forms.OpenFileDialog();
             this.btnGenereST = new System.Windows.Forms.Button();
-            this.ColumnHeader1 = new System.Windows.Forms.ColumnHeader();
+            this.ColumnHeaderMessage = new System.Windows.Forms.ColumnHeader();
             this.LvExecution = new System.Windows.Forms.ListView();
-            this.label2 = new System.Windows.Forms.Label();
+            this.labelCodeSt = new System.Windows.Forms.Label();
             this.txtCodeSt = new System.Windows.Forms.RichTextBox();
             this.SuspendLayout();
             // 
@@ -125,14 +125,14 @@ namespace SFCtoST
             this.tbxInputFile.Size = new System.Drawing.Size(285, 22);
             this.tbxInputFile.TabIndex = 4;
             // 
-            // label1
+            // labelSfcFile
             // 
-            this.label1.AutoSize = true;
-            this.label1.Location = new System.Drawing.Point(12, 18);
-            this.label1.Name = "label1";
-            this.label1.Size = new System.Drawing.Size(80, 17);
-            this.label1.TabIndex = 3;
-            this.label1.Text = "Fichier SFC";
+            this.labelSfcFile.AutoSize = true;
+            this.labelSfcFile.Location = new System.Drawing.Point(12, 18);
+            this.labelSfcFile.Name = "label1";
+            this.labelSfcFile.Size = new System.Drawing.Size(80, 17);
+            this.labelSfcFile.TabIndex = 3;
+            this.labelSfcFile.Text = "Fichier SFC";
             // 
             // openFileDialog
             // 
@@ -151,16 +151,16 @@ namespace SFCtoST
             this.btnGenereST.UseVisualStyleBackColor = true;
             this.btnGenereST.Click += new System.EventHandler(this.btnGenereST_Click);
             // 
-            // ColumnHeader1
+            // ColumnHeaderMessage
             // 
-            this.ColumnHeader1.Width = 918;
+            this.ColumnHeaderMessage.Width = 918;
             // 
             // LvExecution
             // 
             this.LvExecution.Anchor = ((System.Windows.Forms.AnchorStyles)(((System.Windows.Forms.AnchorStyles.Top | System.Windows.Forms.AnchorStyles.Bottom)
             | System.Windows.Forms.AnchorStyles.Left)));
             this.LvExecution.Columns.AddRange(new System.Windows.Forms.ColumnHeader[] {
-            this.ColumnHeader1});
+            this.ColumnHeaderMessage});
             this.LvExecution.HideSelection = false;
             this.LvExecution.Location = new System.Drawing.Point(15, 56);
             this.LvExecution.Margin = new System.Windows.Forms.Padding(4);
@@ -171,14 +171,14 @@ namespace SFCtoST
             this.LvExecution.UseCompatibleStateImageBehavior = false;
             this.LvExecution.View = System.Windows.Forms.View.Details;
             // 
-            // label2
+            // labelCodeSt
             // 
-            this.label2.AutoSize = true;
-            this.label2.Location = new System.Drawing.Point(297, 56);
-            this.label2.Name = "label2";
-            this.label2.Size = new System.Drawing.Size(112, 17);
-            this.label2.TabIndex = 39;
-            this.label2.Text = "Code ST généré";
+            this.labelCodeSt.AutoSize = true;
+            this.labelCodeSt.Location = new System.Drawing.Point(297, 56);
+            this.labelCodeSt.Name = "label2";
+            this.labelCodeSt.Size = new System.Drawing.Size(112, 17);
+            this.labelCodeSt.TabIndex = 39;
+            this.labelCodeSt.Text = "Code ST généré";
             // 
             // txtCodeSt
             // 
@@ -198,12 +198,12 @@ namespace SFCtoST
             this.AutoScaleMode = System.Windows.Forms.AutoScaleMode.Font;
             this.ClientSize = new System.Drawing.Size(959, 618);
             this.Controls.Add(this.txtCodeSt);
-            this.Controls.Add(this.label2);
+            this.Controls.Add(this.labelCodeSt);
             this.Controls.Add(this.LvExecution);
             this.Controls.Add(this.btnGenereST);
             this.Controls.Add(this.btnInputFile);
             this.Controls.Add(this.tbxInputFile);
-            this.Controls.Add(this.label1);
+            this.Controls.Add(this.labelSfcFile);
             this.Name = "FrmMain";
             this.Text = "SFCtoST";
             this.ResumeLayout(false);
