@@ -36,7 +36,7 @@ namespace Bess
             start.UseShellExecute = false;
             start.RedirectStandardOutput = true;
 
-            string tmp = "";
+            string output = "";
             using (Process process = Process.Start(start))
             {
                 using (StreamReader reader = process.StandardOutput)
@@ -45,7 +45,7 @@ namespace Bess
                     // echoed to the console and also returned.
                     string result = reader.ReadToEnd();
                     Console.Write(result);
-                    tmp += result;
+                    output += result;
                 }
             }
 
@@ -71,7 +71,7 @@ namespace Bess
             File.Delete(@"\" + defaultName + ".txt");
             File.Delete(@"\" + defaultName + "_sol.txt");
 
-            return tmp;
+            return output;
         }
     }
 }

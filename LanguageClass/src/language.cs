@@ -60,8 +60,7 @@ namespace LanguageClass
 		/// </summary>
 		public string ToString(TextEnum text, string str)
 		{
-			System.Collections.Generic.List<string> listStr = new System.Collections.Generic.List<string>() { str };
-			return ToString(text, listStr);
+			return ToString(text, new System.Collections.Generic.List<string>() { str });
 		}
 
 		/// <summary>

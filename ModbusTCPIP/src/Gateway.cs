@@ -292,9 +292,7 @@ namespace ModbusTCPIP
 
             if (exception == Exception.NO_ERROR)
             {
-                List<byte> value1 = new List<byte>();
-                value1.AddRange(ToByte(value));
-                WriteGateway(OutputRegisters, adress, 1, value1);
+                WriteGateway(OutputRegisters, adress, 1, ToByte(value));
                 List<byte> result = new List<byte> { (byte)ModbusFunctions.WRITE_REGISTER };
                 result.AddRange(ToByte(adress));
                 result.AddRange(ToByte(value));

@@ -84,8 +84,7 @@ namespace SFCtoST
                     AddIOVariable(oVariables, oVariables.dctInputs, var);
                 }
 
-                Dictionary<string, PTimer> temp2 = pair.Value.Receptivite.GetTimers();
-                foreach (KeyValuePair<string, PTimer> timer in temp2)
+                foreach (KeyValuePair<string, PTimer> timer in pair.Value.Receptivite.GetTimers())
                 {
                     // When several equations use the same timer key, the first PTimer seen is
                     // kept.
@@ -105,8 +104,7 @@ namespace SFCtoST
                         AddIOVariable(oVariables, oVariables.dctInputs, var);
                     }
 
-                    Dictionary<string, PTimer> temp2 = oAction.Timers;
-                    foreach (KeyValuePair<string, PTimer> timer in temp2)
+                    foreach (KeyValuePair<string, PTimer> timer in oAction.Timers)
                     {
                         if (!oVariables.dctTimers.ContainsKey(timer.Key))
                         {
@@ -120,14 +118,12 @@ namespace SFCtoST
             {
                 foreach (Action action in pair.Value.lstAction)
                 {
-                    Dictionary<string, IOVariables> temp = action.Inputs;
-                    foreach (KeyValuePair<string, IOVariables> var in temp)
+                    foreach (KeyValuePair<string, IOVariables> var in action.Inputs)
                     {
                         AddIOVariable(oVariables, oVariables.dctInputs, var);
                     }
 
-                    Dictionary<string, PTimer> temp2 = action.Timers;
-                    foreach (KeyValuePair<string, PTimer> timer in temp2)
+                    foreach (KeyValuePair<string, PTimer> timer in action.Timers)
                     {
                         if (!oVariables.dctTimers.ContainsKey(timer.Key))
                         {

@@ -34,12 +34,12 @@ namespace SFCtoST
             {
                 if (LstPreviousStep[0].TypeStep == Step.TypeS.macro)
                 {
-                    string tmp = LstPreviousStep[0].Name;
+                    string exitStep = LstPreviousStep[0].Name;
                     // For a macro step, the second character of its name is replaced by "S" to
                     // name its exit step, which must also be active; e.g. "M5" becomes "MS".
-                    tmp = tmp.Remove(1, 1);
-                    tmp = tmp.Insert(1, "S");
-                    r += tmp + " AND ";
+                    exitStep = exitStep.Remove(1, 1);
+                    exitStep = exitStep.Insert(1, "S");
+                    r += exitStep + " AND ";
                 }
 
                 string recetivite_txt = Receptivite.ToSt(oVariables);
