@@ -26,14 +26,6 @@ namespace SFCtoST
         public IOVariables(string _name, TypeEnum _type, IOEnum _IO)
             : base(_name, _type, _IO)
         {
-            if (_name.Contains("+"))
-            {
-
-            }
-            if (_name.Contains("-"))
-            {
-
-            }
         }
     }
 }
