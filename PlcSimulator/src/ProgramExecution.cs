@@ -66,7 +66,6 @@ namespace PlcSimulator
         {
             new Thread(varUpdate.Run).Start();
             Sync.WaitOne();
-            return;
         }
 
         /// <summary>
@@ -88,7 +87,6 @@ namespace PlcSimulator
         {
             varUpdate.OnNext(State.stopping);
             Sync.WaitOne();
-            return;
         }
 
         //*************************

@@ -35,7 +35,6 @@ namespace PlcSimulator
             // A Block whose checked contents did not reduce to exactly one element comes back as
             // EOF with a null value, so it ends up here as well.
             if (this.EquationExp.Value == null) throw new SimNullEquationException();
-            return;
         }
 
         /// <summary>
