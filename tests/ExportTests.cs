@@ -142,10 +142,12 @@ public class ExportTests
     public void UnityExportHoldsSectionsVariablesAndTimers()
     {
         Dictionary<string, string> program = sections.ToDictionary(s => s.Key is Grafcet grafcet ? grafcet.nom : s.Key.ToString(), s => string.Join("", s.Value));
-        ExportUnity.ExportUnity.Export(variables.Values, getVariable.GetTimers().Values, Path.Combine(folder, "unity.xef"), program);
+        ExportUnity.ExportUnity.Export(variables.Values, Timers(), Path.Combine(folder, "unity.xef"), program);
         XmlDocument document = Written("unity.xef");
         List<string> names = document.GetElementsByTagName("variables").Cast<XmlElement>().Select(v => v.GetAttribute("name")).ToList();
         Assert.Contains("TON_0", names);
+        Assert.Contains("TON_1_1", names);
+        Assert.Contains("TON_1_2", names);
         Assert.Contains("init", names);
         Assert.Contains("sensor_0", names);
         string code = string.Join("\n", document.GetElementsByTagName("STSource").Cast<XmlElement>().Select(s => s.InnerText));

@@ -115,7 +115,7 @@ namespace ExportUnity
             foreach (PTimer timer in timers)
             {
                 // A timer whose T2 key is "inf" needs one TON; any other timer gets two, suffixed
-                // "_0" and "_1".
+                // "_1" and "_2" as its code calls them.
                 if (timer.T2.Key == "inf")
                 {
                     XmlElement myVariable = source.CreateElement("variables");
@@ -126,11 +126,11 @@ namespace ExportUnity
                 else
                 {
                     XmlElement myVariable = source.CreateElement("variables");
-                    myVariable.SetAttribute("name", "TON_" + timer.Numero + "_0");
+                    myVariable.SetAttribute("name", "TON_" + timer.Numero + "_1");
                     myVariable.SetAttribute("typeName", "TON");
                     dataBlock[0].AppendChild(myVariable);
                     myVariable = source.CreateElement("variables");
-                    myVariable.SetAttribute("name", "TON_" + timer.Numero + "_1");
+                    myVariable.SetAttribute("name", "TON_" + timer.Numero + "_2");
                     myVariable.SetAttribute("typeName", "TON");
                     dataBlock[0].AppendChild(myVariable);
                 }
